@@ -1,5 +1,23 @@
+/*
+ * The host's start (stand-in): seeds the host stand-in from the data file, signs callers in by bearer
+ * token, registers the add-on and serves its tools. Start with --urls http://127.0.0.1:5080.
+ */
+using System.Text.Json;
+using Dalnonix.Stubs.Site;
+using EPiServer.ServiceLocation;
+using Microsoft.AspNetCore.Authentication;
+
 var builder = WebApplication.CreateBuilder(args);
+var seedPath = Path.Combine(AppContext.BaseDirectory, builder.Configuration["SeedFile"] ?? "seed.json");
+using var seed = JsonDocument.Parse(File.ReadAllText(seedPath));
+
+builder.Services.AddCommerceHostStandIn(seed.RootElement);
+builder.Services.AddAuthentication(TokenSignInHandler.Scheme)
+    .AddScheme<AuthenticationSchemeOptions, TokenSignInHandler>(TokenSignInHandler.Scheme, null);
+
 var app = builder.Build();
+EPiServer.Logging.LogManager.Factory = app.Services.GetRequiredService<ILoggerFactory>();
+app.UseAuthentication();
 app.Run();
 
 public partial class Program;
