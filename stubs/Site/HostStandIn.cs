@@ -4,6 +4,7 @@
  */
 using System.Globalization;
 using System.Text.Json;
+using EPiServer;
 using Mediachase.Commerce;
 using Mediachase.Commerce.Markets;
 
@@ -16,6 +17,7 @@ internal static class HostStandIn
     public static IServiceCollection AddCommerceHostStandIn(this IServiceCollection services, JsonElement seed)
     {
         services.AddHttpContextAccessor();
+        services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
         return services;
     }

@@ -1,0 +1,16 @@
+/*
+ * Stand-in for the host's save actions (EPiServer.DataAccess.SaveAction): what a content save does with
+ * the saved version.
+ */
+namespace EPiServer.DataAccess;
+
+[Flags]
+public enum SaveAction
+{
+    /// <summary>Saves a draft (checked out).</summary>
+    Default = 0,
+    Save = 1,
+    CheckIn = 2,
+    Publish = 4,
+    SkipValidation = 1024
+}

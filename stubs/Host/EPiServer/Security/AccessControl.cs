@@ -1,0 +1,51 @@
+/*
+ * Stand-in for the host's content access rights (EPiServer.Security): the access levels, an access
+ * control list that maps roles (or user names) to levels, and the repository that answers an item's
+ * list. An item without a list of its own inherits its parent's.
+ */
+using System.Security.Principal;
+using EPiServer.Core;
+
+namespace EPiServer.Security;
+
+[Flags]
+public enum AccessLevel
+{
+    NoAccess = 0,
+    Read = 1,
+    Create = 2,
+    Edit = 4,
+    Delete = 8,
+    Publish = 16,
+    Administer = 32,
+    FullAccess = Read | Create | Edit | Delete | Publish | Administer
+}
+
+public class AccessControlList(IReadOnlyDictionary<string, AccessLevel> entries)
+{
+    /// <summary>Matches every caller, signed in or not.</summary>
+    public const string Everyone = "Everyone";
+
+    /// <summary>Matches every signed-in caller.</summary>
+    public const string Authenticated = "Authenticated";
+
+    public IReadOnlyDictionary<string, AccessLevel> Entries { get; } = entries;
+
+    /// <summary>The union of the levels of every entry the principal matches by role or by name.</summary>
+    public AccessLevel GetAccessLevel(IPrincipal principal) =>
+        Entries.Where(e => Matches(principal, e.Key)).Aggregate(AccessLevel.NoAccess, (all, e) => all | e.Value);
+
+    public bool HasAccess(IPrincipal principal, AccessLevel level) => (GetAccessLevel(principal) & level) == level;
+
+    private static bool Matches(IPrincipal principal, string name) =>
+        name == Everyone
+        || (principal?.Identity?.IsAuthenticated == true
+            && (name == Authenticated || principal.IsInRole(name)
+                || string.Equals(principal.Identity.Name, name, StringComparison.OrdinalIgnoreCase)));
+}
+
+public interface IContentSecurityRepository
+{
+    /// <summary>The list that applies to the item: its own, else its nearest ancestor's; null for an unknown item.</summary>
+    AccessControlList Get(ContentReference contentLink);
+}
