@@ -2,7 +2,10 @@
  * The host's start (stand-in): seeds the host stand-in from the data file, signs callers in by bearer
  * token, registers the add-on and serves its tools. Start with --urls http://127.0.0.1:5080.
  */
+using System.Reflection;
 using System.Text.Json;
+using Dalnonix.Commerce.Opal.Tools;
+using Dalnonix.Opal.Tools;
 using Dalnonix.Stubs.Site;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Authentication;
@@ -14,10 +17,14 @@ using var seed = JsonDocument.Parse(File.ReadAllText(seedPath));
 builder.Services.AddCommerceHostStandIn(seed.RootElement);
 builder.Services.AddAuthentication(TokenSignInHandler.Scheme)
     .AddScheme<AuthenticationSchemeOptions, TokenSignInHandler>(TokenSignInHandler.Scheme, null);
+builder.Services.AddServiceConfigurations(Assembly.Load("Dalnonix.Commerce.Opal.Core"), Assembly.Load("Dalnonix.Commerce.Opal.Tools"));
+builder.Services.AddOpalToolService();
+builder.Services.AddDalnonixCommerceOpalTools();
 
 var app = builder.Build();
 EPiServer.Logging.LogManager.Factory = app.Services.GetRequiredService<ILoggerFactory>();
 app.UseAuthentication();
+app.MapOpalTools();
 app.Run();
 
 public partial class Program;

@@ -1,0 +1,24 @@
+/*
+ * The add-on's registration, called by the host at start: the access guard, the services the tools
+ * need, and every tool class of this assembly with the tool SDK.
+ */
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dalnonix.Commerce.Opal.Tools;
+
+public static class ServiceCollectionExtensions
+{
+    public static IServiceCollection AddDalnonixCommerceOpalTools(this IServiceCollection services)
+    {
+        services.AddMemoryCache();
+        services.AddSingleton<CommerceToolGuard>();
+        foreach (var tool in typeof(ServiceCollectionExtensions).Assembly.GetTypes()
+                     .Where(t => t.GetMethods().Any(m => m.GetCustomAttribute<OpalToolAttribute>() is not null)))
+        {
+            services.AddOpalTool(tool);
+        }
+
+        return services;
+    }
+}
