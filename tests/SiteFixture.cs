@@ -3,12 +3,21 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dalnonix.Commerce.Opal.Core;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.Commerce.Opal.Tests;
 
 public sealed class SiteFixture : WebApplicationFactory<Program>
 {
+    /// <summary>In process the site has no socket, so the Graph client's calls to the site's Graph address go to this server.</summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.ConfigureTestServices(services =>
+            services.AddHttpClient<GraphApiClient>().ConfigurePrimaryHttpMessageHandler(() => Server.CreateHandler()));
+
     public async Task<ToolReply> CallAsync(string tool, object? parameters, string? token = "admin-token") =>
         await PostAsync($"/tools/{tool}", parameters, token);
 

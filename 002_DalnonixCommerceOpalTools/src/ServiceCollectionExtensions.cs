@@ -3,6 +3,7 @@
  * need, and every tool class of this assembly with the tool SDK.
  */
 using System.Reflection;
+using Dalnonix.Commerce.Opal.Core;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.Commerce.Opal.Tools;
@@ -13,6 +14,7 @@ public static class ServiceCollectionExtensions
     {
         services.AddMemoryCache();
         services.AddSingleton<CommerceToolGuard>();
+        services.AddHttpClient<GraphApiClient>();
         foreach (var tool in typeof(ServiceCollectionExtensions).Assembly.GetTypes()
                      .Where(t => t.GetMethods().Any(m => m.GetCustomAttribute<OpalToolAttribute>() is not null)))
         {

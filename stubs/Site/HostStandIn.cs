@@ -4,6 +4,7 @@
  */
 using System.Globalization;
 using System.Text.Json;
+using Dalnonix.Stubs.Site.Graph;
 using EPiServer;
 using Mediachase.Commerce;
 using Mediachase.Commerce.Markets;
@@ -19,6 +20,7 @@ internal static class HostStandIn
         services.AddHttpContextAccessor();
         services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
+        services.AddGraphStandIn();
         return services;
     }
 

@@ -7,6 +7,7 @@ using System.Text.Json;
 using Dalnonix.Commerce.Opal.Tools;
 using Dalnonix.Opal.Tools;
 using Dalnonix.Stubs.Site;
+using Dalnonix.Stubs.Site.Graph;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Authentication;
 
@@ -25,6 +26,7 @@ var app = builder.Build();
 EPiServer.Logging.LogManager.Factory = app.Services.GetRequiredService<ILoggerFactory>();
 app.UseAuthentication();
 app.MapOpalTools();
+app.MapGraphStandIn();
 app.Run();
 
 public partial class Program;
