@@ -13,7 +13,7 @@ internal interface IOrderService
 {
     Task<OrderSearchResultModel> FilterOrdersAsync(OrderFilterModel filter);
 
-    Task<OrderDetailModel> GetOrderDetailAsync(string orderNumber);
+    Task<OrderDetailModel?> GetOrderDetailAsync(string orderNumber);
 
     Task<OrderActionResult> CancelOrderAsync(OrderCancelModel model);
 
@@ -30,7 +30,7 @@ internal interface IOrderService
 
     Task<ReturnableItemsResult> GetReturnableItemsAsync(string orderNumber);
 
-    Task<OrderManagementLinkModel> GenerateReturnLinkAsync(int orderGroupId);
+    Task<OrderManagementLinkModel?> GenerateReturnLinkAsync(int orderGroupId);
 
-    Task<OrderManagementLinkModel> GenerateOrderDetailLinkAsync(int orderGroupId);
+    Task<OrderManagementLinkModel?> GenerateOrderDetailLinkAsync(int orderGroupId);
 }

@@ -19,6 +19,7 @@ internal static class HostStandIn
         services.AddHttpContextAccessor();
         services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
+        services.AddOrderStandIn(seed.GetProperty("orders"));
         return services;
     }
 

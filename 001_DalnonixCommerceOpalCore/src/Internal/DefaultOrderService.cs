@@ -11,7 +11,6 @@ using EPiServer.Commerce.Marketing;
 using EPiServer.Commerce.Order;
 using EPiServer.Commerce.Order.Internal;
 using EPiServer.Core;
-using EPiServer.Data.Dynamic;
 using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell;

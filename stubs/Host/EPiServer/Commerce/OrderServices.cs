@@ -217,7 +217,8 @@ public static class OrderCalculation
 {
     public const string SiteIdProperty = "SiteId";
 
-    public static Dictionary<string, decimal> TaxRates { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Tax rate by market id; seeded by the site.</summary>
+    public static IReadOnlyDictionary<string, decimal> TaxRates { get; set; } = new Dictionary<string, decimal>();
 
     public static decimal DiscountedPrice(ILineItem lineItem) =>
         lineItem.Quantity * lineItem.PlacedPrice - lineItem.GetEntryDiscountValue();
