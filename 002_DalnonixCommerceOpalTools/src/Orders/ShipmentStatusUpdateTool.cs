@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Text.Json.Serialization;
 using Dalnonix.Commerce.Opal.Core;
 using Dalnonix.Commerce.Opal.Core.Model.Orders;
-using Dalnonix.Commerce.Opal.Core.Services;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Orders;
