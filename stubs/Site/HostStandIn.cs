@@ -19,6 +19,7 @@ internal static class HostStandIn
         services.AddHttpContextAccessor();
         services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
+        services.AddCatalogStandIn(seed.GetProperty("catalog"));
         return services;
     }
 

@@ -13,7 +13,6 @@
 using Dalnonix.Commerce.Opal.Core.Model;
 using Dalnonix.Commerce.Opal.Core.Model.Security;
 using Dalnonix.Commerce.Opal.Core.Security;
-using Dalnonix.Commerce.Opal.Core.Utilities.Json;
 using EPiServer;
 using EPiServer.Commerce.Catalog;
 using EPiServer.Commerce.Catalog.ContentTypes;

@@ -23,3 +23,31 @@ public interface IContentFactory
 {
     IContent CreateContent(ContentType contentType, BuildingContext context);
 }
+
+/// <summary>Makes an instance of the type's model class in the selector's language below the parent; catalog items join the parent's catalog.</summary>
+public class ContentFactory : IContentFactory
+{
+    public IContent CreateContent(ContentType contentType, BuildingContext context)
+    {
+        if (Activator.CreateInstance(contentType.ModelType) is not IContent content)
+        {
+            return null;
+        }
+
+        content.ContentTypeID = contentType.ID;
+        content.ParentLink = context.Parent?.ContentLink?.ToReferenceWithoutVersion() ?? ContentReference.EmptyReference;
+        content.ContentLink = new ContentReference(0, context.Parent?.ContentLink?.ProviderName);
+        if (content is ILocalizable localizable && context.LanguageSelector?.Language is { } language)
+        {
+            localizable.Language = language;
+        }
+
+        if (content is EPiServer.Commerce.Catalog.ContentTypes.CatalogContentBase item
+            && context.Parent is EPiServer.Commerce.Catalog.ContentTypes.CatalogContentBase parent)
+        {
+            item.CatalogId = parent.CatalogId;
+        }
+
+        return content;
+    }
+}

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host's content access API (EPiServer root namespace): the loader that reads content,
- * the repository that also writes it, and GetOriginalType.
+ * the repository that also writes it, GetOriginalType and the content language of the request.
  */
 using System.Globalization;
 using EPiServer.Core;
@@ -48,4 +48,16 @@ public static class TypeExtensions
 {
     /// <summary>The content model class of an instance (the host would see through its runtime proxies).</summary>
     public static Type GetOriginalType(this object instance) => instance.GetType();
+}
+
+/// <summary>The language content is created and read in for the current request.</summary>
+public interface IContentLanguageAccessor
+{
+    CultureInfo Language { get; }
+}
+
+/// <summary>The stand-in host serves one content language.</summary>
+public class ContentLanguageAccessor(CultureInfo language) : IContentLanguageAccessor
+{
+    public CultureInfo Language { get; } = language;
 }

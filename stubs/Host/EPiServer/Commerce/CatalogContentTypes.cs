@@ -21,6 +21,9 @@ namespace EPiServer.Commerce.Catalog.ContentTypes
     {
         public override CatalogContentType ContentType => CatalogContentType.Catalog;
 
+        /// <summary>A catalog's id is its content id, known once it is saved; it cannot be set.</summary>
+        public override int CatalogId { get => ContentLink?.ID ?? 0; set { } }
+
         public virtual string DefaultCurrency { get; set; }
 
         public virtual string DefaultLanguage { get; set; }
