@@ -126,17 +126,17 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Fact]
     public async Task Returns_of_one_code_then_of_the_whole_order_count_off_the_returned_quantities()
     {
-        var one = await site.CallAsync("order_return_init", new { orderNumber = "PO-2026-0001", lineItemCodes = new[] { "sku-chino-khaki-32" }, returnReason = "wrong size" }, "orders-token");
+        var one = await site.CallAsync("order_return_init", new { orderNumber = "PO-2026-0001", lineItemCodes = new[] { "v-oxford-white-l" }, returnReason = "wrong size" }, "orders-token");
         Assert.Equal(
-            "Return initialized for order PO-2026-0001 with status New. Returned SKU-CHINO-KHAKI-32 x 1.",
+            "Return initialized for order PO-2026-0001 with status New. Returned V-OXFORD-WHITE-L x 1.",
             Message(await site.ConfirmAsync(one, "orders-token")));
         Assert.Equal([2m, 0m], ReturnableQuantities(await Detail("PO-2026-0001")));
 
         var rest = await site.CallAsync("order_return_init", new { orderNumber = "PO-2026-0001" }, "orders-token");
-        Assert.Equal("SKU-OXFORD-BLUE-M x 2", Field(rest, "itemsSummary"));
+        Assert.Equal("V-OXFORD-BLUE-M x 2", Field(rest, "itemsSummary"));
         Assert.Equal("Damaged on arrival", Field(rest, "returnReason"));
         Assert.Equal(
-            "Return initialized for order PO-2026-0001 with status New. Returned all returnable items in the order (SKU-OXFORD-BLUE-M x 2).",
+            "Return initialized for order PO-2026-0001 with status New. Returned all returnable items in the order (V-OXFORD-BLUE-M x 2).",
             Message(await site.ConfirmAsync(rest, "orders-token")));
         Assert.Equal([0m, 0m], ReturnableQuantities(await Detail("PO-2026-0001")));
 
@@ -145,7 +145,7 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Theory]
-    [InlineData("PO-2026-0007", "SKU-NOPE", "", "'SKU-NOPE' cannot be returned from order PO-2026-0007 — not in the order, or already fully returned. Nothing was changed. The items that can still be returned are: SKU-SWEATER-GREY-M, SKU-SCARF-RED.")]
+    [InlineData("PO-2026-0007", "SKU-NOPE", "", "'SKU-NOPE' cannot be returned from order PO-2026-0007 — not in the order, or already fully returned. Nothing was changed. The items that can still be returned are: V-COAT-GREY-S, V-SCARF-RED.")]
     [InlineData("PO-2026-0007", null, "Too late", "'Too late' is not a valid return reason. Choose one of the configured return reasons and try again: Damaged on arrival, Wrong size, Not as described, Changed my mind.")]
     [InlineData("PO-2026-0002", null, "", "Order PO-2026-0002 is InProgress and cannot be returned. Only Completed orders can be returned.")]
     public async Task Return_init_refuses_what_it_cannot_return(string orderNumber, string? code, string returnReason, string reason)

@@ -17,7 +17,7 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.False(reply.Json.GetProperty("hasMore").GetBoolean());
         var newest = reply.Json.GetProperty("orders")[0];
         Assert.Equal("PO-2026-0011", newest.GetProperty("orderNumber").GetString());
-        Assert.Equal(1108.00m, newest.GetProperty("total").GetDecimal());
+        Assert.Equal(2590.00m, newest.GetProperty("total").GetDecimal());
         Assert.EndsWith("/EPiServer/Commerce/OrderManagement#/orders/1011?tab=details", newest.GetProperty("addressUrl").GetString());
     }
 
@@ -77,23 +77,25 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal("Maria Garcia", order.GetProperty("customerName").GetString());
         Assert.Equal("US (price excludes tax).", order.GetProperty("market").GetString());
         Assert.Equal(
-            (187.00m, 20.00m, 16.56m, 223.56m),
+            (147.00m, 20.00m, 13.36m, 180.36m),
             (order.GetProperty("totalExcludingShippingAndTax").GetDecimal(), order.GetProperty("shippingTotal").GetDecimal(),
              order.GetProperty("taxTotal").GetDecimal(), order.GetProperty("orderTotal").GetDecimal()));
 
         var form = Assert.Single(order.GetProperty("orderForms").EnumerateArray());
-        Assert.Equal(223.56m, form.GetProperty("capturedPaymentTotal").GetDecimal());
+        Assert.Equal(180.36m, form.GetProperty("capturedPaymentTotal").GetDecimal());
         var shipments = order.GetProperty("shipments").EnumerateArray().ToList();
         Assert.Equal(["Shipped", "Packing"], shipments.Select(s => s.GetProperty("status").GetString()));
         Assert.Equal("Ground (3-5 business days)", shipments[0].GetProperty("shippingMethodName").GetString());
-        Assert.Equal(138.00m + 10.00m + 0.80m, shipments[1].GetProperty("shipmentTotal").GetDecimal());
+        Assert.Equal(98.00m + 10.00m + 0.80m, shipments[1].GetProperty("shipmentTotal").GetDecimal());
 
         // Only what has shipped can be returned.
         var lines = order.GetProperty("lineItems").EnumerateArray().ToList();
-        Assert.Equal(["SKU-OXFORD-BLUE-M", "SKU-CHINO-KHAKI-32"], lines.Select(l => l.GetProperty("code").GetString()));
+        Assert.Equal(["V-OXFORD-BLUE-M", "V-OXFORD-WHITE-L"], lines.Select(l => l.GetProperty("code").GetString()));
         Assert.Equal([1m, 0m], lines.Select(l => l.GetProperty("returnableQuantity").GetDecimal()));
+        Assert.True(lines[0].GetProperty("isEntryAvailable").GetBoolean());
+        Assert.Equal("http://localhost/fashion/mens/mens-shirts/v-oxford-blue-m/thumbnail", lines[0].GetProperty("thumbnailUrl").GetString());
         var payment = Assert.Single(order.GetProperty("payments").EnumerateArray());
-        Assert.Equal(("Capture", 223.56m), (payment.GetProperty("transactionType").GetString(), payment.GetProperty("amount").GetDecimal()));
+        Assert.Equal(("Capture", 180.36m), (payment.GetProperty("transactionType").GetString(), payment.GetProperty("amount").GetDecimal()));
     }
 
     [Fact]
@@ -107,7 +109,7 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         var nordic = (await site.CallAsync("order_detail", new { orderNumber = "PO-2026-0007" }, "orders-token")).Json;
         Assert.Equal("SE (price includes tax).", nordic.GetProperty("market").GetString());
-        Assert.Equal((1337.20m, 267.44m), (nordic.GetProperty("orderTotal").GetDecimal(), nordic.GetProperty("taxTotal").GetDecimal()));
+        Assert.Equal((3052.00m, 610.40m), (nordic.GetProperty("orderTotal").GetDecimal(), nordic.GetProperty("taxTotal").GetDecimal()));
         var coupons = nordic.GetProperty("orderForms")[0].GetProperty("coupons").EnumerateArray()
             .ToDictionary(c => c.GetProperty("code").GetString()!, c => c.GetProperty("applied").GetBoolean());
         Assert.Equal(new Dictionary<string, bool> { ["WINTER10"] = true, ["SUMMER5"] = false }, coupons);

@@ -1,7 +1,7 @@
 /*
  * Sets up the host's order stand-in for the site from the data file's "orders" section: the purchase
  * orders in the in-memory order store and the order services over it, plus the shipping methods, return
- * reasons, customer contacts, tax rates and warehouse stock the order code reads.
+ * reasons, customer contacts and tax rates the order code reads.
  */
 using System.Collections;
 using System.Text.Json;
@@ -12,7 +12,6 @@ using EPiServer.Commerce.Order.Internal;
 using Mediachase.Commerce;
 using Mediachase.Commerce.Customers;
 using Mediachase.Commerce.Inventory;
-using Mediachase.Commerce.InventoryService;
 using Mediachase.Commerce.InventoryService.BusinessLogic;
 using Mediachase.Commerce.Orders;
 using Mediachase.Commerce.Orders.Dto;
@@ -48,7 +47,6 @@ internal static class OrderStandIn
         services.AddSingleton<IReturnOrderService, ReturnOrderService>();
         services.AddSingleton<IOrderFormCalculator, OrderFormCalculator>();
         services.AddSingleton<IShippingCalculator, ShippingCalculator>();
-        services.AddSingleton<IInventoryService>(new InMemoryInventoryService(seed.Inventory));
         services.AddSingleton<OperationKeySerializer>();
         services.AddSingleton<ThumbnailUrlResolver>();
         return services;
@@ -56,7 +54,7 @@ internal static class OrderStandIn
 
     private sealed record OrdersSeed(
         Dictionary<string, decimal> TaxRates, List<ShippingMethodSeed> ShippingMethods, List<string> HandoffLocations,
-        List<string> ReturnReasons, List<CustomerSeed> Customers, List<InventoryRecord> Inventory, List<OrderSeed> PurchaseOrders);
+        List<string> ReturnReasons, List<CustomerSeed> Customers, List<OrderSeed> PurchaseOrders);
 
     private sealed record ShippingMethodSeed(Guid Id, string Name, string DisplayName, decimal BasePrice, bool Handoff);
 
