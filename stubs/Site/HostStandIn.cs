@@ -20,6 +20,8 @@ internal static class HostStandIn
         services.AddHttpContextAccessor();
         services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
+        services.AddCatalogStandIn(seed.GetProperty("catalog"));
+        services.AddOrderStandIn(seed.GetProperty("orders"));
         services.AddGraphStandIn();
         return services;
     }

@@ -68,7 +68,7 @@ internal sealed class GraphSchema : Schema
 
         var where = WhereInput();
         var query = new ObjectGraphType { Name = "Query" };
-        query.Field(RootField, SearchOutput("ContentOutput", content, facets))
+        query.Field("Content", SearchOutput("ContentOutput", content, facets))
             .Description("Catalog content, filtered by 'where'.")
             .Argument(where, "where").Argument<IntGraphType>("limit", a => a.DefaultValue = DefaultLimit)
             .Resolve(Search);
@@ -79,7 +79,6 @@ internal sealed class GraphSchema : Schema
         Query = query;
     }
 
-    private const string RootField = "Content";
     private const string FiltersArgument = "filters";
     private const int DefaultLimit = 20;
 
@@ -182,7 +181,7 @@ internal sealed class GraphSchema : Schema
         var facet = matches.SelectMany(item => item.ContentType).GroupBy(type => type)
             .Select(group => new GraphFacetValue(group.Key, group.Count())).OrderByDescending(f => f.Count).ThenBy(f => f.Name).ToList();
         var facetFilters = ContentTypeFacetFilters(context);
-        if (facetFilters is not null)
+        if (facetFilters is { Count: > 0 })
         {
             matches = [.. matches.Where(item => item.ContentType.Any(facetFilters.Contains))];
         }
