@@ -12,7 +12,6 @@ using EPiServer.Logging;
 using Dalnonix.Commerce.Opal.Core;
 using Dalnonix.Commerce.Opal.Core.Model;
 using Dalnonix.Commerce.Opal.Core.Security;
-using Dalnonix.Commerce.Opal.Tools.Security;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Catalog;
