@@ -22,7 +22,21 @@ public static class LogManager
 
     private sealed class ForwardingLogger(string category) : ILogger
     {
-        private Microsoft.Extensions.Logging.ILogger Target => Factory.CreateLogger(category);
+        /// <summary>Logs of a site that has stopped go nowhere (tests start several sites in one process).</summary>
+        private Microsoft.Extensions.Logging.ILogger Target
+        {
+            get
+            {
+                try
+                {
+                    return Factory.CreateLogger(category);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return NullLogger.Instance;
+                }
+            }
+        }
 
         public void Log(Microsoft.Extensions.Logging.LogLevel level, string message, Exception? exception = null) =>
             Target.Log(level, exception, "{Message}", message);
