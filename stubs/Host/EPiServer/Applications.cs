@@ -10,7 +10,6 @@ namespace EPiServer.Applications;
 
 public abstract class Application
 {
-    public string Name { get; init; } = "";
 }
 
 public interface IRoutableApplication
@@ -27,11 +26,7 @@ public class RequestApplicationResolver(IHttpContextAccessor httpContextAccessor
 {
     public Application GetByContent(ContentReference contentLink, bool fallbackToDefault) =>
         httpContextAccessor.HttpContext?.Request is { } request
-            ? new SiteApplication
-            {
-                Name = request.Host.Host,
-                Url = new Uri($"{request.Scheme}://{request.Host}{request.PathBase}/")
-            }
+            ? new SiteApplication { Url = new Uri($"{request.Scheme}://{request.Host}{request.PathBase}/") }
             : null;
 
     private sealed class SiteApplication : Application, IRoutableApplication

@@ -158,9 +158,7 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
             Demand(isNew ? item.ParentId : item.Id, access);
 
             var language = (content as ILocalizable)?.Language ?? item.Master;
-            var status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published
-                : action.HasFlag(SaveAction.CheckIn) ? VersionStatus.CheckedIn
-                : VersionStatus.CheckedOut;
+            var status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
             var replaced = item.Versions.FirstOrDefault(v => v.WorkId == content.ContentLink.WorkID
                 && v.Status is not (VersionStatus.Published or VersionStatus.PreviouslyPublished));
             if (status == VersionStatus.Published)

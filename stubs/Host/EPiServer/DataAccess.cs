@@ -10,7 +10,6 @@ public enum SaveAction
     /// <summary>Saves a draft (checked out).</summary>
     Default = 0,
     Save = 1,
-    CheckIn = 2,
     Publish = 4,
     SkipValidation = 1024
 }

@@ -25,12 +25,10 @@ namespace EPiServer.Commerce.Catalog.Linking
 
     public class BundleEntry : Relation
     {
-        public decimal Quantity { get; init; } = 1;
     }
 
     public class PackageEntry : Relation
     {
-        public decimal Quantity { get; init; } = 1;
     }
 
     public interface IRelationRepository

@@ -128,10 +128,6 @@ public abstract class BlockData : IContentData
 /// <summary>Rich text (HTML) stored in a content property.</summary>
 public class XhtmlString(string html)
 {
-    public XhtmlString() : this("")
-    {
-    }
-
     public string ToHtmlString() => html;
 
     public override string ToString() => html;
@@ -155,10 +151,7 @@ public enum LanguageBehaviour
     FallbackWithMaster,
 
     /// <summary>The requested language only.</summary>
-    Specific,
-
-    /// <summary>The item's master language.</summary>
-    MasterLanguage
+    Specific
 }
 
 public sealed class LanguageLoaderOption : LoaderOption
@@ -172,8 +165,6 @@ public sealed class LanguageLoaderOption : LoaderOption
 
     public static LanguageLoaderOption Specific(CultureInfo language) =>
         new() { Language = language, FallbackBehaviour = LanguageBehaviour.Specific };
-
-    public static LanguageLoaderOption MasterLanguage() => new() { FallbackBehaviour = LanguageBehaviour.MasterLanguage };
 }
 
 /// <summary>How a load picks among an item's versions; written as a collection of options.</summary>
@@ -190,20 +181,8 @@ public class LoaderOptions : System.Collections.Generic.IEnumerable<LoaderOption
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public class ContentNotFoundException : Exception
-{
-    public ContentNotFoundException(ContentReference contentLink)
-        : base($"Content with id {contentLink} was not found")
-    {
-        ContentLink = contentLink;
-    }
-
-    public ContentNotFoundException(string message) : base(message)
-    {
-    }
-
-    public ContentReference ContentLink { get; }
-}
+public class ContentNotFoundException(ContentReference contentLink)
+    : Exception($"Content with id {contentLink} was not found");
 
 /// <summary>Thrown by the content store when the caller lacks the access level an operation demands.</summary>
 public class AccessDeniedException(string message) : Exception(message);

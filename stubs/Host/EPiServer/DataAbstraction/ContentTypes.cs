@@ -13,8 +13,6 @@ public class ContentType
     /// <summary>The model class's full name, which callers may pass to Load in place of the name.</summary>
     public string FullName => ModelType?.FullName;
 
-    public string DisplayName { get; init; }
-
     public Type ModelType { get; init; }
 
     public override string ToString() => Name;
@@ -32,7 +30,7 @@ public interface IContentTypeRepository
 public class ContentTypeRepository(IEnumerable<Type> modelTypes) : IContentTypeRepository
 {
     private readonly List<ContentType> _types =
-        [.. modelTypes.Select((type, index) => new ContentType { ID = index + 1, Name = type.Name, DisplayName = type.Name, ModelType = type })];
+        [.. modelTypes.Select((type, index) => new ContentType { ID = index + 1, Name = type.Name, ModelType = type })];
 
     public IEnumerable<ContentType> List() => _types;
 

@@ -23,12 +23,6 @@ public enum AccessLevel
 
 public class AccessControlList(IReadOnlyDictionary<string, AccessLevel> entries)
 {
-    /// <summary>Matches every caller, signed in or not.</summary>
-    public const string Everyone = "Everyone";
-
-    /// <summary>Matches every signed-in caller.</summary>
-    public const string Authenticated = "Authenticated";
-
     public IReadOnlyDictionary<string, AccessLevel> Entries { get; } = entries;
 
     /// <summary>The union of the levels of every entry the principal matches by role or by name.</summary>
@@ -38,10 +32,8 @@ public class AccessControlList(IReadOnlyDictionary<string, AccessLevel> entries)
     public bool HasAccess(IPrincipal principal, AccessLevel level) => (GetAccessLevel(principal) & level) == level;
 
     private static bool Matches(IPrincipal principal, string name) =>
-        name == Everyone
-        || (principal?.Identity?.IsAuthenticated == true
-            && (name == Authenticated || principal.IsInRole(name)
-                || string.Equals(principal.Identity.Name, name, StringComparison.OrdinalIgnoreCase)));
+        principal?.Identity?.IsAuthenticated == true
+        && (principal.IsInRole(name) || string.Equals(principal.Identity.Name, name, StringComparison.OrdinalIgnoreCase));
 }
 
 public interface IContentSecurityRepository
