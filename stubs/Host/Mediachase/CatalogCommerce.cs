@@ -84,6 +84,9 @@ namespace Mediachase.Commerce.InventoryService
         public decimal PurchaseAvailableQuantity { get; init; }
         public decimal BackorderAvailableQuantity { get; init; }
         public decimal PreorderAvailableQuantity { get; init; }
+
+        /// <summary>What can be promised beyond purchase stock: the backorder quantity.</summary>
+        public decimal AdditionalQuantity => BackorderAvailableQuantity;
     }
 
     public interface IInventoryService
