@@ -9,6 +9,60 @@ namespace Dalnonix.Commerce.Opal.Tests;
 public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
 {
     [Fact]
+    public async Task Catalog_query_returns_variants_with_their_prices_per_market()
+    {
+        var items = Items(await site.CallAsync("catalog_query", new { contentType = "VariationContent", name = "oxford" }, "catalog-token"));
+
+        Assert.Equal(["V-OXFORD-BLUE-M", "V-OXFORD-WHITE-L"], items.Select(i => i.GetProperty("Code").GetString()));
+        var prices = items[0].GetProperty("PricePerMarket").EnumerateArray()
+            .Select(p => $"{p.GetProperty("MarketId").GetString()} {p.GetProperty("Price").GetDouble()} {p.GetProperty("Currency").GetString()}");
+        Assert.Equal(["US 49 USD", "SE 499 SEK"], prices);
+    }
+
+    [Theory]
+    [InlineData("ProductContent", "shirt", null, null, "P-OXFORD P-LINEN")]
+    [InlineData(null, null, "V-DERBY", null, "V-DERBY-BROWN-42")]
+    [InlineData("VariationContent", null, null, "womens", "V-COAT-GREY-S V-SCARF-RED")]
+    [InlineData("NodeContent", "coat", null, null, "")]
+    public async Task Catalog_query_filters_by_type_name_code_and_parent(string? contentType, string? name, string? code, string? parentCode, string expected)
+    {
+        var parentId = parentCode is null ? null : Items(await site.CallAsync("catalog_query", new { code = parentCode }, "catalog-token"))[0]
+            .GetProperty("ContentLink").GetProperty("Id").GetInt32().ToString();
+
+        var items = Items(await site.CallAsync("catalog_query", new { contentType, name, code, parentId }, "catalog-token"));
+
+        Assert.Equal(expected, string.Join(" ", items.Select(i => i.GetProperty("Code").GetString()).Distinct()));
+    }
+
+    [Theory]
+    [InlineData("com_graph_query_executor", "graphQLQuery")]
+    [InlineData("commerce_search_graph", "query")]
+    public async Task Hand_written_fulltext_search_returns_the_matches(string tool, string parameter)
+    {
+        const string query = """
+            { _Content(where: { _fulltext: { match: "leather derby" } }) {
+                total(all: true)
+                facets { ContentType(filters: ["ProductContent"]) { name count } }
+                items { Name _fulltext ContentLink { Id ProviderName } } } }
+            """;
+
+        var reply = await site.CallAsync(tool, new Dictionary<string, string> { [parameter] = query }, "catalog-token");
+
+        Assert.Equal(HttpStatusCode.OK, reply.Status);
+        var found = reply.Json.GetProperty("data").GetProperty("_Content");
+        Assert.Equal(1, found.GetProperty("total").GetInt32());
+        var item = Assert.Single(found.GetProperty("items").EnumerateArray());
+        Assert.Equal("Leather Derby Shoe", item.GetProperty("Name").GetString());
+        Assert.Equal("Leather Derby Shoe", item.GetProperty("_fulltext")[0].GetString());
+        Assert.Equal("CatalogContent", item.GetProperty("ContentLink").GetProperty("ProviderName").GetString());
+        // The facet counts both matches; its filter kept only the product in total and items.
+        var facet = found.GetProperty("facets").GetProperty("ContentType").EnumerateArray()
+            .ToDictionary(f => f.GetProperty("name").GetString()!, f => f.GetProperty("count").GetInt32());
+        Assert.Equal(1, facet["ProductContent"]);
+        Assert.Equal(1, facet["VariationContent"]);
+    }
+
+    [Fact]
     public async Task Graph_schema_returns_the_types_queries_are_written_against()
     {
         var reply = await site.CallAsync("com_graph_schema", new { }, "catalog-token");
@@ -22,7 +76,7 @@ public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Theory]
-    // CQ     [InlineData("catalog_query")]
+    [InlineData("catalog_query")]
     [InlineData("commerce_search_graph")]
     [InlineData("com_graph_query_executor")]
     [InlineData("com_graph_schema")]
@@ -34,7 +88,7 @@ public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
     }
 
     [Theory]
-    // CQ     [InlineData("catalog_query", "Graph API search for catalog failed")]
+    [InlineData("catalog_query", "Graph API search for catalog failed")]
     [InlineData("commerce_search_graph", "Graph API search failed")]
     [InlineData("com_graph_query_executor", "Graph API search failed")]
     [InlineData("com_graph_schema", "Graph API search failed")]
@@ -53,6 +107,12 @@ public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal(title, problem.GetProperty("title").GetString());
         Assert.Contains("404", problem.GetProperty("detail").GetString());
+    }
+
+    private static List<JsonElement> Items(ToolReply reply)
+    {
+        Assert.Equal(HttpStatusCode.OK, reply.Status);
+        return [.. reply.Json.GetProperty("data").GetProperty("Content").GetProperty("items").EnumerateArray()];
     }
 
     private static List<string> Fields(JsonElement type) =>

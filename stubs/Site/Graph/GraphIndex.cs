@@ -12,7 +12,10 @@ using EPiServer.Core;
 using GraphQL;
 using GraphQL.SystemTextJson;
 using GraphQL.Transport;
+using Mediachase.Commerce;
 using Mediachase.Commerce.Catalog;
+using Mediachase.Commerce.Markets;
+using Mediachase.Commerce.Pricing;
 
 namespace Dalnonix.Stubs.Site.Graph;
 
@@ -91,6 +94,8 @@ internal static class GraphIndex
     public static IEnumerable<GraphItem> Build(IServiceProvider services)
     {
         var loader = services.GetRequiredService<IContentLoader>();
+        var prices = services.GetRequiredService<IPriceService>();
+        var markets = services.GetRequiredService<IMarketService>().GetAllMarkets().ToList();
         foreach (var link in loader.GetDescendents(services.GetRequiredService<ReferenceConverter>().GetRootLink()))
         {
             if (!loader.TryGet(link, out CatalogContentBase master))
@@ -102,11 +107,18 @@ internal static class GraphIndex
             {
                 if (loader.TryGet(link, new LoaderOptions { LanguageLoaderOption.Specific(language) }, out CatalogContentBase content))
                 {
-                    yield return Item(content);
+                    yield return content is VariationContent variation
+                        ? Item(content) with { PricePerMarket = [.. markets.SelectMany(m => PricesIn(m, variation, prices))] }
+                        : Item(content);
                 }
             }
         }
     }
+
+    /// <summary>The variation's prices valid now in the market, in any currency.</summary>
+    private static IEnumerable<GraphPrice> PricesIn(IMarket market, VariationContent variation, IPriceService prices) =>
+        prices.GetPrices(market.MarketId, DateTime.UtcNow, [new CatalogKey(variation.Code)], new PriceFilter())
+            .Select(p => new GraphPrice(p.UnitPrice.Currency.CurrencyCode, market.MarketId.Value, p.UnitPrice.Amount));
 
     private static GraphItem Item(CatalogContentBase content)
     {
