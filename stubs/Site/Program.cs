@@ -22,7 +22,6 @@ builder.Services.AddOpalToolService();
 builder.Services.AddDalnonixCommerceOpalTools();
 
 var app = builder.Build();
-EPiServer.Logging.LogManager.Factory = app.Services.GetRequiredService<ILoggerFactory>();
 app.UseAuthentication();
 app.MapOpalTools();
 app.Run();

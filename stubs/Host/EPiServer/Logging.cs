@@ -1,33 +1,31 @@
 /*
- * Stand-in for the host's logging (EPiServer.Logging): LogManager hands out loggers that write to the
- * site's Microsoft.Extensions.Logging pipeline once the site has set LogManager.Factory.
+ * Stand-in for the host's logging (EPiServer.Logging): LogManager hands out loggers that write warnings
+ * and errors to the console.
  */
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace EPiServer.Logging;
 
 public interface ILogger
 {
-    void Log(Microsoft.Extensions.Logging.LogLevel level, string message, Exception? exception = null);
+    void Log(LogLevel level, string message, Exception? exception = null);
 
-    bool IsEnabled(Microsoft.Extensions.Logging.LogLevel level);
+    bool IsEnabled(LogLevel level);
 }
 
 public static class LogManager
 {
-    public static ILoggerFactory Factory { get; set; } = NullLoggerFactory.Instance;
+    private static readonly ILoggerFactory Factory =
+        LoggerFactory.Create(b => b.AddSimpleConsole().SetMinimumLevel(LogLevel.Warning));
 
-    public static ILogger GetLogger(Type type) => new ForwardingLogger(type.FullName ?? type.Name);
+    public static ILogger GetLogger(Type type) => new ForwardingLogger(Factory.CreateLogger(type.FullName ?? type.Name));
 
-    private sealed class ForwardingLogger(string category) : ILogger
+    private sealed class ForwardingLogger(Microsoft.Extensions.Logging.ILogger target) : ILogger
     {
-        private Microsoft.Extensions.Logging.ILogger Target => Factory.CreateLogger(category);
+        public void Log(LogLevel level, string message, Exception? exception = null) =>
+            target.Log(level, exception, "{Message}", message);
 
-        public void Log(Microsoft.Extensions.Logging.LogLevel level, string message, Exception? exception = null) =>
-            Target.Log(level, exception, "{Message}", message);
-
-        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel level) => Target.IsEnabled(level);
+        public bool IsEnabled(LogLevel level) => target.IsEnabled(level);
     }
 }
 
