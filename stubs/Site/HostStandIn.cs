@@ -20,6 +20,7 @@ internal static class HostStandIn
         services.AddContentStandIn(typeof(HostStandIn).Assembly);
         services.AddMarketStandIn(seed.GetProperty("markets"));
         services.AddCatalogStandIn(seed.GetProperty("catalog"));
+        services.AddMarketingStandIn(seed.GetProperty("marketing"));
         return services;
     }
 

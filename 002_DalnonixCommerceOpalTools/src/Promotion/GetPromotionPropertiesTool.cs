@@ -13,7 +13,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using Dalnonix.Commerce.Opal.Core;
-using Dalnonix.Commerce.Opal.Tools.Reference;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Promotion;

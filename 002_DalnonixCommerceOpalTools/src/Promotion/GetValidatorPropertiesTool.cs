@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Http;
 using Dalnonix.Commerce.Opal.Core;
-using Dalnonix.Commerce.Opal.Tools.Reference;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Promotion;

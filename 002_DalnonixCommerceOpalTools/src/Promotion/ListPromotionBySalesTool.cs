@@ -14,7 +14,6 @@ using EPiServer.Core;
 using Microsoft.AspNetCore.Http;
 using Dalnonix.Commerce.Opal.Core.Model.Security;
 using Dalnonix.Commerce.Opal.Core.Security;
-using Dalnonix.Commerce.Opal.Tools.Reference;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Promotion;

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using Microsoft.AspNetCore.Http;
 using Dalnonix.Commerce.Opal.Core;
 using Dalnonix.Commerce.Opal.Core.Model;
-using Dalnonix.Commerce.Opal.Core.Model.Catalog;
 using Dalnonix.Opal.Tools;
 
 namespace Dalnonix.Commerce.Opal.Tools.Promotion;

@@ -1,0 +1,556 @@
+/*
+ * Lists, reads, creates, clones and updates campaigns and promotions. Campaigns are content directly
+ * under the campaign root and promotions are content under their campaign, so every read and write
+ * goes through the content repository. Writes follow one path: validate the request, load the
+ * content, demand the access levels the save needs (every save publishes, so Publish is always one
+ * of them), then save with Publish and SkipValidation and return the link without its version.
+ * Campaign and promotion types are found by reflection over the loaded assemblies. A promotion
+ * type's editable properties are flattened into underscore paths (Condition_RequiredQuantity), one
+ * list per type, cached; the same list serves the property listing, the current values and the
+ * path-based update, so every path that is listed can also be written.
+ */
+using Dalnonix.Commerce.Opal.Core.Model;
+using Dalnonix.Commerce.Opal.Core.Security;
+using EPiServer;
+using EPiServer.Commerce.Marketing;
+using EPiServer.Construction;
+using EPiServer.Core;
+using EPiServer.DataAbstraction;
+using EPiServer.Security;
+using EPiServer.ServiceLocation;
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+namespace Dalnonix.Commerce.Opal.Core.Internal;
+
+[ServiceConfiguration(typeof(IPromotionService), Lifecycle = ServiceInstanceScope.Transient)]
+internal class DefaultPromotionService(
+    IContentRepository contentRepository,
+    IContentTypeRepository contentTypeRepository,
+    IContentFactory contentFactory,
+    ICommerceContentAccessEvaluator accessEvaluator,
+    ISiteUrlResolver siteUrlResolver) : IPromotionService
+{
+    /// <summary>
+    /// How deep complex members are followed: Condition_RequiredQuantity is depth 1, and a member of
+    /// a complex member of Condition would be depth 2.
+    /// </summary>
+    private const int MaxNestingDepth = 2;
+
+    /// <summary>
+    /// Content infrastructure the editor never sets: identity, hierarchy, versions, languages,
+    /// routing and audit fields.
+    /// </summary>
+    private static readonly HashSet<string> InfrastructureProperties = new(StringComparer.Ordinal)
+    {
+        "ContentLink", "ContentGuid", "ParentLink", "ContentTypeID", "Property", "IsReadOnly", "IsDeleted",
+        "Created", "Changed", "CreatedBy", "ChangedBy", "Saved", "Status", "StartPublish", "StopPublish",
+        "Language", "MasterLanguage", "ExistingLanguages", "RouteSegment",
+    };
+
+    private static readonly Lazy<IReadOnlyList<Type>> CampaignTypes = new(() => FindContentTypes(typeof(SalesCampaign)));
+    private static readonly Lazy<IReadOnlyList<Type>> PromotionTypes = new(() => FindContentTypes(typeof(PromotionData)));
+    private static readonly ConcurrentDictionary<Type, IReadOnlyList<PropertyPath>> PropertyPaths = new();
+
+    public Task<IEnumerable<Type>> GetCampaignTypesAsync() => Task.FromResult<IEnumerable<Type>>(CampaignTypes.Value);
+
+    public Task<IEnumerable<Type>> GetPromotionTypesAsync() => Task.FromResult<IEnumerable<Type>>(PromotionTypes.Value);
+
+    public Task<ContentReference> CreateCampaignAsync(ContentReference campaignRoot, CreateCampaignModel model)
+    {
+        if (ContentReference.IsNullOrEmpty(campaignRoot))
+            throw new ArgumentException("The campaign folder must be given.", nameof(campaignRoot));
+        if (string.IsNullOrWhiteSpace(model?.Name))
+            throw new ArgumentException("A campaign name is required.", nameof(model));
+
+        var parent = LoadContent<IContent>(campaignRoot, "Campaign folder");
+        EnsureAccess(parent, AccessLevel.Create, AccessLevel.Publish);
+
+        var campaign = CreateContent<SalesCampaign>(typeof(SalesCampaign), parent);
+        campaign.Name = model.Name.Trim();
+        campaign.Description = model.Description ?? string.Empty;
+        campaign.ValidFrom = model.ValidFrom;
+        campaign.ValidUntil = model.ValidUntil;
+
+        return Task.FromResult(Publish(campaign, AccessLevel.Create));
+    }
+
+    public Task<ContentReference> CreatePromotionAsync(ContentReference campaignLink, CreatePromotionModel model)
+    {
+        if (string.IsNullOrWhiteSpace(model?.Name))
+            throw new ArgumentException("A promotion name is required.", nameof(model));
+
+        var promotionType = ResolveType(model.PromotionType, PromotionTypes.Value)
+            ?? throw new ArgumentException(
+                $"Promotion type '{model.PromotionType}' is not known. Use promotion_types_list for the available types.",
+                nameof(model));
+        var campaign = LoadCampaign(campaignLink);
+        EnsureAccess(campaign, AccessLevel.Create, AccessLevel.Publish);
+
+        var promotion = CreateContent<PromotionData>(promotionType, campaign);
+        promotion.Name = model.Name.Trim();
+        promotion.Description = model.Description ?? string.Empty;
+
+        return Task.FromResult(Publish(promotion, AccessLevel.Create));
+    }
+
+    public Task<IEnumerable<PropertyInfo>> GetRequiredPropertiesAsync(string promotionType)
+    {
+        // The caller percent-encodes the name, and the type may be a campaign or a promotion type.
+        var name = string.IsNullOrWhiteSpace(promotionType) ? null : Uri.UnescapeDataString(promotionType);
+        var type = name is null ? null : ResolveType(name, [.. CampaignTypes.Value, .. PromotionTypes.Value]);
+        IEnumerable<PropertyInfo> required = type is null
+            ? []
+            : type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.IsDefined(typeof(RequiredAttribute), true))
+                .ToList();
+        return Task.FromResult(required);
+    }
+
+    public Task<ContentReference> ClonePromotionAsync(string promotionId, string campaignId)
+    {
+        var source = LoadPromotion(ParseLink(promotionId, "promotion"));
+        EnsureAccess(source, AccessLevel.Read);
+
+        // No campaign means the copy stays in the campaign the source belongs to.
+        var target = string.IsNullOrWhiteSpace(campaignId)
+            ? LoadCampaign(source.ParentLink)
+            : LoadCampaign(ParseLink(campaignId, "campaign"));
+        EnsureAccess(target, AccessLevel.Create, AccessLevel.Publish);
+
+        // The copy takes every editable value of the source (name, state, conditions, rewards),
+        // lists copied rather than shared.
+        var copy = CreateContent<PromotionData>(source.GetType(), target);
+        foreach (var path in GetPropertyPaths(source.GetType()))
+        {
+            path.Write(copy, CopyValue(path.Read(source)));
+        }
+
+        return Task.FromResult(Publish(copy, AccessLevel.Create));
+    }
+
+    public Task<SalesCampaign> GetCampaignAsync(string name) =>
+        Task.FromResult(GetCampaigns().FirstOrDefault(c => NameMatches(c, name)));
+
+    public Task<ContentReference> UpdateCampaignAsync(ContentReference campaignLink, UpdateCampaignModel payload)
+    {
+        var campaign = LoadCampaign(campaignLink);
+        EnsureAccess(campaign, AccessLevel.Edit, AccessLevel.Publish);
+
+        var writable = (SalesCampaign)campaign.CreateWritableClone();
+        if (!string.IsNullOrWhiteSpace(payload?.Name))
+            writable.Name = payload.Name.Trim();
+        // An omitted description arrives as "", which keeps the campaign's own.
+        if (!string.IsNullOrEmpty(payload?.Description))
+            writable.Description = payload.Description;
+
+        return Task.FromResult(Publish(writable, AccessLevel.Edit));
+    }
+
+    public Task<PromotionData> GetPromotionDataAsync(string name) =>
+        Task.FromResult(GetCampaigns()
+            .SelectMany(c => contentRepository.GetChildren<PromotionData>(c.ContentLink))
+            .FirstOrDefault(p => NameMatches(p, name)));
+
+    public Task<ContentReference> UpdatePromotionAsync(ContentReference promotionLink, UpdatePromotionModel payload)
+    {
+        var promotion = LoadPromotion(promotionLink);
+        EnsureAccess(promotion, AccessLevel.Edit, AccessLevel.Publish);
+
+        var writable = (PromotionData)promotion.CreateWritableClone();
+        if (!string.IsNullOrWhiteSpace(payload?.Name))
+            writable.Name = payload.Name.Trim();
+        if (payload?.Description is not null)
+            writable.Description = payload.Description;
+        if (payload?.IsActive is bool isActive)
+            writable.IsActive = isActive;
+        if (payload?.Priority is int priority)
+            writable.Priority = priority;
+
+        return Task.FromResult(Publish(writable, AccessLevel.Edit));
+    }
+
+    public Task<PromotionEditableInfo> GetPromotionEditableInfoAsync(string promotionId)
+    {
+        // Anything that does not lead to a promotion the caller may read answers null, which the
+        // caller reports as not found.
+        if (!ContentReference.TryParse(promotionId, out var link)
+            || !contentRepository.TryGet<PromotionData>(link, out var promotion)
+            || !accessEvaluator.HasAccess(promotion, AccessLevel.Read))
+        {
+            return Task.FromResult<PromotionEditableInfo>(null);
+        }
+
+        var type = promotion.GetType();
+        return Task.FromResult(new PromotionEditableInfo
+        {
+            Id = promotion.ContentLink.ToReferenceWithoutVersion().ToString(),
+            Name = promotion.Name,
+            PromotionType = type.Name,
+            FullTypeName = type.FullName ?? type.Name,
+            CampaignId = promotion.ParentLink?.ToString(),
+            IsActive = promotion.IsActive,
+            Properties = [.. GetPropertyPaths(type).Select(p => new PromotionEditableProperty
+            {
+                Path = p.Info.Path,
+                TypeName = p.Info.TypeName,
+                DisplayName = p.Info.DisplayName,
+                IsRequired = p.Info.IsRequired,
+                IsCollection = p.Info.IsCollection,
+                CurrentValue = ToPlainValue(p.Read(promotion)),
+            })],
+        });
+    }
+
+    public Task<ContentReference> UpdatePromotionDynamicAsync(ContentReference promotionLink, DynamicPromotionUpdateModel payload)
+    {
+        if (payload?.Properties is not { Count: > 0 })
+            throw new ArgumentException("No properties were given to update.", nameof(payload));
+
+        var promotion = LoadPromotion(promotionLink);
+        EnsureAccess(promotion, AccessLevel.Edit, AccessLevel.Publish);
+
+        // Every path and value is checked before anything is written, so a bad entry changes nothing.
+        var paths = GetPropertyPaths(promotion.GetType());
+        var changes = payload.Properties.Select(entry =>
+        {
+            var path = paths.FirstOrDefault(p => string.Equals(p.Info.Path, entry.Key?.Trim(), StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException(
+                    $"Unknown property path '{entry.Key}'. Valid paths: {string.Join(", ", paths.Select(p => p.Info.Path))}.");
+            return (path, value: ConvertValue(entry.Value, path.Type, path.Info.Path));
+        }).ToList();
+
+        var writable = (PromotionData)promotion.CreateWritableClone();
+        foreach (var (path, value) in changes)
+        {
+            path.Write(writable, value);
+        }
+
+        return Task.FromResult(Publish(writable, AccessLevel.Edit));
+    }
+
+    public Task<string> GetSiteBaseUrlAsync() =>
+        Task.FromResult(siteUrlResolver.GetSiteUrl()?.TrimEnd('/') ?? string.Empty);
+
+    public Task<IEnumerable<PromotionPropertyInfo>> GetPromotionPropertiesAsync(string promotionType)
+    {
+        if (string.IsNullOrWhiteSpace(promotionType))
+            throw new ArgumentException("A promotion type name is required.", nameof(promotionType));
+
+        // An unknown type has no properties; the caller reports that as not found.
+        var type = ResolveType(promotionType, PromotionTypes.Value);
+        IEnumerable<PromotionPropertyInfo> properties = type is null ? [] : GetPropertyPaths(type).Select(p => p.Info).ToList();
+        return Task.FromResult(properties);
+    }
+
+    private IEnumerable<SalesCampaign> GetCampaigns() => contentRepository.GetChildren<SalesCampaign>(SalesCampaignFolder.CampaignRoot);
+
+    private static bool NameMatches(IContent content, string name) =>
+        string.Equals(content.Name?.Trim(), name?.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    private T LoadContent<T>(ContentReference link, string what)
+        where T : IContentData
+    {
+        if (ContentReference.IsNullOrEmpty(link) || !contentRepository.TryGet<T>(link, out var content))
+            throw new ArgumentException($"{what} '{link}' not found.");
+        return content;
+    }
+
+    private SalesCampaign LoadCampaign(ContentReference link) => LoadContent<SalesCampaign>(link, "Campaign");
+
+    private PromotionData LoadPromotion(ContentReference link) => LoadContent<PromotionData>(link, "Promotion");
+
+    private static ContentReference ParseLink(string id, string what) =>
+        ContentReference.TryParse(id?.Trim(), out var link)
+            ? link
+            : throw new ArgumentException($"'{id}' is not a valid {what} ID.");
+
+    private void EnsureAccess(IContent content, params AccessLevel[] levels)
+    {
+        foreach (var level in levels)
+        {
+            accessEvaluator.EnsureAccess(content, level);
+        }
+    }
+
+    private T CreateContent<T>(Type modelType, IContent parent)
+        where T : IContent
+    {
+        var contentType = contentTypeRepository.Load(modelType.FullName)
+            ?? throw new InvalidOperationException($"Content type '{modelType.FullName}' is not registered.");
+        return (T)contentFactory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parent });
+    }
+
+    /// <summary>
+    /// Every campaign and promotion save publishes, so the caller needs Publish besides the level
+    /// the change itself needs; the access checks before the call have already demanded both.
+    /// </summary>
+    private ContentReference Publish(IContent content, AccessLevel access) =>
+        contentRepository.Save(
+            content,
+            EPiServer.DataAccess.SaveAction.SkipValidation | EPiServer.DataAccess.SaveAction.Publish,
+            access | AccessLevel.Publish).ToReferenceWithoutVersion();
+
+    /// <summary>
+    /// Matches the full name first, then the short name, then the assembly-qualified name, all
+    /// ignoring case.
+    /// </summary>
+    private static Type ResolveType(string name, IReadOnlyList<Type> candidates)
+    {
+        var wanted = name?.Trim();
+        if (string.IsNullOrEmpty(wanted)) return null;
+
+        return candidates.FirstOrDefault(t => string.Equals(t.FullName, wanted, StringComparison.OrdinalIgnoreCase))
+            ?? candidates.FirstOrDefault(t => string.Equals(t.Name, wanted, StringComparison.OrdinalIgnoreCase))
+            ?? candidates.FirstOrDefault(t => string.Equals(t.AssemblyQualifiedName, wanted, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static IReadOnlyList<Type> FindContentTypes(Type baseType)
+    {
+        return AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(LoadableTypes)
+            .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && baseType.IsAssignableFrom(t)
+                && !t.Name.EndsWith("Proxy", StringComparison.Ordinal))
+            .Distinct()
+            .OrderBy(t => t.FullName, StringComparer.Ordinal)
+            .ToList();
+    }
+
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.Where(t => t is not null);
+        }
+    }
+
+    private static IReadOnlyList<PropertyPath> GetPropertyPaths(Type type) =>
+        PropertyPaths.GetOrAdd(type, t => [.. Flatten(t, [], 0)]);
+
+    /// <summary>
+    /// Lists the properties an editor can set, following complex members into underscore paths.
+    /// A complex member contributes its own members, not itself.
+    /// </summary>
+    private static IEnumerable<PropertyPath> Flatten(Type type, PropertyInfo[] parents, int depth)
+    {
+        foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                     .Where(IsEditable)
+                     .OrderBy(p => p.GetCustomAttribute<DisplayAttribute>()?.GetOrder() ?? int.MaxValue))
+        {
+            PropertyInfo[] chain = [.. parents, property];
+            if (IsComplex(property.PropertyType))
+            {
+                if (depth < MaxNestingDepth)
+                {
+                    foreach (var nested in Flatten(property.PropertyType, chain, depth + 1))
+                        yield return nested;
+                }
+
+                continue;
+            }
+
+            yield return new PropertyPath(chain, Describe(chain));
+        }
+    }
+
+    private static bool IsEditable(PropertyInfo property) =>
+        property.CanRead && property.SetMethod is { IsPublic: true }
+        && property.GetIndexParameters().Length == 0
+        && !InfrastructureProperties.Contains(property.Name)
+        && property.GetCustomAttribute<ScaffoldColumnAttribute>()?.Scaffold != false
+        && property.GetCustomAttribute<EditableAttribute>()?.AllowEdit != false;
+
+    private static bool IsComplex(Type type) =>
+        type.IsClass && type != typeof(string) && type != typeof(ContentReference)
+        && !typeof(IEnumerable).IsAssignableFrom(type);
+
+    private static bool IsCollection(Type type) => type != typeof(string) && typeof(IEnumerable).IsAssignableFrom(type);
+
+    private static PromotionPropertyInfo Describe(PropertyInfo[] chain)
+    {
+        var property = chain[^1];
+        var display = property.GetCustomAttribute<DisplayAttribute>();
+        var range = property.GetCustomAttribute<RangeAttribute>();
+        var attributes = property.GetCustomAttributes(true)
+            .Where(a => a.GetType().Namespace != "System.Runtime.CompilerServices")
+            .Select(a => a.GetType().Name is var n && n.EndsWith("Attribute", StringComparison.Ordinal) ? n[..^"Attribute".Length] : n)
+            .ToList();
+
+        return new PromotionPropertyInfo
+        {
+            Name = property.Name,
+            Path = string.Join("_", chain.Select(p => p.Name)),
+            TypeName = FriendlyName(property.PropertyType, full: false),
+            FullTypeName = FriendlyName(property.PropertyType, full: true),
+            DisplayName = display?.GetName(),
+            Description = display?.GetDescription() ?? property.GetCustomAttribute<DescriptionAttribute>()?.Description,
+            GroupName = display?.GetGroupName(),
+            Order = display?.GetOrder(),
+            Prompt = display?.GetPrompt(),
+            IsRequired = property.IsDefined(typeof(RequiredAttribute), true),
+            IsCollection = IsCollection(property.PropertyType),
+            IsNestedType = chain.Length > 1,
+            MinValue = range?.Minimum,
+            MaxValue = range?.Maximum,
+            MaxLength = property.GetCustomAttribute<StringLengthAttribute>()?.MaximumLength
+                ?? property.GetCustomAttribute<MaxLengthAttribute>()?.Length,
+            DefaultValue = property.GetCustomAttribute<DefaultValueAttribute>()?.Value,
+            UIHint = property.GetCustomAttribute<UIHintAttribute>()?.UIHint,
+            Attributes = attributes,
+        };
+    }
+
+    /// <summary>
+    /// Int32, IList&lt;ContentReference&gt; or DateTime? for short names; full names spell out
+    /// every namespace, generic arguments included.
+    /// </summary>
+    private static string FriendlyName(Type type, bool full)
+    {
+        if (Nullable.GetUnderlyingType(type) is { } underlying)
+            return FriendlyName(underlying, full) + "?";
+        if (!type.IsGenericType)
+            return (full ? type.FullName : type.Name) ?? type.Name;
+
+        var name = full ? $"{type.Namespace}.{type.Name}" : type.Name;
+        return $"{name[..name.IndexOf('`')]}<{string.Join(", ", type.GetGenericArguments().Select(a => FriendlyName(a, full)))}>";
+    }
+
+    /// <summary>
+    /// Unwraps a JSON value and converts it to the property's type. A value that does not fit
+    /// raises an ArgumentException naming the path.
+    /// </summary>
+    private static object ConvertValue(object value, Type targetType, string path)
+    {
+        try
+        {
+            return ConvertValue(value is JsonElement json ? FromJson(json) : value, targetType);
+        }
+        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException or ArgumentException)
+        {
+            throw new ArgumentException($"The value '{value}' is not valid for '{path}' ({FriendlyName(targetType, full: false)}).", ex);
+        }
+    }
+
+    private static object FromJson(JsonElement json) => json.ValueKind switch
+    {
+        JsonValueKind.String => json.GetString(),
+        JsonValueKind.Number => json.TryGetInt64(out var l) ? l : json.GetDecimal(),
+        JsonValueKind.True => true,
+        JsonValueKind.False => false,
+        JsonValueKind.Array => json.EnumerateArray().Select(FromJson).ToList(),
+        JsonValueKind.Null or JsonValueKind.Undefined => null,
+        _ => throw new FormatException("Objects are not accepted as property values."),
+    };
+
+    private static object ConvertValue(object value, Type targetType)
+    {
+        var underlying = Nullable.GetUnderlyingType(targetType);
+        if (value is null)
+        {
+            return !targetType.IsValueType || underlying is not null
+                ? null
+                : throw new FormatException("A value is required.");
+        }
+
+        var type = underlying ?? targetType;
+        if (type == typeof(string)) return value.ToString();
+        if (type == typeof(ContentReference)) return ToReference(value);
+        if (type.IsEnum)
+        {
+            return value is string text
+                ? Enum.Parse(type, text, ignoreCase: true)
+                : Enum.ToObject(type, Convert.ToInt64(value, CultureInfo.InvariantCulture));
+        }
+        if (type == typeof(Guid)) return Guid.Parse(value.ToString()!);
+        if (type == typeof(DateTime))
+            return value is DateTime date ? date : DateTime.Parse(value.ToString()!, CultureInfo.InvariantCulture);
+        if (type.IsGenericType && type.GetGenericArguments() is [var itemType] && IsCollection(type))
+        {
+            // A list arrives as a JSON array or as one comma-separated text.
+            var items = value is IEnumerable list and not string
+                ? list.Cast<object>()
+                : value.ToString()!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var result = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType))!;
+            foreach (var item in items)
+                result.Add(ConvertValue(item, itemType));
+            return result;
+        }
+
+        return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+    }
+
+    private static ContentReference ToReference(object value) =>
+        ContentReference.TryParse(value.ToString(), out var link)
+            ? link
+            : throw new FormatException($"'{value}' is not a content ID.");
+
+    /// <summary>
+    /// A value as the caller can read it back: content links become their ID text.
+    /// </summary>
+    private static object ToPlainValue(object value) => value switch
+    {
+        ContentReference link => link.ToString(),
+        IEnumerable<ContentReference> links => links.Select(l => l.ToString()).ToList(),
+        _ => value,
+    };
+
+    /// <summary>
+    /// Copies a leaf value so that source and copy never share one list.
+    /// </summary>
+    private static object CopyValue(object value) =>
+        value is IList list && value.GetType().IsGenericType
+            ? Activator.CreateInstance(value.GetType(), list)
+            : value;
+
+    /// <summary>
+    /// One editable property reached from the promotion through a chain of members.
+    /// </summary>
+    private sealed record PropertyPath(PropertyInfo[] Chain, PromotionPropertyInfo Info)
+    {
+        public Type Type => Chain[^1].PropertyType;
+
+        public object Read(object target)
+        {
+            foreach (var property in Chain)
+            {
+                if (target is null) return null;
+                target = property.GetValue(target);
+            }
+
+            return target;
+        }
+
+        /// <summary>
+        /// A missing intermediate object is created with its parameterless constructor.
+        /// </summary>
+        public void Write(object target, object value)
+        {
+            foreach (var property in Chain[..^1])
+            {
+                var next = property.GetValue(target);
+                if (next is null)
+                {
+                    next = Activator.CreateInstance(property.PropertyType);
+                    property.SetValue(target, next);
+                }
+
+                target = next;
+            }
+
+            Chain[^1].SetValue(target, value);
+        }
+    }
+}
