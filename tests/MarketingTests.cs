@@ -267,9 +267,11 @@ public class MarketingChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal(3, CurrentValue(before, "Condition_RequiredQuantity").GetInt32());
 
         var reply = await site.CallAsync("promotion_dynamic_update",
-            new { id = "511", properties = new Dictionary<string, object> { ["condition_requiredQuantity"] = 5, ["Condition_Items"] = new[] { "590" } } }, Marketer);
+            new { id = "511", properties = new Dictionary<string, object> { ["condition_requiredQuantity"] = 5, ["Condition_Items"] = new[] { "590" }, ["Coupon_Code"] = "SHIRTS" } }, Marketer);
 
         Assert.Equal(200, reply.Json.GetProperty("statusCode").GetInt32());
+        var detail = await site.CallAsync("promotion_detail", new { identifier = "511" }, Marketer);
+        Assert.Equal("SHIRTS", detail.Json.GetProperty("promotion").GetProperty("couponCode").GetString());
         var after = await site.CallAsync("promotion_dynamic_update", new { id = "511" }, Marketer);
         Assert.Equal(5, CurrentValue(after, "Condition_RequiredQuantity").GetInt32());
         Assert.Equal("590", CurrentValue(after, "Condition_Items")[0].GetString());
