@@ -21,6 +21,7 @@ internal static class HostStandIn
         services.AddMarketStandIn(seed.GetProperty("markets"));
         services.AddCatalogStandIn(seed.GetProperty("catalog"));
         services.AddOrderStandIn(seed.GetProperty("orders"));
+        services.AddMarketingStandIn(seed.GetProperty("marketing"));
         return services;
     }
 
