@@ -22,6 +22,7 @@ internal static class HostStandIn
         services.AddMarketStandIn(seed.GetProperty("markets"));
         services.AddCatalogStandIn(seed.GetProperty("catalog"));
         services.AddOrderStandIn(seed.GetProperty("orders"));
+        services.AddMarketingStandIn(seed.GetProperty("marketing"));
         services.AddGraphStandIn();
         return services;
     }
