@@ -4,6 +4,7 @@
  */
 using System.Reflection;
 using Dalnonix.Commerce.Opal.Core;
+using Dalnonix.Commerce.Opal.Core.Internal;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.Commerce.Opal.Tools;
@@ -15,6 +16,8 @@ public static class ServiceCollectionExtensions
         services.AddMemoryCache();
         services.AddSingleton<CommerceToolGuard>();
         services.AddHttpClient<GraphApiClient>();
+        // Two Core classes implement ISiteUrlResolver; the applications one wins over the scan's order.
+        services.AddTransient<ISiteUrlResolver, ApplicationSiteUrlResolver>();
         foreach (var tool in typeof(ServiceCollectionExtensions).Assembly.GetTypes()
                      .Where(t => t.GetMethods().Any(m => m.GetCustomAttribute<OpalToolAttribute>() is not null)))
         {
