@@ -2,6 +2,7 @@
  * Stand-in for the host's content construction (EPiServer.Construction): the factory that makes a new,
  * unsaved instance of a content type below a parent, in a language.
  */
+using EPiServer.Commerce.Catalog.ContentTypes;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 
@@ -24,7 +25,10 @@ public interface IContentFactory
     IContent CreateContent(ContentType contentType, BuildingContext context);
 }
 
-/// <summary>Makes an instance of the type's model class in the selector's language below the parent; catalog items join the parent's catalog.</summary>
+/// <summary>
+/// Makes an instance of the type's model class in the selector's language below the parent; catalog items join the
+/// parent's catalog, and a new node or entry gets a unique code of its own.
+/// </summary>
 public class ContentFactory : IContentFactory
 {
     public IContent CreateContent(ContentType contentType, BuildingContext context)
@@ -42,10 +46,20 @@ public class ContentFactory : IContentFactory
             localizable.Language = language;
         }
 
-        if (content is EPiServer.Commerce.Catalog.ContentTypes.CatalogContentBase item
-            && context.Parent is EPiServer.Commerce.Catalog.ContentTypes.CatalogContentBase parent)
+        if (content is CatalogContentBase item && context.Parent is CatalogContentBase parent)
         {
             item.CatalogId = parent.CatalogId;
+        }
+
+        var code = $"{contentType.Name}_{Guid.NewGuid().ToString("N")[..8]}";
+        switch (content)
+        {
+            case NodeContent node:
+                node.Code = code;
+                break;
+            case EntryContentBase entry:
+                entry.Code = code;
+                break;
         }
 
         return content;

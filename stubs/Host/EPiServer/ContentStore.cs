@@ -4,6 +4,7 @@
  * content repository and loader, version list and security repository. It starts with the root item.
  */
 using System.Globalization;
+using EPiServer.Commerce.Catalog.ContentTypes;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
@@ -154,11 +155,13 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
         lock (_lock)
         {
             var isNew = ContentReference.IsNullOrEmpty(content.ContentLink) || !_items.ContainsKey(content.ContentLink.ID);
+            Demand(isNew ? content.ParentLink : content.ContentLink, access);
             var item = isNew ? CreateItem(content) : _items[content.ContentLink.ID];
-            Demand(isNew ? item.ParentId : item.Id, access);
 
+            // A Publish save by a caller who may not publish the item keeps the version as a checked-out draft.
             var language = (content as ILocalizable)?.Language ?? item.Master;
-            var status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
+            var mayPublish = access == AccessLevel.NoAccess || Get(item.LinkOf(0)).HasAccess(PrincipalInfo.CurrentPrincipal, AccessLevel.Publish);
+            var status = action.HasFlag(SaveAction.Publish) && mayPublish ? VersionStatus.Published : VersionStatus.CheckedOut;
             var replaced = item.Versions.FirstOrDefault(v => v.WorkId == content.ContentLink.WorkID
                 && v.Status is not (VersionStatus.Published or VersionStatus.PreviouslyPublished));
             if (status == VersionStatus.Published)
@@ -209,8 +212,8 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
         {
             var item = Find(contentLink);
             var target = Find(destination);
-            Demand(item.Id, requiredSourceAccess);
-            Demand(target.Id, requiredDestinationAccess);
+            Demand(contentLink, requiredSourceAccess);
+            Demand(destination, requiredDestinationAccess);
             for (var above = target; above is not null; above = _items.GetValueOrDefault(above.ParentId))
             {
                 if (above == item)
@@ -225,6 +228,16 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
                 version.Content.ParentLink = target.LinkOf(0);
             }
 
+            // Catalog items belong to the catalog they are moved into; outside every catalog (the archive) to none.
+            var catalogId = (Pick(target, null)?.Content as CatalogContentBase)?.CatalogId ?? 0;
+            foreach (var version in GetDescendents(contentLink).Select(Find).Prepend(item).SelectMany(i => i.Versions))
+            {
+                if (version.Content is CatalogContentBase catalogItem)
+                {
+                    catalogItem.CatalogId = catalogId;
+                }
+            }
+
             return item.LinkOf(0);
         }
     }
@@ -233,8 +246,8 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
     {
         lock (_lock)
         {
-            var item = Find(contentLink);
-            Demand(item.Id, access);
+            Find(contentLink);
+            Demand(contentLink, access);
             foreach (var link in GetDescendents(contentLink).Prepend(contentLink))
             {
                 _items.Remove(link.ID);
@@ -309,7 +322,7 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
     }
 
     /// <summary>Access is demanded of the current caller; NoAccess demands nothing.</summary>
-    private void Demand(int itemId, AccessLevel access)
+    private void Demand(ContentReference contentLink, AccessLevel access)
     {
         if (access == AccessLevel.NoAccess)
         {
@@ -317,9 +330,9 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
         }
 
         var principal = PrincipalInfo.CurrentPrincipal;
-        if (Get(new ContentReference(itemId))?.HasAccess(principal, access) != true)
+        if (Get(contentLink)?.HasAccess(principal, access) != true)
         {
-            throw new AccessDeniedException($"'{principal?.Identity?.Name}' lacks {access} access on content {itemId}.");
+            throw new AccessDeniedException($"'{principal?.Identity?.Name}' lacks {access} access on content {contentLink?.ID}.");
         }
     }
 
