@@ -28,7 +28,7 @@ public static class ContentStandIn
             .SelectMany(a => a.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IContent).IsAssignableFrom(t)).OrderBy(t => t.FullName));
         services.AddSingleton<IContentTypeRepository>(new ContentTypeRepository(models));
         services.AddSingleton<IApplicationResolver, RequestApplicationResolver>();
-        services.AddSingleton<EPiServer.Web.ISiteDefinitionResolver, EPiServer.Web.RequestSiteDefinitionResolver>();
+        services.AddSingleton<EPiServer.Web.ISiteDefinitionResolver, EPiServer.Web.ApplicationSiteDefinitionResolver>();
         services.AddSingleton<UrlResolver, HierarchicalUrlResolver>();
         return services;
     }

@@ -1,10 +1,9 @@
 /*
  * Stand-in for the host's site definitions (EPiServer.Web): the site that owns a content item and its
- * URL. As with the applications, the stand-in host serves one site: the one answering the current
- * request, so outside a request no site is found.
+ * URL. The stand-in host serves one site, whose URL is that of its one application (see Applications.cs).
  */
+using EPiServer.Applications;
 using EPiServer.Core;
-using Microsoft.AspNetCore.Http;
 
 namespace EPiServer.Web;
 
@@ -18,10 +17,10 @@ public interface ISiteDefinitionResolver
     SiteDefinition GetByContent(ContentReference contentLink, bool fallbackToDefault);
 }
 
-public class RequestSiteDefinitionResolver(IHttpContextAccessor httpContextAccessor) : ISiteDefinitionResolver
+public class ApplicationSiteDefinitionResolver(IApplicationResolver applications) : ISiteDefinitionResolver
 {
     public SiteDefinition GetByContent(ContentReference contentLink, bool fallbackToDefault) =>
-        httpContextAccessor.HttpContext?.Request is { } request
-            ? new SiteDefinition { SiteUrl = new Uri($"{request.Scheme}://{request.Host}{request.PathBase}/") }
+        applications.GetByContent(contentLink, fallbackToDefault) is IRoutableApplication application
+            ? new SiteDefinition { SiteUrl = application.Url }
             : null;
 }
