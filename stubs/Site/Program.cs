@@ -16,8 +16,8 @@ var seedPath = Path.Combine(AppContext.BaseDirectory, builder.Configuration["See
 using var seed = JsonDocument.Parse(File.ReadAllText(seedPath));
 
 builder.Services.AddCommerceHostStandIn(seed.RootElement);
-builder.Services.AddAuthentication(TokenSignInHandler.Scheme)
-    .AddScheme<AuthenticationSchemeOptions, TokenSignInHandler>(TokenSignInHandler.Scheme, null);
+builder.Services.AddAuthentication(TokenSignInHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, TokenSignInHandler>(TokenSignInHandler.SchemeName, null);
 builder.Services.AddServiceConfigurations(Assembly.Load("Dalnonix.Commerce.Opal.Core"), Assembly.Load("Dalnonix.Commerce.Opal.Tools"));
 builder.Services.AddOpalToolService();
 builder.Services.AddDalnonixCommerceOpalTools();

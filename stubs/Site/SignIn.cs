@@ -16,7 +16,7 @@ internal sealed class TokenSignInHandler(
     UrlEncoder encoder,
     IConfiguration configuration) : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Bearer";
+    public const string SchemeName = "Bearer";
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
@@ -36,7 +36,7 @@ internal sealed class TokenSignInHandler(
         var name = entry["Name"] ?? entry.Key;
         var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, name), new(ClaimTypes.Name, name) };
         claims.AddRange(entry.GetSection("Roles").GetChildren().Select(r => new Claim(ClaimTypes.Role, r.Value ?? "")));
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }
