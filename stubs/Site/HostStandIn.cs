@@ -36,7 +36,6 @@ internal static class HostStandIn
             MarketDescription = m.Description,
             IsEnabled = m.Enabled,
             DefaultCurrency = new Currency(m.Currency),
-            Currencies = [.. m.Currencies.Select(c => new Currency(c))],
             DefaultLanguage = CultureInfo.GetCultureInfo(m.DefaultLanguage),
             Languages = [.. m.Languages.Select(CultureInfo.GetCultureInfo)],
             Countries = m.Countries,
@@ -46,6 +45,6 @@ internal static class HostStandIn
     }
 
     private sealed record MarketSeed(
-        string Id, string Name, string? Description, string Currency, List<string> Currencies,
+        string Id, string Name, string? Description, string Currency,
         string DefaultLanguage, List<string> Languages, List<string> Countries, bool Enabled, bool PricesIncludeTax);
 }

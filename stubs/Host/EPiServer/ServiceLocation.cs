@@ -11,8 +11,7 @@ public enum ServiceInstanceScope
 {
     Transient,
     Singleton,
-    Scoped,
-    Hybrid
+    Scoped
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -35,7 +34,7 @@ public static class ServiceConfigurationScanner
                 var lifetime = attribute.Lifecycle switch
                 {
                     ServiceInstanceScope.Singleton => ServiceLifetime.Singleton,
-                    ServiceInstanceScope.Scoped or ServiceInstanceScope.Hybrid => ServiceLifetime.Scoped,
+                    ServiceInstanceScope.Scoped => ServiceLifetime.Scoped,
                     _ => ServiceLifetime.Transient
                 };
                 services.Add(new ServiceDescriptor(attribute.ServiceType ?? type, type, lifetime));

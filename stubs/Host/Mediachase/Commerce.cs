@@ -18,10 +18,6 @@ namespace Mediachase.Commerce
         public Money Round() => this with { Amount = Math.Round(Amount, 2, MidpointRounding.AwayFromZero) };
 
         public static Money operator +(Money left, Money right) => left with { Amount = left.Amount + right.Amount };
-
-        public static Money operator -(Money left, Money right) => left with { Amount = left.Amount - right.Amount };
-
-        public static Money operator *(Money left, decimal factor) => left with { Amount = left.Amount * factor };
     }
 
     public readonly record struct MarketId(string Value)
@@ -38,7 +34,6 @@ namespace Mediachase.Commerce
         string? MarketDescription { get; }
         bool IsEnabled { get; }
         Currency DefaultCurrency { get; }
-        IEnumerable<Currency> Currencies { get; }
         CultureInfo DefaultLanguage { get; }
         IEnumerable<CultureInfo> Languages { get; }
         IEnumerable<string> Countries { get; }
@@ -52,7 +47,6 @@ namespace Mediachase.Commerce
         public string? MarketDescription { get; set; }
         public bool IsEnabled { get; set; } = true;
         public Currency DefaultCurrency { get; set; }
-        public IEnumerable<Currency> Currencies { get; set; } = [];
         public CultureInfo DefaultLanguage { get; set; } = CultureInfo.InvariantCulture;
         public IEnumerable<CultureInfo> Languages { get; set; } = [];
         public IEnumerable<string> Countries { get; set; } = [];
