@@ -91,7 +91,7 @@ internal static class OrderStandIn
                 Modified = Modified,
                 ExpirationDate = ExpirationDate,
                 Properties = properties,
-                Notes = [.. (Notes ?? []).Select(n => { n.CustomerId = CustomerId; return (IOrderNote)n; })],
+                Notes = [.. Notes ?? []],
                 Forms = [.. Forms.Select(f => (IOrderForm)f.ToForm(methods))],
             };
         }

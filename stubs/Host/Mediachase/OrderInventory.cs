@@ -10,8 +10,7 @@ namespace Mediachase.Commerce.Inventory
     public enum InventoryTrackingStatus
     {
         Enabled,
-        Disabled,
-        Ignored
+        Disabled
     }
 }
 
@@ -19,10 +18,7 @@ namespace Mediachase.Commerce.InventoryService.BusinessLogic
 {
     public enum InventoryRequestType
     {
-        Purchase,
-        Confirmation,
-        Cancel,
-        Complete
+        Confirmation
     }
 
     public class InventoryChange

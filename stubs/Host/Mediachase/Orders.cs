@@ -1,6 +1,6 @@
 /*
- * Stand-in for the host's order data (Mediachase.Commerce.Orders): the order and shipment statuses as
- * value classes, and the in-memory purchase order with its forms, shipments, line items, payments,
+ * Stand-in for the host's order data (Mediachase.Commerce.Orders): the order and shipment statuses (one
+ * instance each), and the in-memory purchase order with its forms, shipments, line items, payments,
  * addresses and notes. Copy() gives an independent copy, so a loaded order changes the stored one only
  * when it is saved.
  */
@@ -11,8 +11,8 @@ using Mediachase.Commerce.Inventory;
 
 namespace Mediachase.Commerce.Orders;
 
-/// <summary>An order status, compared by name.</summary>
-public sealed class OrderStatus : IEquatable<OrderStatus>
+/// <summary>An order status; there is one instance per status, so statuses compare by reference.</summary>
+public sealed class OrderStatus
 {
     public static readonly OrderStatus AwaitingExchange = new("AwaitingExchange");
     public static readonly OrderStatus Cancelled = new("Cancelled");
@@ -32,26 +32,17 @@ public sealed class OrderStatus : IEquatable<OrderStatus>
         status = All.FirstOrDefault(s => string.Equals(s.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase))!;
         return status is not null;
     }
-
-    public bool Equals(OrderStatus? other) => other is not null && Name == other.Name;
-
-    public override bool Equals(object? obj) => Equals(obj as OrderStatus);
-
-    public override int GetHashCode() => Name.GetHashCode();
-
-    public override string ToString() => Name;
 }
 
-/// <summary>A shipment status, compared by id.</summary>
-public sealed class OrderShipmentStatus : IEquatable<OrderShipmentStatus>
+/// <summary>A shipment status; there is one instance per status, so statuses compare by reference.</summary>
+public sealed class OrderShipmentStatus
 {
     public static readonly OrderShipmentStatus AwaitingInventory = new(1, "AwaitingInventory");
     public static readonly OrderShipmentStatus Cancelled = new(2, "Cancelled");
     public static readonly OrderShipmentStatus InventoryAssigned = new(3, "InventoryAssigned");
-    public static readonly OrderShipmentStatus OnHold = new(4, "OnHold");
-    public static readonly OrderShipmentStatus Packing = new(5, "Packing");
-    public static readonly OrderShipmentStatus Released = new(6, "Released");
-    public static readonly OrderShipmentStatus Shipped = new(7, "Shipped");
+    public static readonly OrderShipmentStatus Packing = new(4, "Packing");
+    public static readonly OrderShipmentStatus Released = new(5, "Released");
+    public static readonly OrderShipmentStatus Shipped = new(6, "Shipped");
 
     private OrderShipmentStatus(int id, string name) => (Id, Name) = (id, name);
 
@@ -60,24 +51,12 @@ public sealed class OrderShipmentStatus : IEquatable<OrderShipmentStatus>
     public string Name { get; }
 
     public static IEnumerable<OrderShipmentStatus> RegisteredStatuses { get; } =
-        [AwaitingInventory, Cancelled, InventoryAssigned, OnHold, Packing, Released, Shipped];
-
-    public bool Equals(OrderShipmentStatus? other) => other is not null && Id == other.Id;
-
-    public override bool Equals(object? obj) => Equals(obj as OrderShipmentStatus);
-
-    public override int GetHashCode() => Id;
-
-    public override string ToString() => Name;
+        [AwaitingInventory, Cancelled, InventoryAssigned, Packing, Released, Shipped];
 }
 
 public enum PaymentType
 {
-    CreditCard,
-    CashCard,
-    Invoice,
-    GiftCard,
-    Other
+    CreditCard
 }
 
 public class PurchaseOrder : IPurchaseOrder
@@ -205,7 +184,6 @@ public class LineItem : ILineItem
 public class ReturnLineItem : LineItem, IReturnLineItem
 {
     public int? OriginalLineItemId { get; set; }
-    public string? ReturnReason { get; set; }
 }
 
 public class Payment : IPayment
@@ -244,7 +222,6 @@ public class OrderNote : IOrderNote
     public string Detail { get; set; } = "";
     public string Type { get; set; } = "";
     public Guid CustomerId { get; set; }
-    public DateTime Created { get; set; }
 
     public OrderNote Copy() => (OrderNote)MemberwiseClone();
 }

@@ -56,9 +56,6 @@ public interface IOrderForm
 public enum ReturnFormStatus
 {
     New,
-    AwaitingStockReturn,
-    AwaitingCompletion,
-    Complete,
     Canceled
 }
 
@@ -172,10 +169,9 @@ public class OrderSearchResults<T>(IEnumerable<T> orders, int totalRecords)
     public int TotalRecords { get; } = totalRecords;
 }
 
-public class OrderFilterResults(IEnumerable<int> orderIds, int totalRecords)
+public class OrderFilterResults(IEnumerable<int> orderIds)
 {
     public IEnumerable<int> OrderIds { get; } = orderIds;
-    public int TotalRecords { get; } = totalRecords;
 }
 
 /// <summary>Searches orders; the query matches order number, customer name or email (contains, ignoring case).</summary>

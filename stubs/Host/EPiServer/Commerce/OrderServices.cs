@@ -78,8 +78,8 @@ public class OrderSearchService(OrderStore store) : IOrderSearchAsyncService
 
     public Task<OrderFilterResults> FilterAsync<T>(string query, OrderSearchFilter filter) where T : class, IOrderGroup
     {
-        var (page, total) = Find(query, filter);
-        return Task.FromResult(new OrderFilterResults(page.OfType<T>().Select(o => o.OrderLink!.OrderGroupId).ToList(), total));
+        var (page, _) = Find(query, filter);
+        return Task.FromResult(new OrderFilterResults(page.OfType<T>().Select(o => o.OrderLink!.OrderGroupId).ToList()));
     }
 
     private (List<PurchaseOrder> Page, int Total) Find(string query, OrderSearchFilter filter)
@@ -146,23 +146,17 @@ public class ShipmentProcessor : IShipmentProcessor
 
 public class OrderGroupFactory : IOrderGroupFactory
 {
-    public IOrderNote CreateOrderNote(IOrderGroup orderGroup) => new OrderNote { Created = DateTime.UtcNow };
+    public IOrderNote CreateOrderNote(IOrderGroup orderGroup) => new OrderNote();
 }
 
 public class PurchaseOrderFactory(OrderStore store) : IPurchaseOrderFactory
 {
-    public IReturnOrderForm CreateReturnOrderForm(IPurchaseOrder purchaseOrder) =>
-        new ReturnOrderForm { OrderFormId = store.NextId(), Name = "Return" };
+    public IReturnOrderForm CreateReturnOrderForm(IPurchaseOrder purchaseOrder) => new ReturnOrderForm { OrderFormId = store.NextId() };
 
     public IShipment CreateReturnShipment(IShipment originalShipment) => new Shipment
     {
         ShipmentId = store.NextId(),
         ShipmentTrackingNumber = originalShipment.ShipmentId.ToString(),
-        ShippingMethodId = originalShipment.ShippingMethodId,
-        ShippingMethodName = originalShipment.ShippingMethodName,
-        ShippingAddress = originalShipment.ShippingAddress,
-        WarehouseCode = originalShipment.WarehouseCode,
-        OrderShipmentStatus = OrderShipmentStatus.AwaitingInventory,
     };
 
     public IReturnLineItem CreateReturnLineItem(ILineItem originalLineItem, decimal returnQuantity, string? reason) => new ReturnLineItem
@@ -170,12 +164,8 @@ public class PurchaseOrderFactory(OrderStore store) : IPurchaseOrderFactory
         LineItemId = store.NextId(),
         OriginalLineItemId = originalLineItem.LineItemId,
         Code = originalLineItem.Code,
-        DisplayName = originalLineItem.DisplayName,
-        PlacedPrice = originalLineItem.PlacedPrice,
         Quantity = returnQuantity,
         ReturnQuantity = returnQuantity,
-        ReturnReason = reason,
-        InventoryTrackingStatus = originalLineItem.InventoryTrackingStatus,
     };
 }
 
