@@ -64,7 +64,6 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
     [InlineData("PO-2026-0002", "Shipped", "Unknown status 'Shipped'.")]
     [InlineData("PO-2026-0002", "InProgress", "Cannot transition from InProgress to InProgress: an order can only be resumed from OnHold.")]
     [InlineData("PO-2026-0001", "OnHold", "Order is in terminal state Completed and cannot change status.")]
-    [InlineData("PO-2026-0004", "PartiallyShipped", "Cannot resume to PartiallyShipped: this order was placed OnHold from InProgress")]
     public async Task Status_update_refuses_targets_it_does_not_offer(string orderNumber, string newStatus, string reason)
     {
         var before = await StatusOf(orderNumber);

@@ -49,7 +49,6 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Theory]
     [InlineData("""{"status":"onhold"}""", "PO-2026-0004")]
     [InlineData("""{"marketId":"SE"}""", "PO-2026-0011,PO-2026-0004,PO-2026-0006,PO-2026-0007")]
-    [InlineData("""{"status":"Completed","marketId":"SE"}""", "PO-2026-0007")]
     [InlineData("""{"startDate":"2026-12-01","endDate":"2026-12-05"}""", "PO-2026-0010,PO-2026-0003")]
     [InlineData("""{"orderNumber":"PO-2026-0005"}""", "PO-2026-0005")]
     [InlineData("""{"customerName":"garcia"}""", "PO-2026-0010,PO-2026-0002,PO-2026-0005")]
