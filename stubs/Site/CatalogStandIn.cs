@@ -53,7 +53,7 @@ internal static class CatalogStandIn
         private readonly Dictionary<string, ContentReference> _links = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<(ContentReference Parent, ItemSeed Item, bool IsBundle, bool IsPackage)> _related = [];
 
-        public List<IPriceValue> Prices { get; } = [];
+        public List<PriceValue> Prices { get; } = [];
 
         public List<InventoryRecord> Stock { get; } = [];
 
@@ -78,10 +78,10 @@ internal static class CatalogStandIn
         }
 
         /// <summary>The entry relations, once every item is saved and each code has its link.</summary>
-        public IEnumerable<Relation> Relations() => _related.SelectMany(r => r.Item.Entries.Select<string, Relation>((code, i) =>
-            r.IsBundle ? new BundleEntry { Parent = r.Parent, Child = _links[code], SortOrder = i }
-            : r.IsPackage ? new PackageEntry { Parent = r.Parent, Child = _links[code], SortOrder = i }
-            : new ProductVariation { Parent = r.Parent, Child = _links[code], SortOrder = i }));
+        public IEnumerable<Relation> Relations() => _related.SelectMany(r => r.Item.Entries.Select<string, Relation>(code =>
+            r.IsBundle ? new BundleEntry { Parent = r.Parent, Child = _links[code] }
+            : r.IsPackage ? new PackageEntry { Parent = r.Parent, Child = _links[code] }
+            : new ProductVariation { Parent = r.Parent, Child = _links[code] }));
 
         private void Item(ContentReference parent, int catalogId, CultureInfo language, ItemSeed seed)
         {
@@ -92,10 +92,10 @@ internal static class CatalogStandIn
             content.ParentLink = parent;
             content.CatalogId = catalogId;
             content.Language = language;
-            content.RouteSegment = seed.RouteSegment ?? seed.Code.ToLowerInvariant();
-            content.StartPublish = seed.StartPublish ?? DefaultStart;
+            content.RouteSegment = seed.Code.ToLowerInvariant();
+            content.StartPublish = DefaultStart;
             content.StopPublish = seed.StopPublish;
-            SetCodeAndDisplayName(content, seed.Code, seed.DisplayName ?? seed.Name);
+            SetCodeAndDisplayName(content, seed.Code, seed.Name);
             foreach (var (name, value) in seed.Properties)
             {
                 var property = type.ModelType.GetProperty(name, BindingFlags.Public | BindingFlags.Instance)
@@ -112,7 +112,7 @@ internal static class CatalogStandIn
                 var branch = (CatalogContentBase)store.Get<CatalogContentBase>(link).CreateWritableClone();
                 branch.Language = CultureInfo.GetCultureInfo(translated);
                 branch.Name = text.Name;
-                SetCodeAndDisplayName(branch, seed.Code, text.DisplayName ?? text.Name);
+                SetCodeAndDisplayName(branch, seed.Code, text.Name);
                 store.Save(branch, SaveAction.Publish, AccessLevel.NoAccess);
             }
 
@@ -124,7 +124,7 @@ internal static class CatalogStandIn
             Prices.AddRange(seed.Prices.Select(p => new PriceValue
             {
                 CatalogKey = new CatalogKey(seed.Code), MarketId = new MarketId(p.Market),
-                UnitPrice = new Money(p.Amount, new Currency(p.Currency)), ValidFrom = DefaultStart
+                UnitPrice = new Money(p.Amount, new Currency(p.Currency))
             }));
             Stock.AddRange(seed.Inventory.Select(s => new InventoryRecord
             {
@@ -169,10 +169,11 @@ internal static class CatalogStandIn
         string Name, string RouteSegment, string DefaultCurrency, string DefaultLanguage, List<string> Languages, bool IsPrimary,
         string Owner, string WeightBase, string LengthBase, List<string> Sites, Dictionary<string, string>? Access, List<ItemSeed> Items);
 
-    /// <summary>A node or entry; Entries are a product's variants, or a bundle's or package's entries, by code.</summary>
-    private sealed record ItemSeed(
-        string Type, string Code, string Name, string? DisplayName, string? RouteSegment, bool Draft,
-        DateTime? StartPublish, DateTime? StopPublish, Dictionary<string, string>? Access)
+    /// <summary>
+    /// A node or entry, shown by its name and routed by its lower-cased code; Entries are a product's variants, or a
+    /// bundle's or package's entries, by code.
+    /// </summary>
+    private sealed record ItemSeed(string Type, string Code, string Name, bool Draft, DateTime? StopPublish, Dictionary<string, string>? Access)
     {
         public Dictionary<string, JsonElement> Properties { get; init; } = [];
         public Dictionary<string, TranslationSeed> Translations { get; init; } = [];
@@ -182,7 +183,7 @@ internal static class CatalogStandIn
         public List<ItemSeed> Items { get; init; } = [];
     }
 
-    private sealed record TranslationSeed(string Name, string? DisplayName);
+    private sealed record TranslationSeed(string Name);
 
     private sealed record PriceSeed(string Market, string Currency, decimal Amount);
 

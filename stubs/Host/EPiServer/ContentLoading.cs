@@ -11,7 +11,7 @@ namespace EPiServer;
 
 public interface IContentLoader
 {
-    /// <summary>The item in the requested (or its master) language; throws ContentNotFoundException when missing or not a T.</summary>
+    /// <summary>The item in its master language; throws ContentNotFoundException when missing or not a T.</summary>
     T Get<T>(ContentReference contentLink) where T : IContentData;
 
     /// <summary>The item in exactly that language; throws ContentNotFoundException when missing or not a T.</summary>

@@ -1,7 +1,7 @@
 /*
  * Registers the host's content stand-in with a site: one content store (repository, loader, version list,
  * access rights) shared by every part of the host, the content types of every content model class, the
- * application resolver and the URL resolver.
+ * application resolver, the site definition resolver and the URL resolver.
  */
 using System.Reflection;
 using EPiServer.Applications;

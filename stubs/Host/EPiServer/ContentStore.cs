@@ -201,7 +201,6 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
             item.Versions.Remove(replaced);
             item.Versions.Add(version);
             RefreshLanguages(item);
-            (stored as IReadOnly)?.MakeReadOnly();
             return item.LinkOf(version.WorkId);
         }
     }

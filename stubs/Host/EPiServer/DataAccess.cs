@@ -8,7 +8,6 @@ namespace EPiServer.DataAccess;
 public enum SaveAction
 {
     /// <summary>Saves a draft (checked out).</summary>
-    Default = 0,
     Save = 1,
     Publish = 4,
     SkipValidation = 1024

@@ -16,6 +16,5 @@ namespace EPiServer.Framework.Web
     /// <summary>The rendering context a request is in (default, edit, preview).</summary>
     public enum ContextMode
     {
-        Default
     }
 }

@@ -31,19 +31,15 @@ namespace Mediachase.Commerce.Pricing
     public interface IPriceValue
     {
         CatalogKey CatalogKey { get; }
-        MarketId MarketId { get; }
         Money UnitPrice { get; }
-        DateTime ValidFrom { get; }
-        DateTime? ValidUntil { get; }
     }
 
+    /// <summary>A seeded price of an entry in a market; seeded prices have no validity dates.</summary>
     public class PriceValue : IPriceValue
     {
         public CatalogKey CatalogKey { get; init; }
         public MarketId MarketId { get; init; }
         public Money UnitPrice { get; init; }
-        public DateTime ValidFrom { get; init; } = DateTime.MinValue;
-        public DateTime? ValidUntil { get; init; }
     }
 
     public class PriceFilter
@@ -57,18 +53,17 @@ namespace Mediachase.Commerce.Pricing
         IEnumerable<IPriceValue> GetPrices(MarketId market, DateTime validOn, IEnumerable<CatalogKey> catalogKeys, PriceFilter filter);
     }
 
-    public class InMemoryPriceService(IEnumerable<IPriceValue> prices) : IPriceService
+    public class InMemoryPriceService(IEnumerable<PriceValue> prices) : IPriceService
     {
-        private readonly List<IPriceValue> _prices = [.. prices];
+        private readonly List<PriceValue> _prices = [.. prices];
 
-        /// <summary>The prices of those entries in that market, valid at that time, in the filter's currencies.</summary>
+        /// <summary>The prices of those entries in that market, in the filter's currencies; every seeded price is valid at any time.</summary>
         public IEnumerable<IPriceValue> GetPrices(MarketId market, DateTime validOn, IEnumerable<CatalogKey> catalogKeys, PriceFilter filter)
         {
             var codes = catalogKeys.Select(k => k.CatalogEntryCode).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var currencies = filter?.Currencies?.ToList();
             return _prices.Where(p => codes.Contains(p.CatalogKey.CatalogEntryCode)
                     && string.Equals(p.MarketId.Value, market.Value, StringComparison.OrdinalIgnoreCase)
-                    && p.ValidFrom <= validOn && (p.ValidUntil is null || p.ValidUntil > validOn)
                     && (currencies is not { Count: > 0 } || currencies.Contains(p.UnitPrice.Currency)))
                 .ToList();
         }

@@ -14,8 +14,6 @@ namespace EPiServer.Commerce.Catalog.Linking
         public ContentReference Parent { get; init; }
 
         public ContentReference Child { get; init; }
-
-        public int SortOrder { get; init; }
     }
 
     /// <summary>A variant of a product.</summary>
@@ -33,7 +31,7 @@ namespace EPiServer.Commerce.Catalog.Linking
 
     public interface IRelationRepository
     {
-        /// <summary>The relations of that kind from the parent entry, in sort order.</summary>
+        /// <summary>The relations of that kind from the parent entry, in the order they were seeded.</summary>
         IEnumerable<T> GetChildren<T>(ContentReference parentLink) where T : Relation;
     }
 
@@ -42,7 +40,7 @@ namespace EPiServer.Commerce.Catalog.Linking
         private readonly List<Relation> _relations = [.. relations];
 
         public IEnumerable<T> GetChildren<T>(ContentReference parentLink) where T : Relation =>
-            _relations.OfType<T>().Where(r => r.Parent.ID == parentLink?.ID).OrderBy(r => r.SortOrder).ToList();
+            _relations.OfType<T>().Where(r => r.Parent.ID == parentLink?.ID).ToList();
     }
 }
 

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the host's content model (EPiServer.Core): the content interfaces (identity, versioning,
- * change tracking, languages, routing, read-only instances), the basic content class the host's content
+ * change tracking, languages, routing, writable clones), the basic content class the host's content
  * types build on, blocks, rich text, language selection, loader options and the not-found exception.
  */
 using System.Globalization;
@@ -76,16 +76,12 @@ public interface IRoutable
 
 public interface IReadOnly
 {
-    bool IsReadOnly { get; }
-
-    void MakeReadOnly();
-
     object CreateWritableClone();
 }
 
 /// <summary>
-/// What every stored content item carries. Instances handed out by the content store are read-only
-/// copies: change a writable clone and save it.
+/// What every stored content item carries. The content store hands out the instances it holds:
+/// change a writable clone and save it.
 /// </summary>
 public abstract class BasicContent : IContent, IVersionable, IChangeTrackable, ILocalizable, IRoutable, IReadOnly
 {
@@ -107,16 +103,8 @@ public abstract class BasicContent : IContent, IVersionable, IChangeTrackable, I
     public virtual CultureInfo MasterLanguage { get; set; }
     public virtual IEnumerable<CultureInfo> ExistingLanguages { get; set; } = [];
     public virtual string RouteSegment { get; set; }
-    public bool IsReadOnly { get; private set; }
 
-    public void MakeReadOnly() => IsReadOnly = true;
-
-    public virtual object CreateWritableClone()
-    {
-        var clone = (BasicContent)MemberwiseClone();
-        clone.IsReadOnly = false;
-        return clone;
-    }
+    public virtual object CreateWritableClone() => MemberwiseClone();
 }
 
 /// <summary>A block: a group of properties stored inside a content item.</summary>
@@ -136,9 +124,7 @@ public class XhtmlString(string html)
 /// <summary>Names the language a new content item is created in.</summary>
 public class LanguageSelector(string languageBranch)
 {
-    public string LanguageBranch { get; } = languageBranch;
-
-    public CultureInfo Language => string.IsNullOrEmpty(LanguageBranch) ? null : CultureInfo.GetCultureInfo(LanguageBranch);
+    public CultureInfo Language => string.IsNullOrEmpty(languageBranch) ? null : CultureInfo.GetCultureInfo(languageBranch);
 }
 
 public abstract class LoaderOption

@@ -15,14 +15,10 @@ public class ContentReference : IEquatable<ContentReference>
     public static readonly ContentReference EmptyReference = new(0);
 
     /// <summary>The root of all content; the host seeds it first.</summary>
-    public static ContentReference RootPage { get; set; } = new(1);
+    public static ContentReference RootPage { get; } = new(1);
 
-    /// <summary>The site's start page; the site sets it when it seeds the start page.</summary>
-    public static ContentReference StartPage { get; set; } = EmptyReference;
-
-    public ContentReference()
-    {
-    }
+    /// <summary>The site's start page; the stand-in site seeds none, so it stays empty.</summary>
+    public static ContentReference StartPage { get; } = EmptyReference;
 
     public ContentReference(int contentId) : this(contentId, 0, null)
     {

@@ -14,8 +14,6 @@ public class ContentType
     public string FullName => ModelType?.FullName;
 
     public Type ModelType { get; init; }
-
-    public override string ToString() => Name;
 }
 
 public interface IContentTypeRepository

@@ -17,17 +17,14 @@ public enum AccessLevel
     Edit = 4,
     Delete = 8,
     Publish = 16,
-    Administer = 32,
-    FullAccess = Read | Create | Edit | Delete | Publish | Administer
+    FullAccess = Read | Create | Edit | Delete | Publish
 }
 
 public class AccessControlList(IReadOnlyDictionary<string, AccessLevel> entries)
 {
-    public IReadOnlyDictionary<string, AccessLevel> Entries { get; } = entries;
-
     /// <summary>The union of the levels of every entry the principal matches by role or by name.</summary>
     public AccessLevel GetAccessLevel(IPrincipal principal) =>
-        Entries.Where(e => Matches(principal, e.Key)).Aggregate(AccessLevel.NoAccess, (all, e) => all | e.Value);
+        entries.Where(e => Matches(principal, e.Key)).Aggregate(AccessLevel.NoAccess, (all, e) => all | e.Value);
 
     public bool HasAccess(IPrincipal principal, AccessLevel level) => (GetAccessLevel(principal) & level) == level;
 
