@@ -168,18 +168,14 @@ internal static class GraphIndex
             "Name" => TextMatches([item.Name], filter),
             "Code" => TextMatches([item.Code], filter),
             "ContentType" => TextMatches(item.ContentType, filter),
-            "ContentLink" => LinkMatches(item.ContentLink, filter),
-            "ParentLink" => LinkMatches(item.ParentLink, filter),
+            "ParentLink" => !filter.TryGetValue("Id", out var id) || id is not IDictionary<string, object?> operators
+                            || TextMatches([item.ParentLink.Id, $"{item.ParentLink.Id}__{item.ParentLink.ProviderName}"], operators),
             "IsAvailable" => TextMatches([item.IsAvailable], filter),
             _ => true
         });
 
     public static string[] Words(string? phrase) =>
         phrase?.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries) ?? [];
-
-    private static bool LinkMatches(GraphLink link, IDictionary<string, object?> filter) =>
-        filter.All(field => field.Value is not IDictionary<string, object?> operators
-            || TextMatches(field.Key == "Id" ? [link.Id, $"{link.Id}__{link.ProviderName}"] : [link.ProviderName], operators));
 
     /// <summary>Values are compared as invariant text, so one rule serves strings, numbers and booleans.</summary>
     private static bool TextMatches(IEnumerable<object?> values, IDictionary<string, object?> operators)

@@ -47,9 +47,7 @@ internal sealed class GraphSchema : Schema
 
         var searchItem = new ObjectGraphType<GraphItem> { Name = "_ContentItem", Description = "Catalog content found by a fulltext search." };
         searchItem.Field<StringGraphType>("Name").Resolve(c => c.Source.Name);
-        searchItem.Field<ListGraphType<StringGraphType>>("ContentType").Resolve(c => c.Source.ContentType);
         searchItem.Field("ContentLink", link).Resolve(c => c.Source.ContentLink);
-        searchItem.Field<StringGraphType>("Code").Resolve(c => c.Source.Code);
         searchItem.Field<StringGraphType>("Language").Resolve(c => c.Source.Language.Name);
         searchItem.Field<StringGraphType>("Status").Resolve(c => c.Source.Status);
         searchItem.Field<ListGraphType<StringGraphType>>("_fulltext")
@@ -94,9 +92,6 @@ internal sealed class GraphSchema : Schema
         type.Field("Language", language).Resolve(c => c.Source.Language);
         type.Field<DateTimeGraphType>("Created").Resolve(c => c.Source.Created);
         type.Field<DateTimeGraphType>("Changed").Resolve(c => c.Source.Changed);
-        type.Field<StringGraphType>("Status").Resolve(c => c.Source.Status);
-        type.Field<BooleanGraphType>("IsAvailable").Description("Published and inside its publish window.")
-            .Resolve(c => c.Source.IsAvailable);
     }
 
     private static ObjectGraphType<GraphItem> ContentType(
@@ -147,23 +142,20 @@ internal sealed class GraphSchema : Schema
 
         var id = new InputObjectGraphType { Name = "IdFilterInput", Description = "An id: 5, \"5\" or \"5__CatalogContent\"." };
         id.Field<IdGraphType>("eq");
-        id.Field<ListGraphType<IdGraphType>>("in");
 
         var flag = new InputObjectGraphType { Name = "BooleanFilterInput" };
         flag.Field<BooleanGraphType>("eq");
 
         var link = new InputObjectGraphType { Name = "ContentReferenceFilterInput" };
         link.Field("Id", id);
-        link.Field("ProviderName", text);
 
         var where = new InputObjectGraphType { Name = "ContentWhereInput", Description = "Every filter given must hold." };
         where.Field("_fulltext", text).Description("Searches the name, display name and code.");
         where.Field("Name", text);
         where.Field("Code", text);
         where.Field("ContentType", text);
-        where.Field("ContentLink", link);
         where.Field("ParentLink", link);
-        where.Field("IsAvailable", flag);
+        where.Field("IsAvailable", flag).Description("Published and inside its publish window.");
         return where;
     }
 
