@@ -2,6 +2,8 @@
  * Stand-in for the host's content types (EPiServer.DataAbstraction): a content type per content model
  * class, and the repository that lists them and loads one by name (or by the model's full name).
  */
+using System.Text.Json.Serialization;
+
 namespace EPiServer.DataAbstraction;
 
 public class ContentType
@@ -13,6 +15,8 @@ public class ContentType
     /// <summary>The model class's full name, which callers may pass to Load in place of the name.</summary>
     public string FullName => ModelType?.FullName;
 
+    /// <summary>Not written out: a types list returned as it is shows ID, Name and FullName.</summary>
+    [JsonIgnore]
     public Type ModelType { get; init; }
 }
 
