@@ -36,7 +36,6 @@ internal static class MarketingStandIn
             var content = (IContent)JsonSerializer.Deserialize(json, type, HostStandIn.SeedJson)!;
             content.ContentLink = new ContentReference(item.GetProperty("id").GetInt32());
             content.ParentLink = parent;
-            content.ContentTypeID = types.Load(type.FullName)!.ID;
             var link = store.Save(content, SaveAction.Publish, AccessLevel.NoAccess).ToReferenceWithoutVersion();
             if (item.TryGetProperty("access", out var access))
             {
@@ -47,7 +46,6 @@ internal static class MarketingStandIn
         }
 
         SalesCampaignFolder.CampaignRoot = Seed(typeof(SalesCampaignFolder), marketing.GetProperty("campaignRoot"), ContentReference.RootPage);
-        store.SetAccessControlList(SalesCampaignFolder.CampaignRoot, ToAccessControlList(marketing.GetProperty("access")));
         var assets = Seed(typeof(ContentFolder), marketing.GetProperty("assetsFolder"), ContentReference.RootPage);
         foreach (var banner in marketing.GetProperty("banners").EnumerateArray())
         {

@@ -4,10 +4,10 @@
  * goes through the content repository. Writes follow one path: validate the request, load the
  * content, demand the access levels the save needs (every save publishes, so Publish is always one
  * of them), then save with Publish and SkipValidation and return the link without its version.
- * Campaign and promotion types are found by reflection over the loaded assemblies. A promotion
- * type's editable properties are flattened into underscore paths (Condition_RequiredQuantity), one
- * list per type, cached; the same list serves the property listing, the current values and the
- * path-based update, so every path that is listed can also be written.
+ * Campaign and promotion types are the host's content types of those models. A promotion type's
+ * editable properties are flattened into underscore paths (Condition_RequiredQuantity); the same
+ * list serves the property listing, the current values, the clone and the path-based update, so
+ * every path that is listed can also be written.
  */
 using Dalnonix.Commerce.Opal.Core.Model;
 using Dalnonix.Commerce.Opal.Core.Security;
@@ -20,7 +20,6 @@ using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
@@ -41,43 +40,33 @@ internal class DefaultPromotionService(
     ISiteUrlResolver siteUrlResolver) : IPromotionService
 {
     /// <summary>
-    /// How deep complex members are followed: Condition_RequiredQuantity is depth 1, and a member of
-    /// a complex member of Condition would be depth 2.
-    /// </summary>
-    private const int MaxNestingDepth = 2;
-
-    /// <summary>
     /// Content infrastructure the editor never sets: identity, hierarchy, versions, languages,
     /// routing and audit fields.
     /// </summary>
     private static readonly HashSet<string> InfrastructureProperties = new(StringComparer.Ordinal)
     {
-        "ContentLink", "ContentGuid", "ParentLink", "ContentTypeID", "Property", "IsReadOnly", "IsDeleted",
+        "ContentLink", "ContentGuid", "ParentLink", "ContentTypeID", "IsDeleted",
         "Created", "Changed", "CreatedBy", "ChangedBy", "Saved", "Status", "StartPublish", "StopPublish",
         "Language", "MasterLanguage", "ExistingLanguages", "RouteSegment",
     };
 
-    private static readonly Lazy<IReadOnlyList<Type>> CampaignTypes = new(() => FindContentTypes(typeof(SalesCampaign)));
-    private static readonly Lazy<IReadOnlyList<Type>> PromotionTypes = new(() => FindContentTypes(typeof(PromotionData)));
-    private static readonly ConcurrentDictionary<Type, IReadOnlyList<PropertyPath>> PropertyPaths = new();
+    public Task<IEnumerable<Type>> GetCampaignTypesAsync() =>
+        Task.FromResult(TypesOf<SalesCampaign>().Select(t => t.ModelType));
 
-    public Task<IEnumerable<Type>> GetCampaignTypesAsync() => Task.FromResult<IEnumerable<Type>>(CampaignTypes.Value);
-
-    public Task<IEnumerable<Type>> GetPromotionTypesAsync() => Task.FromResult<IEnumerable<Type>>(PromotionTypes.Value);
+    public Task<IEnumerable<Type>> GetPromotionTypesAsync() =>
+        Task.FromResult(TypesOf<PromotionData>().Select(t => t.ModelType));
 
     public Task<ContentReference> CreateCampaignAsync(ContentReference campaignRoot, CreateCampaignModel model)
     {
-        if (ContentReference.IsNullOrEmpty(campaignRoot))
-            throw new ArgumentException("The campaign folder must be given.", nameof(campaignRoot));
-        if (string.IsNullOrWhiteSpace(model?.Name))
+        if (string.IsNullOrWhiteSpace(model.Name))
             throw new ArgumentException("A campaign name is required.", nameof(model));
 
         var parent = LoadContent<IContent>(campaignRoot, "Campaign folder");
         EnsureAccess(parent, AccessLevel.Create, AccessLevel.Publish);
 
-        var campaign = CreateContent<SalesCampaign>(typeof(SalesCampaign), parent);
+        var campaign = CreateContent<SalesCampaign>(contentTypeRepository.Load(typeof(SalesCampaign).FullName), parent);
         campaign.Name = model.Name.Trim();
-        campaign.Description = model.Description ?? string.Empty;
+        campaign.Description = model.Description;
         campaign.ValidFrom = model.ValidFrom;
         campaign.ValidUntil = model.ValidUntil;
 
@@ -86,10 +75,10 @@ internal class DefaultPromotionService(
 
     public Task<ContentReference> CreatePromotionAsync(ContentReference campaignLink, CreatePromotionModel model)
     {
-        if (string.IsNullOrWhiteSpace(model?.Name))
+        if (string.IsNullOrWhiteSpace(model.Name))
             throw new ArgumentException("A promotion name is required.", nameof(model));
 
-        var promotionType = ResolveType(model.PromotionType, PromotionTypes.Value)
+        var promotionType = FindType<PromotionData>(model.PromotionType)
             ?? throw new ArgumentException(
                 $"Promotion type '{model.PromotionType}' is not known. Use promotion_types_list for the available types.",
                 nameof(model));
@@ -98,7 +87,7 @@ internal class DefaultPromotionService(
 
         var promotion = CreateContent<PromotionData>(promotionType, campaign);
         promotion.Name = model.Name.Trim();
-        promotion.Description = model.Description ?? string.Empty;
+        promotion.Description = model.Description;
 
         return Task.FromResult(Publish(promotion, AccessLevel.Create));
     }
@@ -106,12 +95,12 @@ internal class DefaultPromotionService(
     public Task<IEnumerable<PropertyInfo>> GetRequiredPropertiesAsync(string promotionType)
     {
         // The caller percent-encodes the name, and the type may be a campaign or a promotion type.
-        var name = string.IsNullOrWhiteSpace(promotionType) ? null : Uri.UnescapeDataString(promotionType);
-        var type = name is null ? null : ResolveType(name, [.. CampaignTypes.Value, .. PromotionTypes.Value]);
+        var name = Uri.UnescapeDataString(promotionType);
+        var type = (FindType<SalesCampaign>(name) ?? FindType<PromotionData>(name))?.ModelType;
         IEnumerable<PropertyInfo> required = type is null
             ? []
             : type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.IsDefined(typeof(RequiredAttribute), true))
+                .Where(p => p.IsDefined(typeof(RequiredAttribute)))
                 .ToList();
         return Task.FromResult(required);
     }
@@ -122,17 +111,14 @@ internal class DefaultPromotionService(
         EnsureAccess(source, AccessLevel.Read);
 
         // No campaign means the copy stays in the campaign the source belongs to.
-        var target = string.IsNullOrWhiteSpace(campaignId)
-            ? LoadCampaign(source.ParentLink)
-            : LoadCampaign(ParseLink(campaignId, "campaign"));
+        var target = LoadCampaign(string.IsNullOrWhiteSpace(campaignId) ? source.ParentLink : ParseLink(campaignId, "campaign"));
         EnsureAccess(target, AccessLevel.Create, AccessLevel.Publish);
 
-        // The copy takes every editable value of the source (name, state, conditions, rewards),
-        // lists copied rather than shared.
-        var copy = CreateContent<PromotionData>(source.GetType(), target);
+        // The copy takes every editable value of the source: name, state, conditions and rewards.
+        var copy = CreateContent<PromotionData>(contentTypeRepository.Load(source.GetType().FullName), target);
         foreach (var path in GetPropertyPaths(source.GetType()))
         {
-            path.Write(copy, CopyValue(path.Read(source)));
+            path.Write(copy, path.Read(source));
         }
 
         return Task.FromResult(Publish(copy, AccessLevel.Create));
@@ -147,10 +133,10 @@ internal class DefaultPromotionService(
         EnsureAccess(campaign, AccessLevel.Edit, AccessLevel.Publish);
 
         var writable = (SalesCampaign)campaign.CreateWritableClone();
-        if (!string.IsNullOrWhiteSpace(payload?.Name))
+        if (!string.IsNullOrWhiteSpace(payload.Name))
             writable.Name = payload.Name.Trim();
         // An omitted description arrives as "", which keeps the campaign's own.
-        if (!string.IsNullOrEmpty(payload?.Description))
+        if (!string.IsNullOrEmpty(payload.Description))
             writable.Description = payload.Description;
 
         return Task.FromResult(Publish(writable, AccessLevel.Edit));
@@ -167,13 +153,13 @@ internal class DefaultPromotionService(
         EnsureAccess(promotion, AccessLevel.Edit, AccessLevel.Publish);
 
         var writable = (PromotionData)promotion.CreateWritableClone();
-        if (!string.IsNullOrWhiteSpace(payload?.Name))
+        if (!string.IsNullOrWhiteSpace(payload.Name))
             writable.Name = payload.Name.Trim();
-        if (payload?.Description is not null)
+        if (payload.Description is not null)
             writable.Description = payload.Description;
-        if (payload?.IsActive is bool isActive)
+        if (payload.IsActive is bool isActive)
             writable.IsActive = isActive;
-        if (payload?.Priority is int priority)
+        if (payload.Priority is int priority)
             writable.Priority = priority;
 
         return Task.FromResult(Publish(writable, AccessLevel.Edit));
@@ -190,32 +176,21 @@ internal class DefaultPromotionService(
             return Task.FromResult<PromotionEditableInfo>(null);
         }
 
-        var type = promotion.GetType();
         return Task.FromResult(new PromotionEditableInfo
         {
-            Id = promotion.ContentLink.ToReferenceWithoutVersion().ToString(),
             Name = promotion.Name,
-            PromotionType = type.Name,
-            FullTypeName = type.FullName ?? type.Name,
-            CampaignId = promotion.ParentLink?.ToString(),
-            IsActive = promotion.IsActive,
-            Properties = [.. GetPropertyPaths(type).Select(p => new PromotionEditableProperty
+            PromotionType = promotion.GetType().Name,
+            Properties = [.. GetPropertyPaths(promotion.GetType()).Select(p => new PromotionEditableProperty
             {
                 Path = p.Info.Path,
                 TypeName = p.Info.TypeName,
-                DisplayName = p.Info.DisplayName,
-                IsRequired = p.Info.IsRequired,
-                IsCollection = p.Info.IsCollection,
-                CurrentValue = ToPlainValue(p.Read(promotion)),
+                CurrentValue = p.Read(promotion),
             })],
         });
     }
 
     public Task<ContentReference> UpdatePromotionDynamicAsync(ContentReference promotionLink, DynamicPromotionUpdateModel payload)
     {
-        if (payload?.Properties is not { Count: > 0 })
-            throw new ArgumentException("No properties were given to update.", nameof(payload));
-
         var promotion = LoadPromotion(promotionLink);
         EnsureAccess(promotion, AccessLevel.Edit, AccessLevel.Publish);
 
@@ -223,7 +198,7 @@ internal class DefaultPromotionService(
         var paths = GetPropertyPaths(promotion.GetType());
         var changes = payload.Properties.Select(entry =>
         {
-            var path = paths.FirstOrDefault(p => string.Equals(p.Info.Path, entry.Key?.Trim(), StringComparison.OrdinalIgnoreCase))
+            var path = paths.FirstOrDefault(p => string.Equals(p.Info.Path, entry.Key, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ArgumentException(
                     $"Unknown property path '{entry.Key}'. Valid paths: {string.Join(", ", paths.Select(p => p.Info.Path))}.");
             return (path, value: ConvertValue(entry.Value, path.Type, path.Info.Path));
@@ -247,8 +222,8 @@ internal class DefaultPromotionService(
             throw new ArgumentException("A promotion type name is required.", nameof(promotionType));
 
         // An unknown type has no properties; the caller reports that as not found.
-        var type = ResolveType(promotionType, PromotionTypes.Value);
-        IEnumerable<PromotionPropertyInfo> properties = type is null ? [] : GetPropertyPaths(type).Select(p => p.Info).ToList();
+        var type = FindType<PromotionData>(promotionType);
+        IEnumerable<PromotionPropertyInfo> properties = type is null ? [] : GetPropertyPaths(type.ModelType).Select(p => p.Info).ToList();
         return Task.FromResult(properties);
     }
 
@@ -270,7 +245,7 @@ internal class DefaultPromotionService(
     private PromotionData LoadPromotion(ContentReference link) => LoadContent<PromotionData>(link, "Promotion");
 
     private static ContentReference ParseLink(string id, string what) =>
-        ContentReference.TryParse(id?.Trim(), out var link)
+        ContentReference.TryParse(id, out var link)
             ? link
             : throw new ArgumentException($"'{id}' is not a valid {what} ID.");
 
@@ -282,13 +257,9 @@ internal class DefaultPromotionService(
         }
     }
 
-    private T CreateContent<T>(Type modelType, IContent parent)
-        where T : IContent
-    {
-        var contentType = contentTypeRepository.Load(modelType.FullName)
-            ?? throw new InvalidOperationException($"Content type '{modelType.FullName}' is not registered.");
-        return (T)contentFactory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parent });
-    }
+    private T CreateContent<T>(ContentType contentType, IContent parent)
+        where T : IContent =>
+        (T)contentFactory.CreateContent(contentType, new BuildingContext(contentType) { Parent = parent });
 
     /// <summary>
     /// Every campaign and promotion save publishes, so the caller needs Publish besides the level
@@ -300,78 +271,40 @@ internal class DefaultPromotionService(
             EPiServer.DataAccess.SaveAction.SkipValidation | EPiServer.DataAccess.SaveAction.Publish,
             access | AccessLevel.Publish).ToReferenceWithoutVersion();
 
+    private IEnumerable<ContentType> TypesOf<TModel>() =>
+        contentTypeRepository.List().Where(t => typeof(TModel).IsAssignableFrom(t.ModelType)).ToList();
+
     /// <summary>
-    /// Matches the full name first, then the short name, then the assembly-qualified name, all
-    /// ignoring case.
+    /// The content type of a TModel named by its short or full type name, ignoring case; null for
+    /// any other name.
     /// </summary>
-    private static Type ResolveType(string name, IReadOnlyList<Type> candidates)
-    {
-        var wanted = name?.Trim();
-        if (string.IsNullOrEmpty(wanted)) return null;
+    private ContentType FindType<TModel>(string name) =>
+        contentTypeRepository.Load(name) is { } type && typeof(TModel).IsAssignableFrom(type.ModelType) ? type : null;
 
-        return candidates.FirstOrDefault(t => string.Equals(t.FullName, wanted, StringComparison.OrdinalIgnoreCase))
-            ?? candidates.FirstOrDefault(t => string.Equals(t.Name, wanted, StringComparison.OrdinalIgnoreCase))
-            ?? candidates.FirstOrDefault(t => string.Equals(t.AssemblyQualifiedName, wanted, StringComparison.OrdinalIgnoreCase));
-    }
-
-    private static IReadOnlyList<Type> FindContentTypes(Type baseType)
-    {
-        return AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(LoadableTypes)
-            .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition && baseType.IsAssignableFrom(t)
-                && !t.Name.EndsWith("Proxy", StringComparison.Ordinal))
-            .Distinct()
-            .OrderBy(t => t.FullName, StringComparer.Ordinal)
-            .ToList();
-    }
-
-    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
-    {
-        try
-        {
-            return assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException ex)
-        {
-            return ex.Types.Where(t => t is not null);
-        }
-    }
-
-    private static IReadOnlyList<PropertyPath> GetPropertyPaths(Type type) =>
-        PropertyPaths.GetOrAdd(type, t => [.. Flatten(t, [], 0)]);
+    private static List<PropertyPath> GetPropertyPaths(Type type) => [.. Flatten(type, [])];
 
     /// <summary>
     /// Lists the properties an editor can set, following complex members into underscore paths.
     /// A complex member contributes its own members, not itself.
     /// </summary>
-    private static IEnumerable<PropertyPath> Flatten(Type type, PropertyInfo[] parents, int depth)
+    private static IEnumerable<PropertyPath> Flatten(Type type, PropertyInfo[] parents)
     {
         foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                     .Where(IsEditable)
+                     .Where(p => p.SetMethod is { IsPublic: true } && !InfrastructureProperties.Contains(p.Name))
                      .OrderBy(p => p.GetCustomAttribute<DisplayAttribute>()?.GetOrder() ?? int.MaxValue))
         {
             PropertyInfo[] chain = [.. parents, property];
             if (IsComplex(property.PropertyType))
             {
-                if (depth < MaxNestingDepth)
-                {
-                    foreach (var nested in Flatten(property.PropertyType, chain, depth + 1))
-                        yield return nested;
-                }
-
-                continue;
+                foreach (var nested in Flatten(property.PropertyType, chain))
+                    yield return nested;
             }
-
-            yield return new PropertyPath(chain, Describe(chain));
+            else
+            {
+                yield return new PropertyPath(chain, Describe(chain));
+            }
         }
     }
-
-    private static bool IsEditable(PropertyInfo property) =>
-        property.CanRead && property.SetMethod is { IsPublic: true }
-        && property.GetIndexParameters().Length == 0
-        && !InfrastructureProperties.Contains(property.Name)
-        && property.GetCustomAttribute<ScaffoldColumnAttribute>()?.Scaffold != false
-        && property.GetCustomAttribute<EditableAttribute>()?.AllowEdit != false;
 
     private static bool IsComplex(Type type) =>
         type.IsClass && type != typeof(string) && type != typeof(ContentReference)
@@ -384,8 +317,7 @@ internal class DefaultPromotionService(
         var property = chain[^1];
         var display = property.GetCustomAttribute<DisplayAttribute>();
         var range = property.GetCustomAttribute<RangeAttribute>();
-        var attributes = property.GetCustomAttributes(true)
-            .Where(a => a.GetType().Namespace != "System.Runtime.CompilerServices")
+        var attributes = property.GetCustomAttributes()
             .Select(a => a.GetType().Name is var n && n.EndsWith("Attribute", StringComparison.Ordinal) ? n[..^"Attribute".Length] : n)
             .ToList();
 
@@ -400,13 +332,12 @@ internal class DefaultPromotionService(
             GroupName = display?.GetGroupName(),
             Order = display?.GetOrder(),
             Prompt = display?.GetPrompt(),
-            IsRequired = property.IsDefined(typeof(RequiredAttribute), true),
+            IsRequired = property.IsDefined(typeof(RequiredAttribute)),
             IsCollection = IsCollection(property.PropertyType),
             IsNestedType = chain.Length > 1,
             MinValue = range?.Minimum,
             MaxValue = range?.Maximum,
-            MaxLength = property.GetCustomAttribute<StringLengthAttribute>()?.MaximumLength
-                ?? property.GetCustomAttribute<MaxLengthAttribute>()?.Length,
+            MaxLength = property.GetCustomAttribute<StringLengthAttribute>()?.MaximumLength,
             DefaultValue = property.GetCustomAttribute<DefaultValueAttribute>()?.Value,
             UIHint = property.GetCustomAttribute<UIHintAttribute>()?.UIHint,
             Attributes = attributes,
@@ -414,7 +345,7 @@ internal class DefaultPromotionService(
     }
 
     /// <summary>
-    /// Int32, IList&lt;ContentReference&gt; or DateTime? for short names; full names spell out
+    /// Int32, IList&lt;ContentReference&gt; or Int32? for short names; full names spell out
     /// every namespace, generic arguments included.
     /// </summary>
     private static string FriendlyName(Type type, bool full)
@@ -448,41 +379,23 @@ internal class DefaultPromotionService(
     {
         JsonValueKind.String => json.GetString(),
         JsonValueKind.Number => json.TryGetInt64(out var l) ? l : json.GetDecimal(),
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
+        JsonValueKind.True or JsonValueKind.False => json.GetBoolean(),
         JsonValueKind.Array => json.EnumerateArray().Select(FromJson).ToList(),
-        JsonValueKind.Null or JsonValueKind.Undefined => null,
+        JsonValueKind.Null => null,
         _ => throw new FormatException("Objects are not accepted as property values."),
     };
 
+    /// <summary>
+    /// Null fits a nullable or reference type; a list takes a JSON array, item by item.
+    /// </summary>
     private static object ConvertValue(object value, Type targetType)
     {
-        var underlying = Nullable.GetUnderlyingType(targetType);
-        if (value is null)
+        var type = Nullable.GetUnderlyingType(targetType) ?? targetType;
+        if (value is null && (type != targetType || !type.IsValueType)) return null;
+        if (type == typeof(ContentReference)) return new ContentReference(value.ToString());
+        if (value is IList items && IsCollection(type))
         {
-            return !targetType.IsValueType || underlying is not null
-                ? null
-                : throw new FormatException("A value is required.");
-        }
-
-        var type = underlying ?? targetType;
-        if (type == typeof(string)) return value.ToString();
-        if (type == typeof(ContentReference)) return ToReference(value);
-        if (type.IsEnum)
-        {
-            return value is string text
-                ? Enum.Parse(type, text, ignoreCase: true)
-                : Enum.ToObject(type, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-        }
-        if (type == typeof(Guid)) return Guid.Parse(value.ToString()!);
-        if (type == typeof(DateTime))
-            return value is DateTime date ? date : DateTime.Parse(value.ToString()!, CultureInfo.InvariantCulture);
-        if (type.IsGenericType && type.GetGenericArguments() is [var itemType] && IsCollection(type))
-        {
-            // A list arrives as a JSON array or as one comma-separated text.
-            var items = value is IEnumerable list and not string
-                ? list.Cast<object>()
-                : value.ToString()!.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var itemType = type.GetGenericArguments()[0];
             var result = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType))!;
             foreach (var item in items)
                 result.Add(ConvertValue(item, itemType));
@@ -491,29 +404,6 @@ internal class DefaultPromotionService(
 
         return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
-
-    private static ContentReference ToReference(object value) =>
-        ContentReference.TryParse(value.ToString(), out var link)
-            ? link
-            : throw new FormatException($"'{value}' is not a content ID.");
-
-    /// <summary>
-    /// A value as the caller can read it back: content links become their ID text.
-    /// </summary>
-    private static object ToPlainValue(object value) => value switch
-    {
-        ContentReference link => link.ToString(),
-        IEnumerable<ContentReference> links => links.Select(l => l.ToString()).ToList(),
-        _ => value,
-    };
-
-    /// <summary>
-    /// Copies a leaf value so that source and copy never share one list.
-    /// </summary>
-    private static object CopyValue(object value) =>
-        value is IList list && value.GetType().IsGenericType
-            ? Activator.CreateInstance(value.GetType(), list)
-            : value;
 
     /// <summary>
     /// One editable property reached from the promotion through a chain of members.

@@ -1,12 +1,11 @@
 /*
  * Stand-in for the host's marketing model (EPiServer.Commerce.Marketing): sales campaigns and the folder
- * they are stored under, promotions with their entry, order and shipping kinds, the parts a promotion is
- * built from (coupon, schedule, redemption limits, conditions and rewards), the concrete promotion types,
- * and the sales statistics kept per promotion. Campaigns and promotions are content in the host's one
- * content store; the data annotations on them are what the host's editor shows and validates.
+ * they are stored under, promotions, the parts a promotion is built from (coupon, schedule, redemption
+ * limits, conditions and rewards), the concrete promotion types, and the sales statistics kept per
+ * promotion. Campaigns and promotions are content in the host's one content store. The data annotations
+ * on a promotion are what the host's editor shows and validates; a campaign's only say what it requires.
  */
 using System.ComponentModel.DataAnnotations;
-using System.Text.Json.Serialization;
 using EPiServer.Core;
 
 namespace EPiServer.Commerce.Marketing
@@ -21,48 +20,28 @@ namespace EPiServer.Commerce.Marketing
     public class SalesCampaign : BasicContent
     {
         [Required]
-        [Display(Name = "Campaign name", GroupName = "Information", Order = 10)]
         public override string Name { get; set; } = "";
 
-        [StringLength(100)]
-        [Display(GroupName = "Information", Order = 20)]
         public virtual string Code { get; set; } = "";
 
-        [Display(GroupName = "Information", Order = 30)]
         public virtual string Description { get; set; } = "";
 
-        [Display(Name = "Active", GroupName = "Scheduling", Order = 40)]
         public virtual bool IsActive { get; set; }
 
         [Required]
-        [Display(Name = "Valid from", GroupName = "Scheduling", Order = 50)]
         public virtual DateTime ValidFrom { get; set; }
 
         [Required]
-        [Display(Name = "Valid until", GroupName = "Scheduling", Order = 60)]
         public virtual DateTime ValidUntil { get; set; }
 
-        [Display(Name = "Markets", GroupName = "Targeting", Order = 70)]
         public virtual IList<string> TargetMarkets { get; set; } = [];
 
-        [Display(Name = "Visitor groups", GroupName = "Targeting", Order = 80)]
         public virtual IList<Guid> VisitorGroups { get; set; } = [];
 
-        [Range(typeof(decimal), "0", "1000000000")]
-        [Display(Name = "Revenue goal", GroupName = "Information", Order = 90)]
         public virtual decimal RevenueGoal { get; set; }
-
-        public override object CreateWritableClone()
-        {
-            var clone = (SalesCampaign)base.CreateWritableClone();
-            clone.TargetMarkets = [.. TargetMarkets];
-            clone.VisitorGroups = [.. VisitorGroups];
-            return clone;
-        }
     }
 
     /// <summary>What a promotion's reward is: a share of the price, an amount off, or free items.</summary>
-    [JsonConverter(typeof(JsonStringEnumConverter))]
     public enum DiscountType
     {
         PercentageDiscount,
@@ -111,24 +90,21 @@ namespace EPiServer.Commerce.Marketing
         [Display(GroupName = "Information", Order = 100)]
         public virtual ContentReference Banner { get; set; } = ContentReference.EmptyReference;
 
-        /// <summary>Follows the reward: a monetary discount says percentage or amount.</summary>
-        public virtual DiscountType DiscountType =>
-            this is IMonetaryDiscountPromotion { Discount: { } discount } ? discount.DiscountType : DiscountType.PercentageDiscount;
+        /// <summary>Follows the reward.</summary>
+        public abstract DiscountType DiscountType { get; }
 
-        /// <summary>The clone owns its parts and lists, so changing it leaves the stored promotion alone.</summary>
+        /// <summary>
+        /// The clone owns its parts, so changing a part's value leaves the stored promotion alone; lists are
+        /// only ever replaced, never changed in place.
+        /// </summary>
         public override object CreateWritableClone()
         {
             var clone = (PromotionData)base.CreateWritableClone();
             foreach (var property in GetType().GetProperties().Where(p => p.CanWrite))
             {
-                switch (property.GetValue(clone))
+                if (property.GetValue(clone) is PromotionPart part)
                 {
-                    case PromotionPart part:
-                        property.SetValue(clone, part.Copy());
-                        break;
-                    case List<ContentReference> links:
-                        property.SetValue(clone, new List<ContentReference>(links));
-                        break;
+                    property.SetValue(clone, part.Copy());
                 }
             }
 
@@ -136,31 +112,10 @@ namespace EPiServer.Commerce.Marketing
         }
     }
 
-    /// <summary>A promotion whose reward is a monetary discount.</summary>
-    public interface IMonetaryDiscountPromotion
-    {
-        MonetaryReward Discount { get; }
-    }
-
-    /// <summary>A promotion on catalog entries in the cart.</summary>
-    public abstract class EntryPromotion : PromotionData
-    {
-    }
-
-    /// <summary>A promotion on the order total.</summary>
-    public abstract class OrderPromotion : PromotionData
-    {
-    }
-
-    /// <summary>A promotion on shipping costs.</summary>
-    public abstract class ShippingPromotion : PromotionData
-    {
-    }
-
     /// <summary>A group of values a promotion is built from; copied with the promotion.</summary>
     public abstract class PromotionPart
     {
-        public virtual PromotionPart Copy() => (PromotionPart)MemberwiseClone();
+        public PromotionPart Copy() => (PromotionPart)MemberwiseClone();
     }
 
     public class CouponData : PromotionPart
@@ -184,10 +139,6 @@ namespace EPiServer.Commerce.Marketing
         [Range(1, int.MaxValue)]
         [Display(Name = "Per customer")]
         public int? PerCustomer { get; set; }
-
-        [Range(1, int.MaxValue)]
-        [Display(Name = "In total")]
-        public int? PerPromotion { get; set; }
     }
 
     /// <summary>The condition "buy this many of these items".</summary>
@@ -203,8 +154,6 @@ namespace EPiServer.Commerce.Marketing
         [System.ComponentModel.DefaultValue(1)]
         [Display(Name = "Required quantity")]
         public int RequiredQuantity { get; set; } = 1;
-
-        public override PromotionPart Copy() => new PurchaseQuantity { Items = [.. Items], RequiredQuantity = RequiredQuantity };
     }
 
     /// <summary>The condition "spend at least this much".</summary>
@@ -246,15 +195,13 @@ namespace EPiServer.Commerce.Marketing
         [Range(1, 100)]
         [Display(Name = "Quantity")]
         public int Quantity { get; set; } = 1;
-
-        public override PromotionPart Copy() => new FreeItemReward { Items = [.. Items], Quantity = Quantity };
     }
 }
 
 namespace EPiServer.Commerce.Marketing.Promotions
 {
     /// <summary>Buy a quantity of items and get other items free.</summary>
-    public class BuyQuantityGetFreeItems : EntryPromotion
+    public class BuyQuantityGetFreeItems : PromotionData
     {
         [Required]
         public virtual PurchaseQuantity Condition { get; set; } = new();
@@ -266,45 +213,51 @@ namespace EPiServer.Commerce.Marketing.Promotions
     }
 
     /// <summary>Buy a quantity from a category and get a discount on those items.</summary>
-    public class BuyFromCategoryGetItemDiscount : EntryPromotion, IMonetaryDiscountPromotion
+    public class BuyFromCategoryGetItemDiscount : PromotionData
     {
         [Required]
         public virtual PurchaseQuantity Condition { get; set; } = new();
 
         [Required]
         public virtual MonetaryReward Discount { get; set; } = new();
+
+        public override DiscountType DiscountType => Discount.DiscountType;
     }
 
     /// <summary>Spend an amount on the order and get a discount on the order.</summary>
-    public class SpendAmountGetPercentageDiscount : OrderPromotion, IMonetaryDiscountPromotion
+    public class SpendAmountGetPercentageDiscount : PromotionData
     {
         [Required]
         public virtual SpendAmount Condition { get; set; } = new();
 
         [Required]
         public virtual MonetaryReward Discount { get; set; } = new();
+
+        public override DiscountType DiscountType => Discount.DiscountType;
     }
 
     /// <summary>Spend an amount on the order and get a discount on shipping.</summary>
-    public class SpendAmountGetShippingDiscount : ShippingPromotion, IMonetaryDiscountPromotion
+    public class SpendAmountGetShippingDiscount : PromotionData
     {
         [Required]
         public virtual SpendAmount Condition { get; set; } = new();
 
         [Required]
         public virtual MonetaryReward Discount { get; set; } = new();
+
+        public override DiscountType DiscountType => Discount.DiscountType;
     }
 }
 
 namespace EPiServer.Commerce.Marketing.Internal
 {
     /// <summary>How many orders used a promotion.</summary>
-    public sealed record MarketingStatistic(ContentReference PromotionLink, long Value);
+    public sealed record MarketingStatistic(long Value);
 
     /// <summary>The orders placed with each promotion, keyed by promotion id; a promotion never used counts 0.</summary>
     public class MarketingStatisticRepository(IReadOnlyDictionary<int, long> ordersPlaced)
     {
         public virtual MarketingStatistic GetStatistic(ContentReference promotionLink) =>
-            new(promotionLink, ordersPlaced.GetValueOrDefault(promotionLink?.ID ?? 0));
+            new(ordersPlaced.GetValueOrDefault(promotionLink.ID));
     }
 }
