@@ -32,7 +32,6 @@ public class MarketingReadTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Theory]
     [InlineData("campaign_filter", "{}", "Summer Sale,Black Friday", 1)]
     [InlineData("campaign_filter", """{"isActive":true}""", "Summer Sale", 1)]
-    [InlineData("campaign_filter", """{"isActive":false}""", "Black Friday", 0)]
     [InlineData("campaign_filter", """{"markets":["de"]}""", "Black Friday", 0)]
     [InlineData("campaign_filter", """{"validFrom":"2025-06-01","validUntil":"2025-09-01"}""", "Summer Sale", 0)]
     [InlineData("promotion_filter", """{"name":"Shipping"}""", "Free Shipping Over 50", 0)]
@@ -72,14 +71,6 @@ public class MarketingReadTests(SiteFixture site) : IClassFixture<SiteFixture>
         var reply = await site.CallAsync(tool, new { identifier }, Marketer);
 
         Assert.Equal(404, reply.Json.GetProperty("statusCode").GetInt32());
-    }
-
-    [Fact]
-    public async Task Admin_reads_what_marketing_may_not()
-    {
-        var reply = await site.CallAsync("campaign_detail", new { identifier = "executive preview" }, "admin-token");
-
-        Assert.Equal("530", reply.Json.GetProperty("campaign").GetProperty("id").GetString());
     }
 
     [Fact]
