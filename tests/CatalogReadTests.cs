@@ -27,6 +27,7 @@ public class CatalogReadTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         Assert.Equal(("Classic Oxford Shirt", "Northwind"), (byCode.GetProperty("name").GetString(), byCode.GetProperty("additionalProperties").GetProperty("Brand").GetString()));
         Assert.Equal("Klassisk oxfordskjorta", byLink.GetProperty("name").GetString());
+        Assert.False(byCode.TryGetProperty("saved", out _));
         Assert.Equal(link, Detail(byName).GetProperty("contentLink").GetString());
         Assert.Equal(1, byName.Json.GetProperty("matchCount").GetInt32());
     }

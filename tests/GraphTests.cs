@@ -43,7 +43,7 @@ public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
             { _Content(where: { _fulltext: { match: "leather derby" } }) {
                 total(all: true)
                 facets { ContentType(filters: ["ProductContent"]) { name count } }
-                items { Name _fulltext ContentLink { Id ProviderName } } } }
+                items { Name _fulltext ContentLink { Id ProviderName } } item { Name } } }
             """;
 
         var reply = await site.CallAsync(tool, new Dictionary<string, string> { [parameter] = query }, "catalog-token");
@@ -55,6 +55,7 @@ public class GraphTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal("Leather Derby Shoe", item.GetProperty("Name").GetString());
         Assert.Equal("Leather Derby Shoe", item.GetProperty("_fulltext")[0].GetString());
         Assert.Equal("CatalogContent", item.GetProperty("ContentLink").GetProperty("ProviderName").GetString());
+        Assert.Equal("Leather Derby Shoe", found.GetProperty("item").GetProperty("Name").GetString());
         // The facet counts both matches; its filter kept only the product in total and items.
         var facet = found.GetProperty("facets").GetProperty("ContentType").EnumerateArray()
             .ToDictionary(f => f.GetProperty("name").GetString()!, f => f.GetProperty("count").GetInt32());

@@ -82,7 +82,7 @@ public class MarketingReadTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal("511", promotion.GetProperty("id").GetString());
         Assert.Equal("BuyQuantityGetFreeItems", promotion.GetProperty("promotionType").GetString());
         Assert.Equal("510", promotion.GetProperty("campaignId").GetString());
-        Assert.EndsWith("/globalassets/summer-banner.jpg/", promotion.GetProperty("banner").GetString());
+        Assert.EndsWith("/globalassets/summer-banner.jpg", promotion.GetProperty("banner").GetString());
         Assert.StartsWith("http", promotion.GetProperty("banner").GetString());
         Assert.Contains("Condition_RequiredQuantity", Names(promotion.GetProperty("properties"), "path"));
 
@@ -238,6 +238,35 @@ public class MarketingChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal(50m, CurrentValue(editable, "Condition_Amount").GetDecimal());
     }
 
+    [Theory]
+    [InlineData("511", false, null)]
+    [InlineData("512", true, "2025-07-01T00:00:00")]
+    public async Task Promotion_clone_carries_a_schedule_and_limits_only_where_the_source_has_them(string promotionId, bool has, string? validFrom)
+    {
+        var cloned = await site.ConfirmAsync(await site.CallAsync("promotion_clone", new { promotionId }, Marketer), Marketer);
+
+        var copy = (await site.CallAsync("promotion_detail", new { identifier = LinkedId(cloned) }, Marketer)).Json.GetProperty("promotion");
+        Assert.Equal(has, copy.GetProperty("isScheduled").GetBoolean());
+        Assert.Equal(has, copy.GetProperty("hasRedemptionLimits").GetBoolean());
+        Assert.Equal(validFrom, copy.GetProperty("validFrom").GetString());
+    }
+
+    [Fact]
+    public async Task Names_find_the_callers_own_item_before_an_unreadable_one_of_that_name()
+    {
+        var campaignId = await CreateCampaignAsync("Executive Preview");
+        var campaign = await site.CallAsync("campaign_detail", new { identifier = "Executive Preview" }, Marketer);
+        Assert.Equal(campaignId, campaign.Json.GetProperty("campaign").GetProperty("id").GetString());
+
+        var card = await site.CallAsync("promotion_create",
+            new { name = "Staff Pick Discount", campaign = "Executive Preview", promotionType = "SpendAmountGetShippingDiscount" }, Marketer);
+        var created = await site.ConfirmAsync(card, Marketer);
+
+        var promotion = (await site.CallAsync("promotion_detail", new { identifier = "Staff Pick Discount" }, Marketer)).Json.GetProperty("promotion");
+        Assert.Equal(LinkedId(created), promotion.GetProperty("id").GetString());
+        Assert.Equal(campaignId, promotion.GetProperty("campaignId").GetString());
+    }
+
     [Fact]
     public async Task Promotion_update_changes_name_state_and_priority()
     {
@@ -282,11 +311,13 @@ public class MarketingChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Theory]
     [InlineData("511", "Condition_NoSuchThing", 400)]
     [InlineData("511", "Condition_RequiredQuantity", 400)]
+    [InlineData("abc", "Priority", 400)]
     [InlineData("521", "Priority", 403)]
-    public async Task Promotion_dynamic_update_refuses_bad_paths_values_and_callers_without_rights(string id, string path, int status)
+    public async Task Confirm_dynamic_update_refuses_bad_ids_paths_values_and_callers_without_rights(string id, string path, int status)
     {
         object value = path == "Priority" ? 1 : "many";
-        var reply = await site.CallAsync("promotion_dynamic_update", new { id, properties = new Dictionary<string, object> { [path] = value } }, Marketer);
+        var reply = await site.PostAsync("/tools/promotion_dynamic_update/callbacks/ConfirmDynamicUpdate",
+            new { id, properties = new Dictionary<string, object> { [path] = value } }, Marketer);
 
         Assert.Equal(status, reply.Json.GetProperty("statusCode").GetInt32());
     }

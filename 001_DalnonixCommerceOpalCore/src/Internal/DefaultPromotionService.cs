@@ -115,8 +115,9 @@ internal class DefaultPromotionService(
         EnsureAccess(target, AccessLevel.Create, AccessLevel.Publish);
 
         // The copy takes every editable value of the source: name, state, conditions and rewards.
+        // A part the source lacks (no schedule, no redemption limits) stays absent on the copy.
         var copy = CreateContent<PromotionData>(contentTypeRepository.Load(source.GetType().FullName), target);
-        foreach (var path in GetPropertyPaths(source.GetType()))
+        foreach (var path in GetPropertyPaths(source.GetType()).Where(p => p.Reaches(source)))
         {
             path.Write(copy, path.Read(source));
         }
@@ -125,7 +126,7 @@ internal class DefaultPromotionService(
     }
 
     public Task<SalesCampaign> GetCampaignAsync(string name) =>
-        Task.FromResult(GetCampaigns().FirstOrDefault(c => NameMatches(c, name)));
+        Task.FromResult(FirstReadable(GetCampaigns().Where(c => NameMatches(c, name))));
 
     public Task<ContentReference> UpdateCampaignAsync(ContentReference campaignLink, UpdateCampaignModel payload)
     {
@@ -143,9 +144,9 @@ internal class DefaultPromotionService(
     }
 
     public Task<PromotionData> GetPromotionDataAsync(string name) =>
-        Task.FromResult(GetCampaigns()
+        Task.FromResult(FirstReadable(GetCampaigns()
             .SelectMany(c => contentRepository.GetChildren<PromotionData>(c.ContentLink))
-            .FirstOrDefault(p => NameMatches(p, name)));
+            .Where(p => NameMatches(p, name))));
 
     public Task<ContentReference> UpdatePromotionAsync(ContentReference promotionLink, UpdatePromotionModel payload)
     {
@@ -228,6 +229,17 @@ internal class DefaultPromotionService(
     }
 
     private IEnumerable<SalesCampaign> GetCampaigns() => contentRepository.GetChildren<SalesCampaign>(SalesCampaignFolder.CampaignRoot);
+
+    /// <summary>
+    /// Of several items with one name, the first the caller may read; else the first, which the
+    /// caller reports as not available.
+    /// </summary>
+    private T FirstReadable<T>(IEnumerable<T> matches)
+        where T : IContent
+    {
+        var list = matches.ToList();
+        return list.FirstOrDefault(c => accessEvaluator.HasAccess(c, AccessLevel.Read)) ?? list.FirstOrDefault();
+    }
 
     private static bool NameMatches(IContent content, string name) =>
         string.Equals(content.Name?.Trim(), name?.Trim(), StringComparison.OrdinalIgnoreCase);
@@ -422,6 +434,12 @@ internal class DefaultPromotionService(
 
             return target;
         }
+
+        /// <summary>
+        /// Whether every object on the way to the last member is present on the target.
+        /// </summary>
+        public bool Reaches(object target) =>
+            Chain[..^1].All(property => (target = property.GetValue(target)) is not null);
 
         /// <summary>
         /// A missing intermediate object is created with its parameterless constructor.

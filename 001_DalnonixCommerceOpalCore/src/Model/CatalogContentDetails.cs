@@ -29,7 +29,6 @@ public abstract class CatalogContentDetailsBase
     public string CreatedBy { get; set; }
     public DateTime Changed { get; set; }
     public string ChangedBy { get; set; }
-    public DateTime Saved { get; set; }
     public string ContentTypeName { get; set; }
     public Dictionary<string, object> AdditionalProperties { get; set; }
     public CommerceAccessRights AccessRights { get; set; }
@@ -48,6 +47,7 @@ public class CatalogDetails : CatalogContentDetailsBase
     public List<string> Sites { get; set; }
     public string RouteSegment { get; set; }
     public int ChildrenCount { get; set; }
+    public DateTime Saved { get; set; }
 }
 
 public class NodeDetails : CatalogContentDetailsBase
@@ -59,6 +59,7 @@ public class NodeDetails : CatalogContentDetailsBase
     public string RouteSegment { get; set; }
     public string ParentCatalogName { get; set; }
     public int ChildEntriesCount { get; set; }
+    public DateTime Saved { get; set; }
 }
 
 public class EntryDetails : CatalogContentDetailsBase

@@ -3,7 +3,7 @@
  * of the catalog content (GraphIndex). Two root fields search the index: Content, whose items are the
  * IContent interface (CatalogContent, NodeContent, ProductContent, VariationContent, ...), and _Content,
  * whose items are flat and carry the _fulltext text that matched. Both take (where, limit) and answer
- * with total, items and facets. Introspection comes with the engine.
+ * with total, items, item (the first match) and facets. Introspection comes with the engine.
  */
 using GraphQL;
 using GraphQL.Conversion;
@@ -128,6 +128,7 @@ internal sealed class GraphSchema : Schema
             .Argument<BooleanGraphType>("all")
             .Resolve(c => c.GetArgument<bool>("all") ? c.Source.Total : Math.Min(c.Source.Total, TotalCap));
         output.Field("items", new ListGraphType(item)).Resolve(c => c.Source.Items);
+        output.Field("item", item).Description("The first matching item, or null.").Resolve(c => c.Source.Items.FirstOrDefault());
         output.Field("facets", facets).Resolve(c => c.Source);
         return output;
     }

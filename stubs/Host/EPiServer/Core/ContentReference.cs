@@ -35,12 +35,12 @@ public class ContentReference : IEquatable<ContentReference>
         ProviderName = string.IsNullOrEmpty(providerName) ? null : providerName;
     }
 
-    /// <summary>Parses the string form; a string that does not parse throws, as the host does.</summary>
+    /// <summary>Parses the string form; a string that does not parse throws an ArgumentException.</summary>
     public ContentReference(string complexReference)
     {
         if (!TryParseParts(complexReference, out var id, out var workId, out var provider))
         {
-            throw new FormatException($"'{complexReference}' is not a valid content reference.");
+            throw new ArgumentException($"'{complexReference}' is not a valid content reference.");
         }
 
         (ID, WorkID, ProviderName) = (id, workId, provider);

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the host's URL resolver (EPiServer.Web.Routing.UrlResolver): the public URL of a content
- * item, made of the route segments of its ancestors and itself ("/fashion/shirts/classic-oxford/").
+ * item, made of the route segments of its ancestors and itself ("/fashion/shirts/classic-oxford/"); a
+ * media file's URL ends with its file name ("/globalassets/summer-banner.jpg").
  */
 using EPiServer.Core;
 
@@ -20,6 +21,7 @@ public class HierarchicalUrlResolver(IContentLoader contentLoader) : UrlResolver
         var segments = contentLoader.GetAncestors(contentLink).Reverse().Append(content)
             .Select(c => (c as IRoutable)?.RouteSegment)
             .Where(s => !string.IsNullOrEmpty(s));
-        return "/" + string.Concat(segments.Select(s => s + "/"));
+        var path = "/" + string.Concat(segments.Select(s => s + "/"));
+        return content is ImageData ? path.TrimEnd('/') : path;
     }
 }
