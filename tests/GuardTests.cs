@@ -42,6 +42,6 @@ public class GuardTests
         }
 
         var http = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Bearer")) };
-        return new OpalToolContext { HttpContext = http, ToolName = "test" };
+        return new OpalToolContext { HttpContext = http };
     }
 }

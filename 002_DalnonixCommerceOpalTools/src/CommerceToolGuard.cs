@@ -5,7 +5,6 @@
  * without a role of the scope (or an admin role) with 403. On success the caller also becomes the
  * host's current principal, so per-item access checks judge the same user.
  */
-using System.Collections.Concurrent;
 using System.Reflection;
 using System.Security.Claims;
 using Dalnonix.Commerce.Opal.Core.Security;
@@ -52,8 +51,6 @@ internal sealed class CommerceToolGuard
 {
     private static readonly ILogger _logger = LogManager.GetLogger(typeof(CommerceToolGuard));
 
-    private readonly ConcurrentDictionary<Type, (CommerceToolDeclarationKind Kind, CommerceToolScope Scope)> _declarations = new();
-
     public Task<CommerceToolAuthorization> AuthorizeAsync<TTool>(OpalToolContext context)
     {
         var principal = context.User;
@@ -62,7 +59,7 @@ internal sealed class CommerceToolGuard
             return Refuse(principal, StatusCodes.Status401Unauthorized, "Unauthorized", "Sign in to use this tool.");
         }
 
-        var (kind, scope) = _declarations.GetOrAdd(typeof(TTool), Declare);
+        var (kind, scope) = Declare(typeof(TTool));
         if (kind == CommerceToolDeclarationKind.Undeclared)
         {
             _logger.Error($"Tool '{typeof(TTool).Name}' declares no commerce permission, or both kinds; refused.");

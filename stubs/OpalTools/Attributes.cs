@@ -23,10 +23,10 @@ public sealed class OpalAuthorizationAttribute : Attribute
         Required = isRequired;
     }
 
+    /// <summary>Takes the flag named "required"; the scopes are not read.</summary>
     public OpalAuthorizationAttribute(string provider, string scopeBundle, bool required, params string[] scopes)
         : this(provider, scopeBundle, required)
     {
-        Scopes = scopes;
     }
 
     public string Provider { get; }
@@ -34,8 +34,6 @@ public sealed class OpalAuthorizationAttribute : Attribute
     public string ScopeBundle { get; }
 
     public bool Required { get; }
-
-    public string[] Scopes { get; } = [];
 
     public bool AuthorizeAll { get; set; }
 }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the tool SDK's call contexts (Dalnonix.Opal.Tools): who calls, over which request, and
- * the request's cancellation. A callback's context is a tool context that also names the callback.
+ * the request's cancellation. A callback's context is a tool context of its own type.
  */
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
@@ -11,8 +11,6 @@ public class OpalToolContext
 {
     public required HttpContext HttpContext { get; init; }
 
-    public required string ToolName { get; init; }
-
     public ClaimsPrincipal User => HttpContext.User;
 
     public CancellationToken CancellationToken => HttpContext.RequestAborted;
@@ -20,5 +18,4 @@ public class OpalToolContext
 
 public class OpalCallbackContext : OpalToolContext
 {
-    public required string CallbackName { get; init; }
 }

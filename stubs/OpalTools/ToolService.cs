@@ -73,11 +73,11 @@ public static class OpalToolServiceExtensions
             Results.Json(new { functions = tools.Select(Describe) }, Json));
         app.MapPost("/tools/{name}", (string name, HttpContext http, IEnumerable<OpalToolDescriptor> tools) =>
             Find(tools, name) is { } tool
-                ? RunAsync(http, tool, tool.Method, new OpalToolContext { HttpContext = http, ToolName = tool.Name })
+                ? RunAsync(http, tool, tool.Method, new OpalToolContext { HttpContext = http })
                 : Task.FromResult(Results.Problem($"No tool named '{name}'.", statusCode: 404)));
         app.MapPost("/tools/{name}/callbacks/{method}", (string name, string method, HttpContext http, IEnumerable<OpalToolDescriptor> tools) =>
             Find(tools, name) is { } tool && tool.Callbacks.TryGetValue(method, out var callback)
-                ? RunAsync(http, tool, callback, new OpalCallbackContext { HttpContext = http, ToolName = tool.Name, CallbackName = callback.Name })
+                ? RunAsync(http, tool, callback, new OpalCallbackContext { HttpContext = http })
                 : Task.FromResult(Results.Problem($"No callback '{method}' on tool '{name}'.", statusCode: 404)));
         return app;
     }

@@ -68,7 +68,7 @@ internal static class CatalogStandIn
                 Name = seed.Name, ParentLink = root, Language = language, RouteSegment = seed.RouteSegment,
                 DefaultCurrency = seed.DefaultCurrency, DefaultLanguage = seed.DefaultLanguage, CatalogLanguages = seed.Languages,
                 IsPrimary = seed.IsPrimary, Owner = seed.Owner, WeightBase = seed.WeightBase, LengthBase = seed.LengthBase,
-                Sites = seed.Sites, StartPublish = DefaultStart, ContentTypeID = contentTypes.Load(nameof(CatalogContent)).ID
+                Sites = seed.Sites, StartPublish = DefaultStart
             };
             var link = Save(catalog, true, seed.Access);
             foreach (var item in seed.Items)
@@ -87,7 +87,6 @@ internal static class CatalogStandIn
         {
             var type = contentTypes.Load(seed.Type) ?? throw new InvalidOperationException($"Seeded content type '{seed.Type}' is unknown.");
             var content = (CatalogContentBase)Activator.CreateInstance(type.ModelType)!;
-            content.ContentTypeID = type.ID;
             content.Name = seed.Name;
             content.ParentLink = parent;
             content.CatalogId = catalogId;

@@ -9,16 +9,14 @@ internal static class CommerceRoleName
     public const string CatalogManagers = "CatalogManagers";
     public const string MarketingManagers = "MarketingManagers";
     public const string OrderManagers = "OrderManagers";
-    public const string CustomerServiceRepresentatives = "CustomerServiceRepresentatives";
     public const string CommerceAdmins = "CommerceAdmins";
-    public const string Administrators = "Administrators";
 
     public static readonly IReadOnlyList<string> CatalogRoles = [CatalogManagers];
     public static readonly IReadOnlyList<string> MarketingRoles = [MarketingManagers];
-    public static readonly IReadOnlyList<string> OrderRoles = [OrderManagers, CustomerServiceRepresentatives];
+    public static readonly IReadOnlyList<string> OrderRoles = [OrderManagers];
 
     /// <summary>Roles that open every scope.</summary>
-    public static readonly IReadOnlyList<string> AdminRoles = [CommerceAdmins, Administrators];
+    public static readonly IReadOnlyList<string> AdminRoles = [CommerceAdmins];
 
     public static IEqualityComparer<string?> Comparer { get; } = StringComparer.OrdinalIgnoreCase;
 

@@ -12,8 +12,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Claims;
 using EPiServer.Core;
-using EPiServer.Editor;
-using EPiServer.Framework.Web;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Http;

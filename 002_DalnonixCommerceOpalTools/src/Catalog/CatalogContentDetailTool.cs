@@ -12,8 +12,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Security.Claims;
 using EPiServer.Core;
-using EPiServer.Editor;
-using EPiServer.Framework.Web;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Http;

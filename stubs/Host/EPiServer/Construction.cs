@@ -38,7 +38,6 @@ public class ContentFactory : IContentFactory
             return null;
         }
 
-        content.ContentTypeID = contentType.ID;
         content.ParentLink = context.Parent?.ContentLink?.ToReferenceWithoutVersion() ?? ContentReference.EmptyReference;
         content.ContentLink = new ContentReference(0, context.Parent?.ContentLink?.ProviderName);
         if (content is ILocalizable localizable && context.LanguageSelector?.Language is { } language)

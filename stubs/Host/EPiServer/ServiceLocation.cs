@@ -9,9 +9,7 @@ namespace EPiServer.ServiceLocation;
 
 public enum ServiceInstanceScope
 {
-    Transient,
-    Singleton,
-    Scoped
+    Transient
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -31,13 +29,7 @@ public static class ServiceConfigurationScanner
         {
             foreach (var attribute in type.GetCustomAttributes<ServiceConfigurationAttribute>())
             {
-                var lifetime = attribute.Lifecycle switch
-                {
-                    ServiceInstanceScope.Singleton => ServiceLifetime.Singleton,
-                    ServiceInstanceScope.Scoped => ServiceLifetime.Scoped,
-                    _ => ServiceLifetime.Transient
-                };
-                services.Add(new ServiceDescriptor(attribute.ServiceType ?? type, type, lifetime));
+                services.Add(new ServiceDescriptor(attribute.ServiceType ?? type, type, ServiceLifetime.Transient));
             }
         }
 

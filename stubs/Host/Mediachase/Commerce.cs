@@ -8,8 +8,6 @@ namespace Mediachase.Commerce
 {
     public readonly record struct Currency(string CurrencyCode)
     {
-        public static implicit operator Currency(string code) => new(code.ToUpperInvariant());
-
         public override string ToString() => CurrencyCode;
     }
 
@@ -22,8 +20,6 @@ namespace Mediachase.Commerce
 
     public readonly record struct MarketId(string Value)
     {
-        public static implicit operator MarketId(string value) => new(value);
-
         public override string ToString() => Value;
     }
 
@@ -63,7 +59,7 @@ namespace Mediachase.Commerce.Markets
         IMarket GetMarket(MarketId marketId);
     }
 
-    /// <summary>The markets the site seeded. GetMarket never answers null: its callers dereference it, so an unknown id gets the first market.</summary>
+    /// <summary>The markets the site seeded; GetMarket answers null for an unknown id.</summary>
     public class MarketService(IEnumerable<IMarket> markets) : IMarketService
     {
         private readonly List<IMarket> _markets = [.. markets];
@@ -71,7 +67,6 @@ namespace Mediachase.Commerce.Markets
         public IEnumerable<IMarket> GetAllMarkets() => _markets;
 
         public IMarket GetMarket(MarketId marketId) =>
-            _markets.FirstOrDefault(m => string.Equals(m.MarketId.Value, marketId.Value, StringComparison.OrdinalIgnoreCase))
-            ?? _markets.First();
+            _markets.FirstOrDefault(m => string.Equals(m.MarketId.Value, marketId.Value, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -21,8 +21,6 @@ public interface IContent : IContentData
 
     Guid ContentGuid { get; set; }
 
-    int ContentTypeID { get; set; }
-
     bool IsDeleted { get; set; }
 }
 
@@ -89,7 +87,6 @@ public abstract class BasicContent : IContent, IVersionable, IChangeTrackable, I
     public virtual ContentReference ContentLink { get; set; } = ContentReference.EmptyReference;
     public virtual ContentReference ParentLink { get; set; } = ContentReference.EmptyReference;
     public virtual Guid ContentGuid { get; set; }
-    public virtual int ContentTypeID { get; set; }
     public virtual bool IsDeleted { get; set; }
     public virtual VersionStatus Status { get; set; }
     public virtual DateTime? StartPublish { get; set; }
