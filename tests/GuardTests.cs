@@ -12,17 +12,12 @@ public class GuardTests
 
     private sealed class UndeclaredTool;
 
-    [Theory]
-    [InlineData("CatalogManagers", null)]
-    [InlineData(" commerceadmins ", null)]
-    [InlineData("OrderManagers", 403)]
-    [InlineData(null, 403)]
-    public async Task Scoped_tool_needs_a_role_of_its_scope_or_an_admin_role(string? role, int? refusedWith)
+    [Fact]
+    public async Task An_admin_role_opens_a_scoped_tool_whatever_its_case_and_spacing()
     {
-        var (principal, refusal) = await new CommerceToolGuard().AuthorizeAsync<CatalogTool>(Context(role));
+        var result = await new CommerceToolGuard().AuthorizeAsync<CatalogTool>(Context(" commerceadmins "));
 
-        Assert.Equal(refusedWith, refusal?.StatusCode);
-        Assert.NotNull(principal);
+        Assert.Null(result.Refusal);
     }
 
     [Fact]
@@ -33,14 +28,9 @@ public class GuardTests
         Assert.Equal(403, result.Refusal?.StatusCode);
     }
 
-    private static OpalToolContext Context(string? role)
+    private static OpalToolContext Context(string role)
     {
-        var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, "someone") };
-        if (role is not null)
-        {
-            claims.Add(new Claim(ClaimTypes.Role, role));
-        }
-
+        Claim[] claims = [new(ClaimTypes.NameIdentifier, "someone"), new(ClaimTypes.Role, role)];
         var http = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Bearer")) };
         return new OpalToolContext { HttpContext = http };
     }

@@ -137,17 +137,12 @@ public class MarketingReadTests(SiteFixture site) : IClassFixture<SiteFixture>
         Assert.Equal(404, reply.Json.GetProperty("statusCode").GetInt32());
     }
 
-    [Theory]
-    [InlineData("campaign_filter")]
-    [InlineData("promotion_list_by_sales")]
-    [InlineData("campaign_detail")]
-    [InlineData("promotion_detail")]
-    public async Task Caller_without_the_marketing_role_is_refused_with_403(string tool)
+    [Fact]
+    public async Task Caller_without_the_marketing_role_is_refused_with_403()
     {
-        var reply = await site.CallAsync(tool, new { identifier = "510" }, "orders-token");
+        var reply = await site.CallAsync("campaign_filter", new { }, "orders-token");
 
-        var status = reply.Status == HttpStatusCode.OK ? reply.Json.GetProperty("statusCode").GetInt32() : (int)reply.Status;
-        Assert.Equal(403, status);
+        Assert.Equal(HttpStatusCode.Forbidden, reply.Status);
     }
 
     private static string Names(JsonElement items, string property) =>

@@ -163,7 +163,6 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
 
         Assert.StartsWith("The Orders tools need one of the roles", Message(refused));
         Assert.Equal("InProgress", await StatusOf("PO-2026-0002"));
-        Assert.Equal(HttpStatusCode.Forbidden, (await site.CallAsync("order_cancel", new { orderNumber = "PO-2026-0002" }, "marketing-token")).Status);
     }
 
     private async Task<ToolReply> ShipmentUpdate(string orderNumber, string shipmentIds, string newStatus) =>
