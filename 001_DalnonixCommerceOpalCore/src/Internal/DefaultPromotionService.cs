@@ -117,9 +117,10 @@ internal class DefaultPromotionService(
         // The copy takes every editable value of the source: name, state, conditions and rewards.
         // A part the source lacks (no schedule, no redemption limits) stays absent on the copy.
         var copy = CreateContent<PromotionData>(contentTypeRepository.Load(source.GetType().FullName), target);
-        foreach (var path in GetPropertyPaths(source.GetType()).Where(p => p.Reaches(source)))
+        foreach (var path in GetPropertyPaths(source.GetType()))
         {
-            path.Write(copy, path.Read(source));
+            if (path.TryRead(source, out var value))
+                path.Write(copy, value);
         }
 
         return Task.FromResult(Publish(copy, AccessLevel.Create));
@@ -424,22 +425,23 @@ internal class DefaultPromotionService(
     {
         public Type Type => Chain[^1].PropertyType;
 
-        public object Read(object target)
-        {
-            foreach (var property in Chain)
-            {
-                if (target is null) return null;
-                target = property.GetValue(target);
-            }
-
-            return target;
-        }
+        public object Read(object target) => TryRead(target, out var value) ? value : null;
 
         /// <summary>
-        /// Whether every object on the way to the last member is present on the target.
+        /// False, with a null value, when an object on the way to the last member is missing on the target.
         /// </summary>
-        public bool Reaches(object target) =>
-            Chain[..^1].All(property => (target = property.GetValue(target)) is not null);
+        public bool TryRead(object target, out object value)
+        {
+            value = null;
+            foreach (var property in Chain[..^1])
+            {
+                target = property.GetValue(target);
+                if (target is null) return false;
+            }
+
+            value = Chain[^1].GetValue(target);
+            return true;
+        }
 
         /// <summary>
         /// A missing intermediate object is created with its parameterless constructor.
