@@ -109,6 +109,7 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
     [Theory]
     [InlineData("PO-2026-0011", "3012", "Released", "Shipment 3012 uses the handoff shipping method 'StorePickup', which is collected in store")]
     [InlineData("PO-2026-0004", "3005", "Released", "Shipment 3005 cannot be released because order PO-2026-0004 is not fully paid.")]
+    [InlineData("PO-2026-0012", "3014", "Released", "Shipment 3014 cannot be released because there is not enough inventory for V-OXFORD-WHITE-L.")]
     [InlineData("PO-2026-0001", "3001", "Cancelled", "Shipment 3001 is 'Shipped' and cannot be cancelled.")]
     [InlineData("PO-2026-0005", "3006", "Packing", "Shipment 3006 is 'Shipped' and cannot move backwards to 'Packing'.")]
     [InlineData("PO-2026-0002", "abc", "Shipped", "'abc' is not a shipment identifier.")]
@@ -134,6 +135,10 @@ public class OrderChangeTests(SiteFixture site) : IClassFixture<SiteFixture>
         var rest = await site.CallAsync("order_return_init", new { orderNumber = "PO-2026-0001" }, "orders-token");
         Assert.Equal("V-OXFORD-BLUE-M x 2", Field(rest, "itemsSummary"));
         Assert.Equal("Damaged on arrival", Field(rest, "returnReason"));
+        var twice = JsonSerializer.Serialize(new[] { new { LineItemCode = "V-OXFORD-BLUE-M" }, new { LineItemCode = "V-OXFORD-BLUE-M" } });
+        Assert.Equal(
+            "Line item 'V-OXFORD-BLUE-M' has already been fully returned in order PO-2026-0001 and cannot be returned again.",
+            Message(await site.ConfirmAsync(rest, "orders-token", new Dictionary<string, string> { ["lineItemsJson"] = twice })));
         Assert.Equal(
             "Return initialized for order PO-2026-0001 with status New. Returned all returnable items in the order (V-OXFORD-BLUE-M x 2).",
             Message(await site.ConfirmAsync(rest, "orders-token")));

@@ -12,8 +12,8 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
         var reply = await site.CallAsync("order_filter", new { }, "orders-token");
 
         Assert.Equal(HttpStatusCode.OK, reply.Status);
-        Assert.Equal(11, reply.Json.GetProperty("totalCount").GetInt32());
-        Assert.Equal(11, reply.Json.GetProperty("returnedCount").GetInt32());
+        Assert.Equal(12, reply.Json.GetProperty("totalCount").GetInt32());
+        Assert.Equal(12, reply.Json.GetProperty("returnedCount").GetInt32());
         Assert.False(reply.Json.GetProperty("hasMore").GetBoolean());
         var newest = reply.Json.GetProperty("orders")[0];
         Assert.Equal("PO-2026-0011", newest.GetProperty("orderNumber").GetString());
@@ -23,14 +23,14 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
 
     [Theory]
     [InlineData(4, 4, "PO-2026-0002,PO-2026-0004,PO-2026-0005,PO-2026-0008", 8)]
-    [InlineData(8, 4, "PO-2026-0001,PO-2026-0006,PO-2026-0007", null)]
+    [InlineData(8, 4, "PO-2026-0001,PO-2026-0006,PO-2026-0007,PO-2026-0012", null)]
     [InlineData(-5, 2, "PO-2026-0011,PO-2026-0009", 2)]
     public async Task Order_filter_pages_with_startIndex_and_maxResults(int startIndex, int maxResults, string page, int? nextStartIndex)
     {
         var reply = await site.CallAsync("order_filter", new { startIndex, maxResults }, "orders-token");
 
         Assert.Equal(page, OrderNumbers(reply));
-        Assert.Equal(11, reply.Json.GetProperty("totalCount").GetInt32());
+        Assert.Equal(12, reply.Json.GetProperty("totalCount").GetInt32());
         Assert.Equal(nextStartIndex is not null, reply.Json.GetProperty("hasMore").GetBoolean());
         Assert.Equal(nextStartIndex, reply.Json.GetProperty("nextStartIndex").Deserialize<int?>());
     }
@@ -43,7 +43,7 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
         var reply = await site.CallAsync("order_filter", JsonDocument.Parse(parameters).RootElement, "orders-token");
 
         Assert.Equal(pageSize, reply.Json.GetProperty("pageSize").GetInt32());
-        Assert.Equal(11, reply.Json.GetProperty("returnedCount").GetInt32());
+        Assert.Equal(12, reply.Json.GetProperty("returnedCount").GetInt32());
     }
 
     [Theory]
@@ -52,7 +52,7 @@ public class OrderTests(SiteFixture site) : IClassFixture<SiteFixture>
     [InlineData("""{"startDate":"2026-12-01","endDate":"2026-12-05"}""", "PO-2026-0010,PO-2026-0003")]
     [InlineData("""{"customerName":"garcia"}""", "PO-2026-0010,PO-2026-0002,PO-2026-0005")]
     [InlineData("""{"orderNumber":"0002","customerName":"Doe"}""", "PO-2026-0002")]
-    [InlineData("""{"customerId":"6f1d2c3b-000c-4e5f-8a9b-000000000001","endDate":"2026-09-30"}""", "PO-2026-0008,PO-2026-0001")]
+    [InlineData("""{"customerId":"6f1d2c3b-000c-4e5f-8a9b-000000000001","endDate":"2026-09-30"}""", "PO-2026-0008,PO-2026-0001,PO-2026-0012")]
     [InlineData("""{"siteId":"de-store"}""", "PO-2026-0009")]
     [InlineData("""{"status":"Lost","marketId":"DE"}""", "PO-2026-0009")]
     public async Task Order_filter_narrows_by_each_filter(string parameters, string expected)

@@ -276,11 +276,11 @@ internal class DefaultCatalogContentService(
         // A caller without publish rights on the parent has the save demand only the create right.
         AccessLevel saveAccess = canPublish ? AccessLevel.Create | AccessLevel.Publish : AccessLevel.Create;
 
-        // Both branches save with Publish and SkipValidation. Only the access level demanded of
-        // the caller differs: Create alone, or Create together with Publish.
+        // Both branches save with SkipValidation. A caller who may publish publishes under Create
+        // together with Publish; any other caller saves a draft under Create alone.
         ContentReference responseTargetLink = contentRepository.Save(
             content,
-            EPiServer.DataAccess.SaveAction.SkipValidation | EPiServer.DataAccess.SaveAction.Publish,
+            EPiServer.DataAccess.SaveAction.SkipValidation | (canPublish ? EPiServer.DataAccess.SaveAction.Publish : EPiServer.DataAccess.SaveAction.Save),
             saveAccess);
 
         return new ContentSaveResult(responseTargetLink, canPublish);
@@ -1932,8 +1932,8 @@ internal class DefaultCatalogContentService(
 
     /// <summary>
     /// Writes go to a writable clone of a draft in the resolved language. Each Apply step adds its
-    /// outcomes to a shared list, and the clone is then saved with Publish and SkipValidation under
-    /// the edit right.
+    /// outcomes to a shared list, and the clone is then saved with SkipValidation under the edit
+    /// right, published only when the caller may publish the item.
     /// </summary>
     public ContentSaveResult UpdateContent(ContentReference contentLink, UpdateCatalogContentModel model, CultureInfo language = null)
     {
@@ -1961,9 +1961,11 @@ internal class DefaultCatalogContentService(
         ApplySEOInformationUpdates(editableContent, model, outcomes);
         ApplyAdditionalProperties(editableContent, model, outcomes);
 
+        // A caller without the publish right on the item saves a draft rather than publishing.
+        bool canPublish = accessEvaluator.HasAccess(content, EPiServer.Security.AccessLevel.Publish);
         ContentReference responseTargetLink = contentRepository.Save(
             editableContent,
-            EPiServer.DataAccess.SaveAction.SkipValidation | EPiServer.DataAccess.SaveAction.Publish,
+            EPiServer.DataAccess.SaveAction.SkipValidation | (canPublish ? EPiServer.DataAccess.SaveAction.Publish : EPiServer.DataAccess.SaveAction.Save),
             EPiServer.Security.AccessLevel.Edit);
 
         // The saved link is returned without its version, together with every per-property
@@ -2345,7 +2347,7 @@ internal class DefaultCatalogContentService(
             value = jsonElement.ValueKind switch
             {
                 JsonValueKind.String => jsonElement.GetString(),
-                JsonValueKind.Number => jsonElement.TryGetInt64(out long l) ? l : jsonElement.GetDecimal(),
+                JsonValueKind.Number => jsonElement.TryGetInt64(out long l) ? (object)l : jsonElement.GetDecimal(),
                 JsonValueKind.True => true,
                 JsonValueKind.False => false,
                 JsonValueKind.Array => jsonElement.EnumerateArray().Select(e => e.ToString()).ToList(),
@@ -2433,7 +2435,7 @@ internal class DefaultCatalogContentService(
         // Everything else goes through its text form, parsed with the invariant culture where the
         // type takes one. For example, "2.5" converts to a decimal but throws for int, and the
         // caller reports that as Failed.
-        string stringValue = value.ToString();
+        string stringValue = Convert.ToString(value, CultureInfo.InvariantCulture);
 
         if (targetType == typeof(int))
             return int.Parse(stringValue, CultureInfo.InvariantCulture);

@@ -901,7 +901,7 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                 }
             }
 
-            return ourBackorderCover <= record.PurchaseAvailableQuantity;
+            return lineItem.Quantity - ourBackorderCover <= record.PurchaseAvailableQuantity;
         }
 
         /// <summary>
@@ -1056,6 +1056,9 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
             }
             // Match each requested line by code and split its quantity across the shipment rows holding that item
             var groups = new List<(IShipment Shipment, ILineItem LineItem, decimal Quantity, string Requested)>();
+            // A code listed more than once counts what its earlier entries already took off each row.
+            decimal LeftToReturn(IShipment shipment, ILineItem lineItem) => GetAvailableReturnQuantity(order, shipment, lineItem)
+                - groups.Where(g => g.LineItem == lineItem).Sum(g => g.Quantity);
             foreach (var requested in model.LineItems)
             {
                 var rows = returnableLines
@@ -1073,7 +1076,7 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                     };
                 }
 
-                var availableTotal = rows.Sum(x => GetAvailableReturnQuantity(order, x.Shipment, x.LineItem));
+                var availableTotal = rows.Sum(x => LeftToReturn(x.Shipment, x.LineItem));
                 if (availableTotal <= decimal.Zero)
                 {
                     return new ReturnInitResult
@@ -1118,7 +1121,7 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                         break;
                     }
 
-                    var available = GetAvailableReturnQuantity(order, row.Shipment, row.LineItem);
+                    var available = LeftToReturn(row.Shipment, row.LineItem);
                     if (available <= decimal.Zero)
                     {
                         continue;

@@ -158,10 +158,9 @@ public class InMemoryContentStore : IContentRepository, IContentVersionRepositor
             Demand(isNew ? content.ParentLink : content.ContentLink, access);
             var item = isNew ? CreateItem(content) : _items[content.ContentLink.ID];
 
-            // A Publish save by a caller who may not publish the item keeps the version as a checked-out draft.
+            // Only the access level passed in is demanded: a Publish save publishes, whatever else the caller may do.
             var language = (content as ILocalizable)?.Language ?? item.Master;
-            var mayPublish = access == AccessLevel.NoAccess || Get(item.LinkOf(0)).HasAccess(PrincipalInfo.CurrentPrincipal, AccessLevel.Publish);
-            var status = action.HasFlag(SaveAction.Publish) && mayPublish ? VersionStatus.Published : VersionStatus.CheckedOut;
+            var status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
             var replaced = item.Versions.FirstOrDefault(v => v.WorkId == content.ContentLink.WorkID
                 && v.Status is not (VersionStatus.Published or VersionStatus.PreviouslyPublished));
             if (status == VersionStatus.Published)
