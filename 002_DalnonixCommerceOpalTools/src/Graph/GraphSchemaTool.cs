@@ -123,12 +123,13 @@ Example query:
                 // the write throws.
                 _cache.Set(SchemaCacheKey, schema, SchemaCacheDuration);
                 // The relative path resolves against the process working directory, and each miss
-                // overwrites the file.
-                await File.WriteAllTextAsync($"GraphSchemaResult.json", schema);
+                // overwrites the file. A copy that cannot be written does not discard the schema.
+                try { await File.WriteAllTextAsync($"GraphSchemaResult.json", schema); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
             catch (Exception ex)
             {
-                // A failure in the fetch or in the file write ends here with the exception text.
+                // A failure in the fetch ends here with the exception text.
                 return Results.Problem(
                     detail: ex.Message,
                     statusCode: StatusCodes.Status500InternalServerError,

@@ -112,8 +112,9 @@ internal class CampaignFilterTool(
 
         if (DateTime.TryParse(parameters.ValidUntil, out var validUntil))
         {
-            // The upper bound is inclusive, but a bare date compares against midnight: ValidUntil
-            // "2024-12-31" drops a campaign that ends at 18:00 on that day.
+            // The upper bound is inclusive, and a bare date covers the whole day: ValidUntil
+            // "2024-12-31" keeps a campaign that ends at 18:00 on that day.
+            if (validUntil.TimeOfDay == TimeSpan.Zero) validUntil = validUntil.AddDays(1).AddTicks(-1);
             campaigns = campaigns.Where(c => c.ValidUntil <= validUntil);
         }
 

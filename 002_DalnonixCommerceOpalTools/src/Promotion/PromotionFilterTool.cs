@@ -266,8 +266,9 @@ internal class PromotionFilterTool
 
         if (DateTime.TryParse(parameters.ValidUntil, out var validUntil))
         {
-            // A date-only value parses as midnight, so '2024-12-31' excludes a campaign ending at
+            // A date-only value covers the whole day, so '2024-12-31' keeps a campaign ending at
             // 18:00 on that day.
+            if (validUntil.TimeOfDay == TimeSpan.Zero) validUntil = validUntil.AddDays(1).AddTicks(-1);
             campaignsInCommerceConnect = campaignsInCommerceConnect.Where(c => c.ValidUntil <= validUntil);
         }
 
