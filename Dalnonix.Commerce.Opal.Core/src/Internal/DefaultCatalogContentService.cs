@@ -66,10 +66,10 @@ internal class DefaultCatalogContentService(
 {
     /// <summary>
     /// GetContentByName passes this value as its result cap, so a name search returns at most 100
-    /// detail objects. The version lookups below declare a local constant with the same name and
-    /// value.
+    /// detail objects. The version lookups below declare their own local MaxVersionsScanned with
+    /// the same value.
     /// </summary>
-    private const int MaxVersionsScanned = 100;
+    private const int MaxNameMatches = 100;
     /// <summary>
     /// Ceiling on items examined in one walk. The name scans count the catalog itself and each
     /// descendant, while the catalog search counts each descendant of the requested kind. Reaching
@@ -1174,7 +1174,7 @@ internal class DefaultCatalogContentService(
     /// <summary>
     /// Walks every readable catalog in the order the loader returns them, sharing one
     /// inspected-items counter and one result list across all of them. The match cap passed is
-    /// MaxVersionsScanned, 100, and the item cap is MaxItemsToInspect, 5000. Reaching either stops
+    /// MaxNameMatches, 100, and the item cap is MaxItemsToInspect, 5000. Reaching either stops
     /// the whole scan, not just the current catalog.
     /// </summary>
     public FilteredResult<object> GetContentByName(string name, CultureInfo language = null)
@@ -1192,7 +1192,7 @@ internal class DefaultCatalogContentService(
         foreach (CatalogContent catalog in catalogs)
         {
             bool shouldStop = ScanForMatchingContent(catalog, name, language, results, ref inspectedItems,
-                MaxVersionsScanned, MaxItemsToInspect);
+                MaxNameMatches, MaxItemsToInspect);
 
             if (shouldStop)
             {
@@ -1213,8 +1213,6 @@ internal class DefaultCatalogContentService(
         CatalogAccessGate gate = NewCatalogGate();
         gate.EnsureAnyCatalogReadable();
 
-        // A local constant with the same value as the class one, 5000, bounding this walk.
-        const int MaxItemsToInspect = 5000;
         var state = new NameScanState();
         ContentReference root = referenceConverter.GetRootLink();
 
@@ -2049,8 +2047,7 @@ internal class DefaultCatalogContentService(
     /// </summary>
     private CatalogContentBase GetOrCreateEditableDraft(ContentReference contentLink, CultureInfo language)
     {
-        // A local constant equal to the class one: at most 100 versions in the language are
-        // listed.
+        // At most 100 versions in the language are listed.
         const int MaxVersionsScanned = 100;
 
         VersionFilter filter = new()
