@@ -278,12 +278,12 @@ internal class DefaultCatalogContentService(
 
         // Both branches save with SkipValidation. A caller who may publish publishes under Create
         // together with Publish; any other caller saves a draft under Create alone.
-        ContentReference responseTargetLink = contentRepository.Save(
+        ContentReference savedLink = contentRepository.Save(
             content,
             EPiServer.DataAccess.SaveAction.SkipValidation | (canPublish ? EPiServer.DataAccess.SaveAction.Publish : EPiServer.DataAccess.SaveAction.Save),
             saveAccess);
 
-        return new ContentSaveResult(responseTargetLink, canPublish);
+        return new ContentSaveResult(savedLink, canPublish);
     }
 
     private void ApplyCommonUpdates(CatalogContentBase writableContent, UpdateCatalogContentModel model, List<PropertyUpdateResult> outcomes)
@@ -1961,14 +1961,14 @@ internal class DefaultCatalogContentService(
 
         // A caller without the publish right on the item saves a draft rather than publishing.
         bool canPublish = accessEvaluator.HasAccess(content, EPiServer.Security.AccessLevel.Publish);
-        ContentReference responseTargetLink = contentRepository.Save(
+        ContentReference savedLink = contentRepository.Save(
             editableContent,
             EPiServer.DataAccess.SaveAction.SkipValidation | (canPublish ? EPiServer.DataAccess.SaveAction.Publish : EPiServer.DataAccess.SaveAction.Save),
             EPiServer.Security.AccessLevel.Edit);
 
         // The saved link is returned without its version, together with every per-property
         // outcome, failures included. A property that failed does not stop the save of the others.
-        return new ContentSaveResult(responseTargetLink.ToReferenceWithoutVersion(), outcomes: outcomes);
+        return new ContentSaveResult(savedLink.ToReferenceWithoutVersion(), outcomes: outcomes);
     }
 
     /// <summary>
@@ -1996,17 +1996,17 @@ internal class DefaultCatalogContentService(
         ContentReference parentWithoutVersion = newParentLink.ToReferenceWithoutVersion();
         IContent newParent = EnsureMoveIsAllowed(content, parentWithoutVersion);
 
-        ContentReference responseTargetLink = contentLink.ToReferenceWithoutVersion();
+        ContentReference contentWithoutVersion = contentLink.ToReferenceWithoutVersion();
         // The Edit right is required on both the item being moved and its destination.
         contentRepository.Move(
-            responseTargetLink,
+            contentWithoutVersion,
             parentWithoutVersion,
             EPiServer.Security.AccessLevel.Edit,
             EPiServer.Security.AccessLevel.Edit);
 
         // The code and names reported come from the content as it was loaded before the move.
         return new ContentMoveResult(
-            responseTargetLink,
+            contentWithoutVersion,
             CodeOf(content),
             content.Name ?? string.Empty,
             content.ContentType.ToString(),
@@ -2061,7 +2061,7 @@ internal class DefaultCatalogContentService(
 
         // Versions come back newest saved first. Only checked-out versions count as drafts, and
         // equal save times are broken by the higher work ID.
-        ContentVersion latestVersion = contentVersionRepository.List(filter, 0, MaxVersionsScanned, out _)
+        ContentVersion latestDraft = contentVersionRepository.List(filter, 0, MaxVersionsScanned, out _)
             ?.Where(IsDraft)
             .OrderByDescending(version => version.Saved)
             .ThenByDescending(version => version.ContentLink.WorkID)
@@ -2069,8 +2069,8 @@ internal class DefaultCatalogContentService(
 
         // With no draft, the content is loaded in that language through the repository, and this
         // becomes the starting point the clone is taken from.
-        var target = latestVersion is not null
-            ? contentRepository.Get<CatalogContentBase>(latestVersion.ContentLink)
+        var target = latestDraft is not null
+            ? contentRepository.Get<CatalogContentBase>(latestDraft.ContentLink)
             : contentRepository.Get<CatalogContentBase>(contentLink, language);
 
         // The clone, never the loaded instance, is what the Apply steps change.
@@ -2141,7 +2141,7 @@ internal class DefaultCatalogContentService(
         }
 
         Type contentType = content.GetType();
-        string kind = TypeNameOf(content);
+        string typeName = TypeNameOf(content);
 
         foreach (KeyValuePair<string, object> entry in model.AdditionalProperties)
         {
@@ -2153,7 +2153,7 @@ internal class DefaultCatalogContentService(
             {
                 // Known SEO names are answered from the interface that declares them.
                 if (!TryApplySeoAlias(content, entry.Key, entry.Value, model, outcomes))
-                    outcomes.Add(PropertyUpdateResult.NotFound(entry.Key, kind));
+                    outcomes.Add(PropertyUpdateResult.NotFound(entry.Key, typeName));
 
                 continue;
             }
@@ -2344,7 +2344,7 @@ internal class DefaultCatalogContentService(
             value = jsonElement.ValueKind switch
             {
                 JsonValueKind.String => jsonElement.GetString(),
-                JsonValueKind.Number => jsonElement.TryGetInt64(out long l) ? (object)l : jsonElement.GetDecimal(),
+                JsonValueKind.Number => jsonElement.TryGetInt64(out long integer) ? (object)integer : jsonElement.GetDecimal(),
                 JsonValueKind.True => true,
                 JsonValueKind.False => false,
                 JsonValueKind.Array => jsonElement.EnumerateArray().Select(e => e.ToString()).ToList(),
