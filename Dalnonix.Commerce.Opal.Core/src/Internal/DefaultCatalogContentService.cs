@@ -691,7 +691,7 @@ internal class DefaultCatalogContentService(
     public EntryDetails GetEntryDetails(ContentReference entryLink, CultureInfo language = null)
     {
         EntryContentBase entryContent = LoadContent<EntryContentBase>(entryLink, language);
-        EntryDetails entryDetails = new()
+        return new EntryDetails
         {
             ContentLink = entryContent.ContentLink,
             ContentGuid = entryContent.ContentGuid,
@@ -722,8 +722,6 @@ internal class DefaultCatalogContentService(
             AdditionalProperties = ExtractAdditionalProperties(entryContent),
             AccessRights = accessEvaluator.GetRights(entryContent)
         };
-
-        return entryDetails;
     }
     private CatalogContent GetParentCatalog(ContentReference contentLink)
         => contentLoader.GetAncestors(contentLink).OfType<CatalogContent>().FirstOrDefault();
@@ -2550,7 +2548,7 @@ internal class DefaultCatalogContentService(
             .ToList();
 
         // An empty list, or one whose items all converted to null, is reported as null.
-        return arrayItems.Count > 0 ? (object)arrayItems : null;
+        return arrayItems.Count > 0 ? arrayItems : null;
     }
 
     /// <summary>
