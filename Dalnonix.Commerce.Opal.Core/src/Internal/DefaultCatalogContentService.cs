@@ -2,7 +2,7 @@
  * Creates, updates, moves, removes, reads and searches catalogs, categories and catalog entries,
  * and checks the caller's commerce access before each read or write. Every write follows one path:
  * validate the request, load the content, demand the access level needed, then save through the
- * content repository with Publish and SkipValidation; updates also collect one outcome per
+ * content repository with SkipValidation, publishing only when the caller may publish; updates also collect one outcome per
  * requested property. Reads load content and fall back to its newest saved version, then flatten
  * it into detail objects, with extra properties gathered through reflection that is cached per
  * type. Search walks catalog descendants within fixed bounds and filters them in memory, then
@@ -1508,7 +1508,7 @@ internal class DefaultCatalogContentService(
     /// <see cref="CatalogContentSearchOutcome.ScanTruncated"/> is set rather than the request refused.
     ///
     /// Inventory quantities and price live outside content: both are resolved in the projection step
-    /// below, one bulk query per page rather than one per item, scoped to the requested market. This is
+    /// below, one bulk query for all collected candidates rather than one per item, scoped to the requested market. This is
     /// why the scan's own ceiling exceeds the page being returned when such a gate is requested.
     /// </summary>
     private CatalogContentSearchOutcome RunCatalogScan(
@@ -1660,8 +1660,8 @@ internal class DefaultCatalogContentService(
     }
 
     /// <summary>
-    /// Projects and then applies every inventory and price gate in just two Commerce queries, one per
-    /// whole page rather than one per item. Stock and price are keyed back to each entry by its code,
+    /// Applies every inventory and price gate and projects the entries that pass, with just two Commerce
+    /// queries for all collected candidates rather than one per item. Stock and price are keyed back to each entry by its code,
     /// so an entry missing from either result set simply reports null rather than inheriting a
     /// neighbour's figures.
     /// </summary>
@@ -1724,7 +1724,7 @@ internal class DefaultCatalogContentService(
     }
 
     /// <summary>
-    /// Resolves the lowest applicable price per entry for the whole page in one round trip, for the
+    /// Resolves the lowest applicable price per entry for all collected entries in one round trip, for the
     /// market and currency already resolved for this query. GetPrices can return several rows per
     /// entry, so each entry keeps only its cheapest row.
     /// </summary>
@@ -1751,7 +1751,7 @@ internal class DefaultCatalogContentService(
     }
 
     /// <summary>
-    /// Resolves stock for the whole page in one round trip, grouped by entry code. Every stock record
+    /// Resolves stock for all collected entries in one round trip, grouped by entry code. Every stock record
     /// for an entry, across warehouses, is returned together.
     /// </summary>
     private Dictionary<string, List<InventoryRecord>> LoadInventories(IReadOnlyList<string> codes)
@@ -1870,8 +1870,8 @@ internal class DefaultCatalogContentService(
         IVersionable versionable = content;
         IChangeTrackable changeTrackable = content as IChangeTrackable;
 
-        // The result reports both whether the entry is live and what held it out, from the one reflected
-        // status, publish window and clock the filter above was decided on.
+        // The result reports both whether the entry is live and what held it out, from the same
+        // status, publish window and clock the status filter was decided on.
         (bool isPublished, bool isActive) = ResolvePublicationState(content, context.Now);
 
         return new CatalogContentSearchResult
