@@ -995,14 +995,13 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
 
             if (!Equals(order.OrderStatus, OrderStatus.Completed))
             {
-                var ret = new ReturnInitResult
+                return new ReturnInitResult
                 {
                     Success = false,
                     SourceOrderId = sourceOrderId,
                     Message = $"Order {order.OrderNumber} is {order.OrderStatus?.Name} and cannot be returned. Only Completed orders can be returned.",
                     AddressUrl = addressUrl,
                 };
-                return ret;
             }
 
             if (model.LineItems is null || model.LineItems.Count == 0)
@@ -1149,8 +1148,7 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                 .ToList();
 
             var returnedWhat = DescribeReturnedItems(returnedItems, coversWholeOrder);
-            IReturnOrderForm returnForm;
-            returnForm = _purchaseOrderFactory.CreateReturnOrderForm(order);
+            var returnForm = _purchaseOrderFactory.CreateReturnOrderForm(order);
             returnForm.ReturnComment = resolvedReason;
             order.ReturnForms.Add(returnForm);
 
@@ -1515,10 +1513,9 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                 addressUrl = $"{baseUrl}#/orders/{orderGroupId}?tab=details";
             }
             // Label the market with whether its prices include tax
-            var includesTax = market.PricesIncludeTax;
             var marketInfo = string.Empty;
 
-            if (includesTax)
+            if (market.PricesIncludeTax)
                 marketInfo = order.MarketId.Value + " (price includes tax).";
             else
                 marketInfo = order.MarketId.Value + " (price excludes tax).";
