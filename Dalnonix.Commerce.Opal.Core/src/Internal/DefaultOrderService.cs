@@ -38,6 +38,7 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
         private const int ListedOutOfStockCodes = 5;
         private const string SupportedShipmentTargetsText = "Released, Packing, Shipped, Cancelled";
         private const int ListedReturnedCodes = 5;
+        private const int MaxNoteTitleLength = 100;
 
         private static readonly OrderShipmentStatus[] ProgressionSteps =
         [
@@ -1037,11 +1038,11 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
             }
 
             // Catch the case where nothing is left to return before checking each requested line.
-            var returnableLines = order.Forms
+            var shipmentLines = order.Forms
                 .SelectMany(f => f.Shipments)
                 .SelectMany(s => s.LineItems.Select(li => (Shipment: s, LineItem: li))).ToList();
 
-            var anyAvailable = returnableLines.Any(line => GetAvailableReturnQuantity(order, line.Shipment, line.LineItem) > decimal.Zero);
+            var anyAvailable = shipmentLines.Any(line => GetAvailableReturnQuantity(order, line.Shipment, line.LineItem) > decimal.Zero);
 
             if (!anyAvailable)
             {
@@ -1054,13 +1055,13 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                 };
             }
             // Match each requested line by code and split its quantity across the shipment rows holding that item
-            var groups = new List<(IShipment Shipment, ILineItem LineItem, decimal Quantity, string Requested)>();
+            var allocations = new List<(IShipment Shipment, ILineItem LineItem, decimal Quantity, string Code)>();
             // A code listed more than once counts what its earlier entries already took off each row.
             decimal LeftToReturn(IShipment shipment, ILineItem lineItem) => GetAvailableReturnQuantity(order, shipment, lineItem)
-                - groups.Where(g => g.LineItem == lineItem).Sum(g => g.Quantity);
+                - allocations.Where(a => a.LineItem == lineItem).Sum(a => a.Quantity);
             foreach (var requested in model.LineItems)
             {
-                var rows = returnableLines
+                var rows = shipmentLines
                     .Where(x => string.Equals(x.LineItem.Code, requested.LineItemCode, StringComparison.OrdinalIgnoreCase))
                     .ToList();
 
@@ -1127,19 +1128,19 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                     }
 
                     var take = Math.Min(available, remaining);
-                    groups.Add((row.Shipment, row.LineItem, take, rows[0].LineItem.Code));
+                    allocations.Add((row.Shipment, row.LineItem, take, rows[0].LineItem.Code));
                     remaining -= take;
                 }
             }
 
             // The return covers the whole order when every row with quantity left is fully taken.
-            var allocatedByLineItem = groups.GroupBy(a => a.LineItem).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
-            var coversWholeOrder = returnableLines
+            var allocatedByLineItem = allocations.GroupBy(a => a.LineItem).ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
+            var coversWholeOrder = shipmentLines
                 .Where(x => GetAvailableReturnQuantity(order, x.Shipment, x.LineItem) > decimal.Zero)
                 .All(x => allocatedByLineItem.TryGetValue(x.LineItem, out var taken) && taken >= GetAvailableReturnQuantity(order, x.Shipment, x.LineItem));
 
-            var returnedItems = groups
-                .GroupBy(a => a.Requested, StringComparer.OrdinalIgnoreCase)
+            var returnedItems = allocations
+                .GroupBy(a => a.Code, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new ReturnLineItemModel
                 {
                     LineItemCode = g.Key,
@@ -1152,26 +1153,26 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
             returnForm.ReturnComment = resolvedReason;
             order.ReturnForms.Add(returnForm);
 
-            foreach (var group in groups)
+            foreach (var allocation in allocations)
             {
-                var originalShipment = group.Shipment;
-                var existingShipment = returnForm.Shipments.FirstOrDefault(
+                var originalShipment = allocation.Shipment;
+                var returnShipment = returnForm.Shipments.FirstOrDefault(
                     s => s.ShipmentTrackingNumber == originalShipment.ShipmentId.ToString());
 
-                if (existingShipment is null)
+                if (returnShipment is null)
                 {
-                    existingShipment = _purchaseOrderFactory.CreateReturnShipment(originalShipment);
-                    returnForm.Shipments.Add(existingShipment);
+                    returnShipment = _purchaseOrderFactory.CreateReturnShipment(originalShipment);
+                    returnForm.Shipments.Add(returnShipment);
                 }
 
-                var returnLineItem = _purchaseOrderFactory.CreateReturnLineItem(group.LineItem, group.Quantity, resolvedReason);
-                var dynamicPackageInfo = group.LineItem.GetDynamicPackageInfo();
+                var returnLineItem = _purchaseOrderFactory.CreateReturnLineItem(allocation.LineItem, allocation.Quantity, resolvedReason);
+                var dynamicPackageInfo = allocation.LineItem.GetDynamicPackageInfo();
                 if (dynamicPackageInfo is not null && dynamicPackageInfo.Any())
                 {
                     returnLineItem.SetDynamicPackageInfo(dynamicPackageInfo);
                 }
 
-                existingShipment.LineItems.Add(returnLineItem);
+                returnShipment.LineItems.Add(returnLineItem);
             }
 
             _returnOrderService.InvalidatePromotions(order, returnForm);
@@ -1236,11 +1237,11 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
             }
 
             // Per-line remaining return quantity, computed the same way as the return path
-            var lines = order.Forms
+            var shipmentLines = order.Forms
                 .SelectMany(f => f.Shipments)
                 .SelectMany(s => s.LineItems.Select(li => (Shipment: s, LineItem: li))).ToList();
 
-            var items = lines
+            var items = shipmentLines
                 .GroupBy(x => x.LineItem.Code, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new ReturnableItemModel
                 {
@@ -1377,13 +1378,13 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
                 });
             }
 
-            var returnUrl = $"{baseUrl}#/orders/{orderGroupId}?tab=details";
+            var detailUrl = $"{baseUrl}#/orders/{orderGroupId}?tab=details";
 
             return Task.FromResult<OrderManagementLinkModel?>(new OrderManagementLinkModel
             {
                 OrderGroupId = orderGroupId,
                 OrderNumber = orderNumber,
-                ReturnUrl = returnUrl,
+                ReturnUrl = detailUrl,
                 Message = "Open this link in Order Management to change the address. Address changes affect delivery charges and must be completed there.",
             });
         }
@@ -1402,17 +1403,17 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
         // Adds a plain order note. 
         private void AddOrderNote(IOrderGroup order, string actor, string title, string detail, string type = "Custom")
         {
-            var customer = CustomerContext.Current.GetContactsByPattern(actor)
+            var contactId = CustomerContext.Current.GetContactsByPattern(actor)
                 .Where(c => string.Equals(c.Email, actor, StringComparison.OrdinalIgnoreCase) ||
                             string.Equals(c.FullName, actor, StringComparison.OrdinalIgnoreCase) ||
                             string.Equals(c.FirstName, actor, StringComparison.OrdinalIgnoreCase))
                 .Select(c => c.PrimaryKeyId)
                 .FirstOrDefault();
 
-            var customerId = (customer.HasValue && !string.IsNullOrEmpty(customer.Value.ToString()) ? Guid.Parse(customer.Value.ToString()) : Guid.Empty);
+            var customerId = contactId.HasValue && !string.IsNullOrEmpty(contactId.Value.ToString()) ? Guid.Parse(contactId.Value.ToString()) : Guid.Empty;
 
             var note = _orderGroupFactory.CreateOrderNote(order);
-            note.Title = title.Length > MaxAllowedResults ? title[..MaxAllowedResults] : title;
+            note.Title = title.Length > MaxNoteTitleLength ? title[..MaxNoteTitleLength] : title;
             note.Detail = detail;
             note.Type = type;
             note.CustomerId = (customerId != Guid.Empty ? customerId : order.CustomerId);
@@ -1767,10 +1768,10 @@ namespace Dalnonix.Commerce.Opal.Core.Internal
 
             // Fallback: customer name recorded on a payment
             var orderPayments = order.Forms?.SelectMany(f => f.Payments).ToList() ?? new List<IPayment>();
-            var card = orderPayments.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.CustomerName));
-            if (card is not null)
+            var namedPayment = orderPayments.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.CustomerName));
+            if (namedPayment is not null)
             {
-                return card.CustomerName;
+                return namedPayment.CustomerName;
             }
 
             // Fallback: billing address name on any payment (last resort)
