@@ -56,7 +56,7 @@ internal class CatalogContentUpdateTool
     private const string NoPendingChanges = "No properties were named, so nothing will be changed.";
 
     /// <summary>
-    /// How many items one call may write to - a single item, or every child of one item. Anything
+    /// How many items one call may write to - every child of one item, or every entry of Items. Anything
     /// above it is refused outright rather than half-applied, so a misread request can never reach
     /// thousands of items.
     /// </summary>
@@ -378,7 +378,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         CatalogToolLog.Succeeded(_logger, "catalog_content_update",
             $"offered an update to {contentDetails.GetType().Name} in '{parameters.LangCode}' for confirmation");
         CatalogToolLog.ContentProperties(_logger, "catalog_content_update", "read", contentDetails);
-        // No targets are passed, so the island carries an empty targetLinks field. The callback
+        // No targets are passed, so the island carries no targetLinks field. The callback
         // takes that as a single-item update and calls UpdateContent.
         return CreateConfirmationIsland(parameters, contentDetails);
     }
@@ -614,10 +614,10 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
             {
                 // A bulk write with no targets would resolve "no items" to "the named item" and
                 // quietly update one item while the user believed they had updated many.
-                var refusal2 = $"The confirmation did not carry the {Noun(target)} to update, so nothing was " +
-                               "changed. Call the tool again to get a fresh confirmation.";
-                CatalogToolLog.Rejected(_logger, "catalog_content_update", 400, refusal2);
-                return UpdateErrorResponse(refusal2, 400);
+                var message = $"The confirmation did not carry the {Noun(target)} to update, so nothing was " +
+                              "changed. Call the tool again to get a fresh confirmation.";
+                CatalogToolLog.Rejected(_logger, "catalog_content_update", 400, message);
+                return UpdateErrorResponse(message, 400);
             }
 
             // The presence of targets, not ApplyTo, picks the path. Any non-empty target list is
@@ -761,14 +761,14 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
 
         // Checked up front so a bad mode is refused here, before the confirmation is ever shown,
         // rather than after the user has agreed to it.
-        foreach (var mode in parameters.PropertyModes ?? new Dictionary<string, string>())
+        foreach (var entry in parameters.PropertyModes ?? new Dictionary<string, string>())
         {
             // Every entry is checked, even for properties the call does not change. 'append' is
             // accepted in any case; a word such as 'Add' is refused before the user sees a dialog.
-            if (ParseMode(mode.Value) == null)
+            if (ParseMode(entry.Value) == null)
             {
                 return UpdateErrorResponse(
-                    $"PropertyModes['{mode.Key}'] is '{mode.Value}', which is not a write mode. " +
+                    $"PropertyModes['{entry.Key}'] is '{entry.Value}', which is not a write mode. " +
                     "Use 'Replace' or 'Append'.", 400);
             }
         }
@@ -1296,9 +1296,9 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         {
             // Thrown as ArgumentException so both write paths answer 400 through the callback's
             // catch, before any content is read or written.
-            var message = ValidateMode(parameters.Mode);
-            if (message != null)
-                throw new ArgumentException(message.Message);
+            var modeError = ValidateMode(parameters.Mode);
+            if (modeError != null)
+                throw new ArgumentException(modeError.Message);
         }
 
         // When anything is named the mode has been validated above, so ParseMode cannot come up
@@ -1625,7 +1625,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         // With two results both Updated, the answer is "Updated 2 properties: Name, Description."
         // followed by the draft note.
         if (notApplied.Count == 0)
-            return $"Updated {Count(updated.Count)}: {Join(updated)}.{note}";
+            return $"Updated {PropertyCount(updated.Count)}: {Join(updated)}.{note}";
 
         // Each reason reads "Brand: NotFound — message", joined with spaces in result order.
         var reasons = string.Join(" ", notApplied.Select(r => $"{r.Name}: {r.Outcome} — {r.Message}"));
@@ -1634,10 +1634,10 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         if (updated.Count == 0)
             return "No properties were changed. " + reasons;
 
-        return $"Updated {Count(updated.Count)}: {Join(updated)}. {Count(notApplied.Count)} could not be applied. {reasons}{note}";
+        return $"Updated {PropertyCount(updated.Count)}: {Join(updated)}. {PropertyCount(notApplied.Count)} could not be applied. {reasons}{note}";
     }
 
-    private static string Count(int count) => count == 1 ? "1 property" : $"{count} properties";
+    private static string PropertyCount(int count) => count == 1 ? "1 property" : $"{count} properties";
 
     private static string Join(IEnumerable<PropertyUpdateResult> results) => string.Join(", ", results.Select(r => r.Name));
 
@@ -1925,7 +1925,7 @@ ALWAYS tell the user the change is a draft and must be published in the CMS to g
         {
             // A parent without a code is called "Catalog Content", which matches the single-item
             // heading's fallback.
-            var parent = string.IsNullOrWhiteSpace(parentCode) ? "Catalog Content" : parentCode!;
+            var parent = string.IsNullOrWhiteSpace(parentCode) ? "Catalog Content" : parentCode;
             var targets = new List<BulkTarget>();
             targets.AddRange(children.Select(BulkTarget.For));
 
