@@ -21,8 +21,8 @@ namespace Dalnonix.Commerce.Opal.Tools.Catalog;
 internal static class CatalogToolLog
 {
     /// <summary>
-    /// Longest property value written verbatim. Beyond this only the length is
-    /// recorded; HTML bodies and long summaries would otherwise flood the log.
+    /// Longest property value written verbatim. Beyond this only the first 200 characters and a
+    /// count of the rest are recorded; HTML bodies and long summaries would otherwise flood the log.
     /// </summary>
     private const int MaxValueLength = 200;
 
