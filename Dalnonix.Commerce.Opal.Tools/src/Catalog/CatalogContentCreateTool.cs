@@ -120,10 +120,10 @@ internal class CatalogContentCreateTool(ICatalogContentService catalogContentSer
                 CatalogToolLog.Rejected(_logger, "catalog_content_create", 400, argumentEx.Message);
                 return CreateErrorResponse("Invalid parameters: " + argumentEx.Message, 400);
             }
-            catch (InvalidOperationException opex)
+            catch (InvalidOperationException operationEx)
             {
-                CatalogToolLog.Failed(_logger, "catalog_content_create", opex);
-                return CreateErrorResponse("Content creation failed: " + opex.Message, 500);
+                CatalogToolLog.Failed(_logger, "catalog_content_create", operationEx);
+                return CreateErrorResponse("Content creation failed: " + operationEx.Message, 500);
             }
 
             // Covers a service call that returned without throwing but gave no link; the raw
