@@ -111,9 +111,9 @@ internal class CatalogContentMoveTool
     [OpalAuthorization("OptiID", "default", required: true)]
     public async Task<object> ExecuteAsync(MoveContentParameters parameters, OpalToolContext context)
     {
-        // The guard returns a tuple whose second element is a refusal when access is denied; a
-        // non-null value ends the call before anything is logged or read.
-        if ((await _guard.AuthorizeAsync<CatalogContentMoveTool>(context)).Item2 is { } refusal)
+        // The guard's answer carries a refusal when access is denied; a non-null value ends the
+        // call before anything is logged or read.
+        if ((await _guard.AuthorizeAsync<CatalogContentMoveTool>(context)).Refusal is { } refusal)
         {
             return CommerceAccessRefusal.ForCatalog(refusal);
         }
@@ -180,7 +180,7 @@ internal class CatalogContentMoveTool
     {
         // The callback is a separate entry point, so access is checked again at the moment of
         // writing rather than relying on the earlier check.
-        if ((await _guard.AuthorizeAsync<CatalogContentMoveTool>(context)).Item2 is { } refusal)
+        if ((await _guard.AuthorizeAsync<CatalogContentMoveTool>(context)).Refusal is { } refusal)
         {
             return CommerceAccessRefusal.ForCatalog(refusal);
         }

@@ -57,9 +57,9 @@ internal class OrderReturnLinkTool
         OrderReturnLinkParameters parameters,
         OpalToolContext context)
     {
-        // The guard is keyed on this tool's type; a non-null Failure is returned as-is, so the
+        // The guard is keyed on this tool's type; a non-null Refusal is returned as-is, so the
         // model sees the refusal instead of a link and the service is never called.
-        var refusal = (await _guard.AuthorizeAsync<OrderReturnLinkTool>(context)).Failure;
+        var refusal = (await _guard.AuthorizeAsync<OrderReturnLinkTool>(context)).Refusal;
         if (refusal is not null) return refusal;
 
         try

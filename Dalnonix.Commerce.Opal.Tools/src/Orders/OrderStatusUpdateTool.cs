@@ -60,7 +60,7 @@ internal class OrderStatusUpdateTool
         OpalToolContext context)
     {
         // Only the refusal is needed here; the principal is used later, on confirm.
-        var refusal = (await _guard.AuthorizeAsync<OrderStatusUpdateTool>(context)).Failure;
+        var refusal = (await _guard.AuthorizeAsync<OrderStatusUpdateTool>(context)).Refusal;
         if (refusal is not null) return refusal;
 
         // The order is not read or changed here, and no transition rule is checked yet, so even a

@@ -62,7 +62,7 @@ internal class ShipmentStatusUpdateTool
         OpalToolContext context)
     {
         // Only the refusal matters before the dialog; no shipment is touched in this call.
-        var refusal = (await _guard.AuthorizeAsync<ShipmentStatusUpdateTool>(context)).Failure;
+        var refusal = (await _guard.AuthorizeAsync<ShipmentStatusUpdateTool>(context)).Refusal;
         if (refusal is not null) return refusal;
 
         // Awaited because building the dialog reads the order from the service.
