@@ -31,10 +31,10 @@ internal class CatalogQueryTool(GraphApiClient graphApiClient, CommerceToolGuard
         CatalogQueryParameters parameters,
         OpalToolContext context)
     {
-        var (_, denied) = await _guard.AuthorizeAsync<CatalogQueryTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await _guard.AuthorizeAsync<CatalogQueryTool>(context);
+        if (refusal is not null)
         {
-            return CommerceAccessRefusal.ForCatalog(denied);
+            return CommerceAccessRefusal.ForCatalog(refusal);
         }
 
         _logger.Invoked(CatalogToolName, parameters);

@@ -69,11 +69,11 @@ internal class ListCatalogContentTypesTool(IContentTypesService contentTypesServ
     {
         // Authorization runs before logging or any type lookup, so a refused call leaves no
         // invocation entry.
-        var (_, denied) = await _guard.AuthorizeAsync<ListCatalogContentTypesTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await _guard.AuthorizeAsync<ListCatalogContentTypesTool>(context);
+        if (refusal is not null)
         {
             // The refusal from the guard is returned as it stands.
-            return denied;
+            return refusal;
         }
 
         _logger.Invoked(TypesToolName, parameters);
