@@ -80,11 +80,11 @@ internal class ListCatalogContentTypesTool(IContentTypesService contentTypesServ
 
         // The full list serves only the emptiness check and the default branch; each recognised
         // BaseType replaces it with its own list.
-        var allTypes = _contentTypesService.GetAllTypes();
+        var types = _contentTypesService.GetAllTypes();
 
         // Only the full list is checked here, so a recognised BaseType whose own list is empty
         // still returns 200 with no Types.
-        if (allTypes is null || !allTypes.Any())
+        if (types is null || !types.Any())
         {
             _logger.Rejected(TypesToolName, StatusCodes.Status404NotFound, "No types found");
             return Results.Problem(
@@ -99,26 +99,26 @@ internal class ListCatalogContentTypesTool(IContentTypesService contentTypesServ
             // Matching is exact and case-sensitive: 'entry' or 'catalog' falls through to the
             // default branch.
             case "Catalog":
-                allTypes = _contentTypesService.GetCustomCatalogTypes();
+                types = _contentTypesService.GetCustomCatalogTypes();
                 break;
             case "Node":
-                allTypes = _contentTypesService.GetAllNodeTypes();
+                types = _contentTypesService.GetAllNodeTypes();
                 break;
             case "Entry":
-                allTypes = _contentTypesService.GetAllEntryTypes();
+                types = _contentTypesService.GetAllEntryTypes();
                 break;
             default:
                 // Default: return all types (no filtering)
                 _logger.Succeeded(TypesToolName,
-                    $"BaseType '{parameters.BaseType}' is not one of Catalog/Node/Entry; returned all {allTypes.Count()} type(s) unfiltered");
+                    $"BaseType '{parameters.BaseType}' is not one of Catalog/Node/Entry; returned all {types.Count()} type(s) unfiltered");
                 // This branch returns the type objects themselves, not a ListContentTypesResponse
                 // of ContentTypeInfo entries, so its result has a different shape.
-                return allTypes;
+                return types;
         }
 
         // FullName falls back to Name when it is null, so every entry has a value to pass on as a
         // ContentType.
-        var result = allTypes.Select(ct => new ContentTypeInfo
+        var result = types.Select(ct => new ContentTypeInfo
         {
             Name = ct.Name,
             FullName = ct.FullName ?? ct.Name
