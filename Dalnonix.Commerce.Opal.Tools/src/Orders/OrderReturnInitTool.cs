@@ -21,7 +21,7 @@ namespace Dalnonix.Commerce.Opal.Tools.Orders;
 internal class OrderReturnInitTool(CommerceToolGuard guard, IOrderService orderService)
 {
     /// <summary>How many items are spelled out before the summary switches to a count.</summary>
-    private const int ListedCodes = 5;
+    private const int MaxListedCodes = 5;
 
     private readonly CommerceToolGuard _guard = guard;
     private readonly IOrderService _orderService = orderService;
@@ -314,7 +314,7 @@ internal class OrderReturnInitTool(CommerceToolGuard guard, IOrderService orderS
 
     /// <summary>
     /// The title of the confirmation card. When the request covers every item, it says so
-    /// plainly; otherwise it names up to <see cref="ListedCodes"/> items and counts the rest.
+    /// plainly; otherwise it names up to <see cref="MaxListedCodes"/> items and counts the rest.
     /// </summary>
     internal static string ConfirmationTitleFor(ReturnInitModel parameters, bool coversWholeOrder)
     {
@@ -341,8 +341,8 @@ internal class OrderReturnInitTool(CommerceToolGuard guard, IOrderService orderS
         // Example: seven codes A to G give listed 'A, B, C, D, E' and remaining 7 - 5 = 2, so the
         // title reads 'A, B, C, D, E and 2 more'. Three codes give remaining 3 - 3 = 0, and the
         // title shows just the list.
-        var listed = string.Join(", ", codes.Take(ListedCodes));
-        var remaining = codes.Count - Math.Min(codes.Count, ListedCodes);
+        var listed = string.Join(", ", codes.Take(MaxListedCodes));
+        var remaining = codes.Count - Math.Min(codes.Count, MaxListedCodes);
         var itemDescription = remaining > 0 ? $"{listed} and {remaining} more" : listed;
         return $"Confirm return of {itemDescription} in order {parameters.OrderNumber}";
     }
