@@ -102,7 +102,7 @@ internal class CatalogContentDetailTool(ICatalogContentService catalogContentSer
                 }
                 catch (CultureNotFoundException)
                 {
-                    CatalogToolLog.Rejected(_logger, "catalog_content_detail", 400,
+                    CatalogToolLog.Rejected(_logger, "catalog_content_detail", StatusCodes.Status400BadRequest,
                         "Unknown language code '" + parameters.Language + "'.");
                     return Results.Problem(
                         "Unknown language code '" + parameters.Language + "'.",
@@ -131,7 +131,7 @@ internal class CatalogContentDetailTool(ICatalogContentService catalogContentSer
             }
             else
             {
-                CatalogToolLog.Rejected(_logger, "catalog_content_detail", 400,
+                CatalogToolLog.Rejected(_logger, "catalog_content_detail", StatusCodes.Status400BadRequest,
                     "Either ContentLink, Code, or Name must be provided.");
                 return Results.Problem(
                     "Either ContentLink, Code, or Name must be provided.",
@@ -143,7 +143,7 @@ internal class CatalogContentDetailTool(ICatalogContentService catalogContentSer
             // distinguished here.
             if (content is null)
             {
-                CatalogToolLog.Rejected(_logger, "catalog_content_detail", 404, "Content not found");
+                CatalogToolLog.Rejected(_logger, "catalog_content_detail", StatusCodes.Status404NotFound, "Content not found");
                 return Results.Problem("Content not found", statusCode: StatusCodes.Status404NotFound);
             }
 
@@ -188,7 +188,7 @@ internal class CatalogContentDetailTool(ICatalogContentService catalogContentSer
     /// </summary>
     private static void FormatSuccessMessage(ContentDetailResponse response)
     {
-        if (response.StatusCode == 200 && !string.IsNullOrEmpty(response.LinkUrl))
+        if (response.StatusCode == StatusCodes.Status200OK && !string.IsNullOrEmpty(response.LinkUrl))
         {
             response.Message = $"{response.Message}\n\n[{EditContentLinkText}]({response.LinkUrl})";
         }

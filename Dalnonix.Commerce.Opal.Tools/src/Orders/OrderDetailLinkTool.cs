@@ -53,7 +53,7 @@ internal class OrderDetailLinkTool(CommerceToolGuard guard, IOrderService orderS
                 // A null result is reported as 404, with the id echoed back in the detail.
                 return Results.Problem(
                     detail: $"No order found with ID {parameters.OrderGroupId}.",
-                    statusCode: 404,
+                    statusCode: StatusCodes.Status404NotFound,
                     title: "Order not found");
             }
 
@@ -63,7 +63,7 @@ internal class OrderDetailLinkTool(CommerceToolGuard guard, IOrderService orderS
                 // Message when there is one.
                 return Results.Problem(
                     detail: result.Message ?? "Cannot generate an order-detail link for this order.",
-                    statusCode: 400,
+                    statusCode: StatusCodes.Status400BadRequest,
                     title: "Order detail link unavailable");
             }
 
@@ -82,7 +82,7 @@ internal class OrderDetailLinkTool(CommerceToolGuard guard, IOrderService orderS
             // Any exception becomes a 500 problem whose detail is the exception message.
             return Results.Problem(
                 detail: ex.Message,
-                statusCode: 500,
+                statusCode: StatusCodes.Status500InternalServerError,
                 title: "Order detail link generation failed");
         }
     }

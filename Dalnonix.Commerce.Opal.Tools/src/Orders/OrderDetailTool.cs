@@ -50,7 +50,7 @@ internal class OrderDetailTool(CommerceToolGuard guard, IOrderService orderServi
                 // assistant can spot a mistyped value.
                 return Results.Problem(
                     detail: $"No order found with order number '{parameters.OrderNumber}'.",
-                    statusCode: 404,
+                    statusCode: StatusCodes.Status404NotFound,
                     title: "Order not found");
             }
 
@@ -62,7 +62,7 @@ internal class OrderDetailTool(CommerceToolGuard guard, IOrderService orderServi
             // Exceptions become a 500 problem with the exception message as detail.
             return Results.Problem(
                 detail: ex.Message,
-                statusCode: 500,
+                statusCode: StatusCodes.Status500InternalServerError,
                 title: "Order detail retrieval failed");
         }
     }

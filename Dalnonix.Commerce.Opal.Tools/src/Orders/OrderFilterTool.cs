@@ -68,7 +68,7 @@ internal class OrderFilterTool(CommerceToolGuard guard, IOrderService orderServi
             // partial result is returned.
             return Results.Problem(
                 detail: ex.Message,
-                statusCode: 500,
+                statusCode: StatusCodes.Status500InternalServerError,
                 title: "Order search failed");
         }
     }
