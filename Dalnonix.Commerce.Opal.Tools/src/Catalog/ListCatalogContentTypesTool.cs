@@ -128,7 +128,7 @@ internal class ListCatalogContentTypesTool(IContentTypesService contentTypesServ
         return new ListContentTypesResponse
         {
             StatusCode = StatusCodes.Status200OK,
-            Message = $"Catalog content types retrieved successfully.",
+            Message = "Catalog content types retrieved successfully.",
             Types = result
         };
     }

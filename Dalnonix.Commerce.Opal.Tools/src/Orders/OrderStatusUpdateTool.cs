@@ -194,7 +194,7 @@ internal class OrderStatusUpdateTool
                                 // nameof keeps the action pointed at ConfirmUpdateAsync if that
                                 // method is renamed; the label is fixed from the requested status
                                 // when the dialog is built.
-                                Name = $"confirm",
+                                Name = "confirm",
                                 Label = $"Confirm status change to {parameters.NewStatus}",
                                 Operation = "create",
                                 Endpoint = nameof(ConfirmUpdateAsync)

@@ -251,7 +251,7 @@ internal class ShipmentStatusUpdateTool
             // Singular wording is used only for exactly one shipment; 0 and two or more take the
             // plural form.
             return total == 1
-                ? $"the order's 1 shipment"
+                ? "the order's 1 shipment"
                 : $"all {total} shipments in the order";
         }
 
