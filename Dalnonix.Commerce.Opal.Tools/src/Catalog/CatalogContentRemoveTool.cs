@@ -19,7 +19,7 @@ namespace Dalnonix.Commerce.Opal.Tools.Catalog;
 
 /// <summary>
 /// Tool for removing catalog content from the Dalnonix Commerce catalog.
-/// This tool supports two-step confirmation for Catalog deletion (permanent), but archives others.
+/// Every removal is confirmed in two steps; Catalogs are deleted permanently, other content is archived.
 /// </summary>
 [CommerceToolPermission(CommerceToolScope.Catalog)]
 internal class CatalogContentRemoveTool(ICatalogContentService catalogContentService, CommerceToolGuard guard)

@@ -17,7 +17,7 @@ internal class CatalogQueryTool(GraphApiClient graphApiClient, CommerceToolGuard
 
     /// <summary>
     /// Queries Commerce catalog content (catalogs, categories, products, variants).
-    /// Supports filtering by content type, name, code, and retrieving catalog within their metadata
+    /// Supports filtering by content type, name, code, and retrieving catalog items with their metadata
     /// </summary>
     [OpalTool(Name = "catalog_query")]
     [Description("Queries Commerce catalog content using GraphQL. Supports filtering by content type " +

@@ -28,8 +28,8 @@ internal class OrderReturnInitParameters
     public string OrderNumber { get; set; } = string.Empty;
 
     /// <summary>
-    /// A null list is the case the description tells the model means every returnable item, so null
-    /// and empty need not be treated alike.
+    /// A null list is the case the description tells the model means every returnable item; an
+    /// empty list, or one of blank codes only, is treated the same way.
     /// </summary>
     [Description("Optional. The catalog entry codes (SKUs) to return, e.g. ['SKU-001', 'SKU-002']. EACH named item is returned at its FULL remaining returnable quantity — a partial quantity CANNOT be requested here; for a partial return use 'order_return_link' instead. Omit this to return EVERY returnable item in the order.")]
     public List<string>? LineItemCodes { get; set; }

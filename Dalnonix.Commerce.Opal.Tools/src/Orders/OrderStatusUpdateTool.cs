@@ -27,7 +27,7 @@ namespace Dalnonix.Commerce.Opal.Tools.Orders;
 /// check and then applies valid status transition.
 /// </para>
 /// <para>
-/// This tool only supports two operations: set OnHold (newStatus OnHold) and Resume (newStatus InProgress).
+/// This tool only supports two operations: set OnHold (newStatus OnHold) and Resume (newStatus InProgress or PartiallyShipped, the pre-hold status).
 /// Completed and Cancelled are terminal Commerce states and cannot be set here; cancel uses the dedicated
 /// order_cancel tool. The audit note entered in the dialog is recorded on the order's Notes/History.
 /// </para>
@@ -133,7 +133,7 @@ internal class OrderStatusUpdateTool
     }
 
     /// <summary>
-    /// Builds the Island confirmation response carrying the proposed operation as hidden fields and a
+    /// Builds the Island confirmation response carrying the proposed operation in its fields and a
     /// single action whose endpoint points back at ConfirmUpdateAsync.
     /// </summary>
     private static IslandResponse BuildConfirmationIsland(OrderStatusUpdateModel parameters)

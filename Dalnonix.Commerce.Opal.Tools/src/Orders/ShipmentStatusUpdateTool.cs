@@ -28,8 +28,8 @@ namespace Dalnonix.Commerce.Opal.Tools.Orders;
 /// </para>
 /// <para>
 /// ExecuteAsync checks permission and returns an Island response. No order data is
-/// modified at that point: the proposed operation travels back to the model as the
-/// Island's hidden fields and is replayed afterwards by ConfirmUpdateAsync, which
+/// modified at that point: the proposed operation travels back to the model in the
+/// Island's fields and is replayed afterwards by ConfirmUpdateAsync, which
 /// re-checks permission before applying anything.
 /// </para>
 /// <para>
@@ -134,7 +134,7 @@ internal class ShipmentStatusUpdateTool
     private const string CancelledStatusName = "Cancelled";
 
     /// <summary>
-    /// Builds the Island confirmation response carrying the proposed operation as hidden
+    /// Builds the Island confirmation response carrying the proposed operation in its
     /// fields and a single action whose endpoint points back at ConfirmUpdateAsync.
     /// </summary>
     private async Task<IslandResponse> BuildConfirmationIslandAsync(ShipmentStatusUpdateModel parameters)
