@@ -17,7 +17,7 @@ internal class CatalogQueryTool(GraphApiClient graphApiClient, CommerceToolGuard
 
     /// <summary>
     /// Queries Commerce catalog content (catalogs, categories, products, variants).
-    /// Supports filtering by content type, name, code, and retrieving catalog within their metadata
+    /// Supports filtering by content type, name, code, and retrieving catalog items with their metadata
     /// </summary>
     [OpalTool(Name = "catalog_query")]
     [Description("Queries Commerce catalog content using GraphQL. Supports filtering by content type " +
@@ -31,10 +31,10 @@ internal class CatalogQueryTool(GraphApiClient graphApiClient, CommerceToolGuard
         CatalogQueryParameters parameters,
         OpalToolContext context)
     {
-        var (_, denied) = await _guard.AuthorizeAsync<CatalogQueryTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await _guard.AuthorizeAsync<CatalogQueryTool>(context);
+        if (refusal is not null)
         {
-            return CommerceAccessRefusal.ForCatalog(denied);
+            return CommerceAccessRefusal.ForCatalog(refusal);
         }
 
         _logger.Invoked(CatalogToolName, parameters);
