@@ -59,7 +59,7 @@ internal sealed class CommerceToolGuard
             return Refuse(principal, StatusCodes.Status401Unauthorized, "Unauthorized", "Sign in to use this tool.");
         }
 
-        var (kind, scope) = Declare(typeof(TTool));
+        var (kind, scope) = ReadDeclaration(typeof(TTool));
         if (kind == CommerceToolDeclarationKind.Undeclared)
         {
             _logger.Error($"Tool '{typeof(TTool).Name}' declares no commerce permission, or both kinds; refused.");
@@ -85,7 +85,7 @@ internal sealed class CommerceToolGuard
         return Task.FromResult(new CommerceToolAuthorization(principal, null));
     }
 
-    private static (CommerceToolDeclarationKind, CommerceToolScope) Declare(Type tool)
+    private static (CommerceToolDeclarationKind, CommerceToolScope) ReadDeclaration(Type tool)
     {
         var gated = tool.GetCustomAttribute<CommerceToolPermissionAttribute>();
         var exempt = tool.GetCustomAttribute<NoCommercePermissionAttribute>() is not null;

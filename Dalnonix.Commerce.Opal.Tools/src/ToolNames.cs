@@ -38,7 +38,7 @@ internal static class ToolNames
     /// <summary>
     /// A prefix that ends in an underscore, matching the snake_case shape of the names below.
     /// </summary>
-    public const string DebugMode = "debug_";
+    public const string DebugPrefix = "debug_";
 
     public const string ExampleToolName = "example_tool";
     /// <summary>
