@@ -138,7 +138,7 @@ internal class CreatePromotionTool(IPromotionService promotionService, CommerceT
     {
         // Only the refusal is inspected. The first pass does no validation or lookup, so a bad
         // campaign or promotion type surfaces only after the user confirms.
-        var (access, refusal) = await _guard.AuthorizeAsync<CreatePromotionTool>(context);
+        var (_, refusal) = await _guard.AuthorizeAsync<CreatePromotionTool>(context);
         if (refusal != null) return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
 
         // Returns the island without creating anything; the user's confirmation is what triggers
@@ -151,7 +151,7 @@ internal class CreatePromotionTool(IPromotionService promotionService, CommerceT
     {
         // The callback is its own entry point with its own context, so rights are checked here
         // again rather than carried over from ExecuteAsync.
-        var (access, refusal) = await _guard.AuthorizeAsync<CreatePromotionTool>(context);
+        var (_, refusal) = await _guard.AuthorizeAsync<CreatePromotionTool>(context);
         if (refusal != null) return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
 
         try

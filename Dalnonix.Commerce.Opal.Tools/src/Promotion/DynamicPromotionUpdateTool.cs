@@ -83,7 +83,7 @@ internal class DynamicPromotionUpdateTool(IPromotionService promotionService, Co
     public async Task<object> ExecuteAsync(DynamicPromotionUpdateParameters parameters, OpalToolContext context)
     {
         // A refusal stops the call before the promotion is even looked up.
-        var (access, refusal) = await _guard.AuthorizeAsync<DynamicPromotionUpdateTool>(context);
+        var (_, refusal) = await _guard.AuthorizeAsync<DynamicPromotionUpdateTool>(context);
         if (refusal != null) return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
 
         // The lookup runs even when properties are supplied, so an unknown ID gets a 404 before
@@ -117,7 +117,7 @@ internal class DynamicPromotionUpdateTool(IPromotionService promotionService, Co
     {
         // The callback checks rights again under its own context instead of relying on an earlier
         // ExecuteAsync call.
-        var (access, refusal) = await _guard.AuthorizeAsync<DynamicPromotionUpdateTool>(context);
+        var (_, refusal) = await _guard.AuthorizeAsync<DynamicPromotionUpdateTool>(context);
         if (refusal != null) return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
 
         try

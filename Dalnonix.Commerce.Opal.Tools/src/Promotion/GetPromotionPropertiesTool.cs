@@ -201,12 +201,12 @@ internal class GetPromotionPropertiesTool(IPromotionService promotionService, Co
         // Authorization runs before any lookup, so a refused caller gets no information about
         // which promotion types exist. Only the second tuple item is used here, and the code
         // treats any non-null value as a refusal.
-        var (_, denied) = await guard.AuthorizeAsync<GetPromotionPropertiesTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await guard.AuthorizeAsync<GetPromotionPropertiesTool>(context);
+        if (refusal is not null)
         {
             // The refusal object is passed back unchanged, so its shape is whatever the guard
             // builds, not GetPromotionPropertiesResponse.
-            return denied;
+            return refusal;
         }
 
         try

@@ -67,13 +67,13 @@ internal class GetValidatorPropertiesTool(IPromotionService promotionService, Co
     [OpalAuthorization("OptiID")]
     public async Task<object> ExecuteAsync(GetValidatorPropertiesParameters parameters, OpalToolContext context)
     {
-        var (_, denied) = await guard.AuthorizeAsync<GetValidatorPropertiesTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await guard.AuthorizeAsync<GetValidatorPropertiesTool>(context);
+        if (refusal is not null)
         {
             // The refusal is converted into ValidatorPropertiesResponse, copying the guard's
             // status code and using its Detail text as Message, so callers always receive the same
             // three fields.
-            return new ValidatorPropertiesResponse { StatusCode = denied.StatusCode, Message = denied.Detail };
+            return new ValidatorPropertiesResponse { StatusCode = refusal.StatusCode, Message = refusal.Detail };
         }
 
         // The type name is percent-encoded before the call. Letters, digits, dots, hyphens,
