@@ -84,7 +84,7 @@ internal class GetCampaignTool(
     /// Executes the get campaign by ID or name tool with the provided parameters and returns the campaign details or an error response.
     /// </summary>
     /// <remarks>If the specified campaign does not exist, the response will indicate a not-found error with
-    /// status code 404. For server or parameter errors, a 400 or 500 status code is returned, respectively. The
+    /// status code 404. For parameter or server errors, a 400 or 500 status code is returned, respectively. The
     /// operation requires appropriate OptiID authorization in the current context.</remarks>
     /// <param name="parameters">An object containing the campaign name or ID and a flag indicating whether to include additional campaign
     /// details in the response.</param>
@@ -95,7 +95,7 @@ internal class GetCampaignTool(
     public async Task<object> ExecuteAsync(GetCampaignParameters parameters, OpalToolContext context)
     {
         // The refusal is turned into the same anonymous error shape used for every other failure.
-        var (access, refusal) = await _guard.AuthorizeAsync<GetCampaignTool>(context);
+        var (_, refusal) = await _guard.AuthorizeAsync<GetCampaignTool>(context);
         if (refusal != null) return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
 
         try
