@@ -97,11 +97,11 @@ internal class ListPromotionBySalesTool(
     [OpalAuthorization("OptiID")]
     public async Task<object> ExecuteAsync(PromotionBySalesParameters parameters, OpalToolContext context)
     {
-        var (_, denied) = await guard.AuthorizeAsync<ListPromotionBySalesTool>(context);
-        if (denied is not null)
+        var (_, refusal) = await guard.AuthorizeAsync<ListPromotionBySalesTool>(context);
+        if (refusal is not null)
         {
             // A refusal from the guard is returned as is, before any content is loaded.
-            return denied;
+            return refusal;
         }
 
         try
@@ -151,16 +151,14 @@ internal class ListPromotionBySalesTool(
     /// </summary>
     private FilteredResult<object> GetPromotionStatistics(PromotionBySalesParameters parameters)
     {
-        var campaignsRef = GetCampaignFolderRoot();
-
         // GetChildren returns only the root's direct children of type SalesCampaign.
-        IEnumerable<SalesCampaign> campaigns = contentLoader.GetChildren<SalesCampaign>(campaignsRef);
+        IEnumerable<SalesCampaign> campaigns = contentLoader.GetChildren<SalesCampaign>(GetCampaignFolderRoot());
 
         // A null or empty MarketId means no market filter. The Where is lazy and only runs when
         // the readable filter below enumerates the campaigns.
         if (!string.IsNullOrEmpty(parameters.MarketId))
         {
-            campaigns = campaigns.Where(c => IsValidMarket(c, parameters.MarketId));
+            campaigns = campaigns.Where(c => TargetsMarket(c, parameters.MarketId));
         }
 
         var promotions = new List<PromotionData>();
@@ -210,7 +208,7 @@ internal class ListPromotionBySalesTool(
     /// A campaign with no TargetMarkets list never matches. Matching ignores case, so marketId 'us'
     /// matches a target market 'US'.
     /// </summary>
-    private static bool IsValidMarket(SalesCampaign campaign, string marketId)
+    private static bool TargetsMarket(SalesCampaign campaign, string marketId)
     {
         var markets = campaign.TargetMarkets;
         if (markets == null) return false;
