@@ -38,7 +38,7 @@ internal class UpdatePromotionTool(IPromotionService promotionService, CommerceT
         if (refusal is not null)
         {
             // A refusal uses the common error shape, with its title in the Error field.
-            return UpdateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
+            return CreateErrorResponse(refusal.Detail, refusal.StatusCode, refusal.Title);
         }
 
         return await ConfirmUpdatePromotion(parameters);
@@ -66,7 +66,7 @@ internal class UpdatePromotionTool(IPromotionService promotionService, CommerceT
             var updatedModel = await UpdatePromotionAsync(parameters);
             if (updatedModel == null)
             {
-                return UpdateErrorResponse("Failed to update promotion", 500);
+                return CreateErrorResponse("Failed to update promotion", 500);
             }
 
             // Format success message
@@ -75,11 +75,11 @@ internal class UpdatePromotionTool(IPromotionService promotionService, CommerceT
         }
         catch (CommerceAccessDeniedException ex)
         {
-            return UpdateErrorResponse(ex.Message, 403, "Access denied");
+            return CreateErrorResponse(ex.Message, 403, "Access denied");
         }
         catch (Exception ex)
         {
-            return UpdateErrorResponse($"Error updating promotion: {ex.Message}", 500, ex.ToString());
+            return CreateErrorResponse($"Error updating promotion: {ex.Message}", 500, ex.ToString());
         }
     }
 
@@ -107,7 +107,7 @@ internal class UpdatePromotionTool(IPromotionService promotionService, CommerceT
         // constructor.
         if (string.IsNullOrEmpty(parameters.Id))
         {
-            return UpdateErrorResponse("Promotion Id is required", 400);
+            return CreateErrorResponse("Promotion Id is required", 400);
         }
 
         return null;
@@ -159,7 +159,7 @@ internal class UpdatePromotionTool(IPromotionService promotionService, CommerceT
     /// <summary>
     /// Returns an anonymous object whose Error property exists only when an error detail is given.
     /// </summary>
-    private object UpdateErrorResponse(string message, int statusCode, string? error = null)
+    private object CreateErrorResponse(string message, int statusCode, string? error = null)
     {
         return error is null
             ? new { Message = message, StatusCode = statusCode }
