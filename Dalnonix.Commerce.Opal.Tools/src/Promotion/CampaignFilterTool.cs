@@ -39,7 +39,7 @@ internal class CampaignFilterTool(
 
         try
         {
-            var result = GetAllCampaigns(parameters);
+            var result = GetMatchingCampaigns(parameters);
 
             // Both counts must be zero for a 404. If every match was withheld, the caller still
             // gets a 200 with an empty list, so it can report that hidden campaigns exist.
@@ -80,7 +80,7 @@ internal class CampaignFilterTool(
     /// The access check comes last, so the withheld count only includes campaigns that passed every
     /// filter.
     /// </summary>
-    private FilteredResult<object> GetAllCampaigns(CampaignFilterParameters parameters)
+    private FilteredResult<object> GetMatchingCampaigns(CampaignFilterParameters parameters)
     {
         // GetChildren returns only the SalesCampaign children directly under the campaign root, so
         // campaigns nested deeper are not searched.

@@ -237,7 +237,7 @@ internal class PromotionFilterTool
     }
 
     /// <summary>
-    /// Gets all promotions from all campaigns in Commerce Connect.
+    /// Gets the promotions of the readable campaigns that pass the market and date filters.
     /// </summary>
     private IEnumerable<PromotionData> GetAllPromotions(PromotionFilterParameters parameters)
     {
