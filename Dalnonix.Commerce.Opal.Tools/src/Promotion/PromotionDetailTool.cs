@@ -76,7 +76,7 @@ internal class PromotionDetailResponse
 internal class PromotionDetailInfo
 {
     /// <summary>
-    /// Gets or sets the catalog content ID for the promotion.
+    /// Gets or sets the promotion ID in ContentReference format.
     /// </summary>
     [Description("The promotion ID in ContentReference format (e.g., '123' or '123_456').")]
     public string Id { get; set; } = string.Empty;
