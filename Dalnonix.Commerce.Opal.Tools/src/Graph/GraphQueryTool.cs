@@ -62,15 +62,14 @@ per-item rights matter.")]
     {
         // Keyed on GraphQueryTool, whose attribute puts it under the catalog scope rather than
         // orders.
-        var refusal = (await _guard.AuthorizeAsync<GraphQueryTool>(context)).Failure;
+        var refusal = (await _guard.AuthorizeAsync<GraphQueryTool>(context)).Refusal;
         if (refusal is not null) return refusal;
 
         // Execute direct GraphQL query
         try
         {
             // The result is returned exactly as the client produced it, with no reshaping.
-            var result = await _graphApiClient.ExecuteGraphQueryAsync(parameters.GraphQLQuery, context.CancellationToken);
-            return result;
+            return await _graphApiClient.ExecuteGraphQueryAsync(parameters.GraphQLQuery, context.CancellationToken);
         }
         catch (Exception ex)
         {

@@ -3,8 +3,9 @@
  * com_graph_query_executor. The schema is fetched with a fixed GraphQL introspection query and
  * kept in the shared memory cache under a single key for four hours, so only the first call in
  * each window reaches the service. On a miss the fetch is timed and written to the console, and
- * the text is cached and also saved to a JSON file. Any failure on that path becomes a 500
- * problem. The permission check runs before the cache is read, on hits as well as misses.
+ * the text is cached and also saved to a JSON file. Any failure on that path, other than an I/O or
+ * access error while writing the file, becomes a 500 problem. The permission check runs before the
+ * cache is read, on hits as well as misses.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -46,7 +47,7 @@ internal class GraphSchemaTool
     }
 
     /// <summary>
-    /// Parameters for Graph API search
+    /// Parameters for the Graph schema tool; it takes none.
     /// </summary>
     internal class GraphSchemaToolParameters
     {
@@ -97,27 +98,26 @@ Example query:
     {
         // Checked before the cache lookup, so a refused caller gets the refusal even when the
         // schema is already cached.
-        var refusal = (await _guard.AuthorizeAsync<GraphSchemaTool>(context)).Failure;
+        var refusal = (await _guard.AuthorizeAsync<GraphSchemaTool>(context)).Refusal;
         if (refusal is not null) return refusal;
 
         // A miss, or a cached value that is not a string, enters the block; after it schema is
         // definitely assigned, because the only other way out is the return in the catch.
         if (_cache.Get<string>(SchemaCacheKey) is not string schema)
         {
-            // GetSchema only builds the query text; nothing is sent until the next step.
-            var query = GetSchema();
+            // GetSchemaQuery only builds the query text; nothing is sent until the next step.
+            var query = GetSchemaQuery();
 
             try
             {
                 // Execute direct GraphQL query
-                Stopwatch sw = Stopwatch.StartNew();
+                Stopwatch stopwatch = Stopwatch.StartNew();
                 // Uses the request's cancellation token; two calls that miss at the same time both
                 // fetch, and the later Set replaces the earlier entry.
                 schema = await _graphApiClient.ExecuteGraphQueryAsync(query, context.CancellationToken);
-                sw.Stop();
-                var elapsed = sw.ElapsedMilliseconds;
+                stopwatch.Stop();
                 // Goes to standard output rather than a logger, and only on cache misses.
-                Console.WriteLine($"GraphQL schema request time: {elapsed} ms");
+                Console.WriteLine($"GraphQL schema request time: {stopwatch.ElapsedMilliseconds} ms");
 
                 // Stored before the file write, so the next call is served from the cache even if
                 // the write throws.
@@ -147,7 +147,7 @@ Example query:
     /// unwrap only one ofType level, so for [String!]! the result shows NON_NULL wrapping LIST but
     /// never reaches the innermost String name.
     /// </summary>
-    private static string GetSchema()
+    private static string GetSchemaQuery()
     {
         return @"
         {

@@ -42,11 +42,9 @@ internal class SearchGraphTool(CommerceToolGuard guard, GraphApiClient graphApiC
 
         try
         {
-            var filter = parameters.Query;
-
             // The tool context's cancellation token is handed on, so the Graph call can stop if
             // the request is cancelled.
-            return await graphApiClient.ExecuteGraphQueryAsync(filter, context.CancellationToken);
+            return await graphApiClient.ExecuteGraphQueryAsync(parameters.Query, context.CancellationToken);
         }
         catch (Exception ex)
         {
