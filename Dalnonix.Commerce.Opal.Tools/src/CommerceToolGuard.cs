@@ -40,12 +40,7 @@ internal sealed class CommerceToolRefusal(int statusCode, string title, string d
 }
 
 /// <summary>The guard's answer: the caller, and a refusal when the caller may not use the tool.</summary>
-internal readonly record struct CommerceToolAuthorization(ClaimsPrincipal Principal, CommerceToolRefusal? Refusal)
-{
-    public CommerceToolRefusal? Failure => Refusal;
-
-    public CommerceToolRefusal? Item2 => Refusal;
-}
+internal readonly record struct CommerceToolAuthorization(ClaimsPrincipal Principal, CommerceToolRefusal? Refusal);
 
 internal sealed class CommerceToolGuard
 {
